@@ -1,0 +1,10 @@
+namespace MelleRix.Core.Enums
+{
+public enum AlignmentType
+{
+    Left,
+    Center,
+    Right,
+    Justify
+}
+}

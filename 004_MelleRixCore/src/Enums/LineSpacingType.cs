@@ -1,0 +1,12 @@
+namespace MelleRix.Core.Enums
+{
+public enum LineSpacingType
+{
+    Single,
+    OneAndHalf,
+    Double,
+    AtLeast,
+    Exactly,
+    Multiple
+}
+}

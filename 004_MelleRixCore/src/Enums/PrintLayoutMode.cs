@@ -1,0 +1,8 @@
+namespace MelleRix.Core.Enums
+{
+public enum PrintLayoutMode
+{
+    SingleSided,
+    TwoSidedMirror
+}
+}
