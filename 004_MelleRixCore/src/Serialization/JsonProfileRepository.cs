@@ -642,10 +642,10 @@ namespace MelleRix.Core.Serialization
             if (data.ContainsKey("recipients_list"))
             {
                 var arr = data["recipients_list"] as ArrayList;
-                // Unlike the lists above, loaded recipients are appended to the default recipients
-                // and do not replace them.
-                if (arr != null)
+                // Like the lists above, saved recipients replace the default recipients.
+                if (arr != null && arr.Count > 0)
                 {
+                    p.Recipients.Clear();
                     foreach (Dictionary<string, object> dict in arr)
                     {
                         int rp = dict.ContainsKey("rule_pack") ? Convert.ToInt32(dict["rule_pack"]) : 1;

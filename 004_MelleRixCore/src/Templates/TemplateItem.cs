@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Web.Script.Serialization;
 using MelleRix.Core.Common;
-using MelleRix.Core.Logging;
-using MelleRix.Core.Services;
 
 namespace MelleRix.Core.Templates
 {

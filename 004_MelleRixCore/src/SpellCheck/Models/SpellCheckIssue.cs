@@ -37,6 +37,7 @@ namespace MelleRix.Core.SpellCheck.Models
 
         /// <summary>
         /// Start + End are coordinates relative to the start of the containing paragraph.
+        /// End is exclusive, as used by Substring.
         /// </summary>
         public int Start { get; set; }
         public int End { get; set; }

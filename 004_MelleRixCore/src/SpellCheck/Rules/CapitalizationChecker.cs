@@ -67,7 +67,7 @@ namespace MelleRix.Core.SpellCheck.Rules
                     continue;
                 }
 
-                if (token.Type == TokenType.Alphabetic)
+                if (token.Type == TokenType.Word)
                 {
                     string word = token.Text;
 
@@ -126,7 +126,7 @@ namespace MelleRix.Core.SpellCheck.Rules
                                 TextToken nextTok = GetNextNonWhitespaceToken(tokens, i);
                                 // A reference needs a number, a Roman numeral or a digit-led word
                                 // after it; a bare "điều" is not flagged.
-                                if (nextTok != null && (nextTok.Type == TokenType.Number || (nextTok.Type == TokenType.Alphabetic && (IsRomanNumeral(nextTok.Text) || char.IsDigit(nextTok.Text[0])))))
+                                if (nextTok != null && (nextTok.Type == TokenType.Number || (nextTok.Type == TokenType.Word && (IsRomanNumeral(nextTok.Text) || char.IsDigit(nextTok.Text[0])))))
                                 {
                                     // Viện dẫn cụ thể (vd: Điều 10, Chương 5, Phần 2) tại Mục V.7 => Phải viết hoa
                                     string suggestion = char.ToUpperInvariant(word[0]) + word.Substring(1);
@@ -170,7 +170,7 @@ namespace MelleRix.Core.SpellCheck.Rules
                 {
                     // Returns null when the nearest non-space token is not a word, so punctuation
                     // between the words breaks the compound test.
-                    if (tokens[i].Type != TokenType.Alphabetic) return null;
+                    if (tokens[i].Type != TokenType.Word) return null;
                     return tokens[i].Text;
                 }
             }
@@ -208,7 +208,7 @@ namespace MelleRix.Core.SpellCheck.Rules
                 }
 
                 // 0.2. Kiểm tra chữ viết tắt (danh sách abbr hoặc từ đơn 1 ký tự liền kề)
-                string prevWord = index > 0 && tokens[index - 1].Type == TokenType.Alphabetic
+                string prevWord = index > 0 && tokens[index - 1].Type == TokenType.Word
                                  ? tokens[index - 1].Text
                                  : null;
                 if (prevWord != null)

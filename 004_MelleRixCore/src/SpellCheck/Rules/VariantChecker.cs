@@ -30,8 +30,7 @@ namespace MelleRix.Core.SpellCheck.Rules
 
             // These profiles return early; every profile other than EducationOrthography also
             // returns empty at the end.
-            if (profile == SpellCheckProfile.Unspecified ||
-                profile == SpellCheckProfile.Military ||
+            if (profile == SpellCheckProfile.Military ||
                 profile == SpellCheckProfile.Party)
             {
                 return issues;
@@ -42,7 +41,7 @@ namespace MelleRix.Core.SpellCheck.Rules
                 for (int i = 0; i < tokens.Count; i++)
                 {
                     TextToken token = tokens[i];
-                    if (token.Type != TokenType.Alphabetic) continue;
+                    if (token.Type != TokenType.Word) continue;
 
                     string lowerWord = token.Text.ToLowerInvariant();
                     // The whole token must match a key, so "kỹ" inside "kỹ thuật" is flagged, but

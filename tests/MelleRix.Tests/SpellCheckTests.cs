@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using MelleRix.Core.SpellCheck;
+using MelleRix.Core.SpellCheck.Models;
+using Xunit;
+
+namespace MelleRix.Tests
+{
+    public class SpellCheckTests
+    {
+        private readonly string _dataDir;
+
+        public SpellCheckTests()
+        {
+            TestHome.Ensure();
+            // A private copy of the shipped data, so the user dictionary written here stays here.
+            _dataDir = TestHome.NewFolder("dictionaries");
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dictionaries")))
+                File.Copy(file, Path.Combine(_dataDir, Path.GetFileName(file)));
+        }
+
+        [Fact]
+        public void FindsAMisspelledSyllableAndARepeatedWordAndPassesACorrectSentence()
+        {
+            var service = new SpellCheckService(_dataDir);
+
+            var issues = service.CheckText("Ủy ban nhân dân tỉnh đã ban hành quyêt định số 12.");
+            var spelling = Assert.Single(issues, i => i.Type == SpellCheckIssueType.Spelling);
+            Assert.Equal("quyêt", spelling.Original);
+            Assert.Equal("quyết", spelling.FirstSuggestion);
+
+            var repeated = service.CheckText("Đề nghị các các đơn vị thực hiện.");
+            Assert.Contains(repeated, i => i.Type == SpellCheckIssueType.Repetition);
+
+            Assert.Empty(service.CheckText("Đề nghị các đơn vị thực hiện nghiêm túc kế hoạch này."));
+        }
+
+        [Fact]
+        public void AWordAddedToTheUserDictionaryIsNoLongerFlaggedAfterARestart()
+        {
+            const string sentence = "Công ty Vinaxom đã nộp hồ sơ.";
+            var service = new SpellCheckService(_dataDir);
+            Assert.Contains(service.CheckText(sentence), i => i.Original == "Vinaxom");
+
+            service.AddCustomWord("Vinaxom");
+
+            Assert.DoesNotContain(service.CheckText(sentence), i => i.Original == "Vinaxom");
+            Assert.DoesNotContain(new SpellCheckService(_dataDir).CheckText(sentence), i => i.Original == "Vinaxom");
+        }
+
+        [Fact]
+        public void TypoMapAndIgnoredWordsDecideTheOutcome()
+        {
+            var service = new SpellCheckService(_dataDir);
+            var typo = service.CheckText("Các nghành chức năng.").Single(i => i.Original == "nghành");
+            Assert.Equal("ngành", typo.FirstSuggestion);
+
+            service.IgnoreWord("nghành");
+            Assert.Empty(service.CheckText("Các nghành chức năng."));
+        }
+
+        [Fact]
+        public void MissingDataLeavesTheServiceUsable()
+        {
+            var service = new SpellCheckService(Path.Combine(_dataDir, "absent"));
+            Assert.NotNull(service.CheckText("Xin chào."));
+        }
+    }
+}
