@@ -22,13 +22,24 @@ namespace MelleRix.License.Client
         public const string OfflinePortalUrl = "https://brivinex.example/kich-hoat-offline.php";
         public const string UpdateVersionUrl = "https://brivinex.example/version.json";
         public const string UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) V-Format/2.0";
+        /// <summary>
+        /// Environment variable naming another server root (e.g. http://127.0.0.1:8931, the
+        /// stand-in in stubs/LicenseServer). When set, the defaults become ROOT/api/license and
+        /// ROOT/version.json; every response is still checked as before.
+        /// </summary>
+        public const string ServerVariable = "MELLERIX_LICENSE_SERVER";
         private readonly string _baseUrl;
+        private readonly string _versionUrl;
         private readonly JavaScriptSerializer _serializer;
 
         public BrivinexClient(string? baseUrl = null)
         {
-            // An empty or null base URL falls back to the default endpoint.
-            _baseUrl = !string.IsNullOrEmpty(baseUrl) ? baseUrl! : DefaultBaseUrl;
+            // An empty or null base URL falls back to the default endpoint, which the server
+            // variable replaces when it is set (read once per client).
+            string? server = Environment.GetEnvironmentVariable(ServerVariable)?.Trim().TrimEnd('/');
+            bool useServer = !string.IsNullOrEmpty(server);
+            _baseUrl = !string.IsNullOrEmpty(baseUrl) ? baseUrl! : useServer ? server + "/api/license" : DefaultBaseUrl;
+            _versionUrl = useServer ? server + "/version.json" : UpdateVersionUrl;
             _serializer = new JavaScriptSerializer();
             try
             {
@@ -83,7 +94,7 @@ namespace MelleRix.License.Client
         {
             // Any failure (network, timeout, non-2xx status, bad JSON) gives null, so callers must
             // treat null as "no update information". This response is not signature-checked.
-            string url = !string.IsNullOrEmpty(customVersionUrl) ? customVersionUrl! : UpdateVersionUrl;
+            string url = !string.IsNullOrEmpty(customVersionUrl) ? customVersionUrl! : _versionUrl;
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(url);
