@@ -1,7 +1,7 @@
 /*
- * Declares the COM add-in interface and its connect and disconnect mode enums locally. They are
- * marked with TypeIdentifier so the runtime treats them as equivalent to the shared interop types
- * by GUID, without needing the interop assembly.
+ * Declares the COM add-in interface and its connect and disconnect mode enums locally, without
+ * the extensibility interop assembly. The interface keeps the type library's GUID, so Office
+ * finds it on the add-in object.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -11,7 +11,6 @@ namespace Extensibility
     /// <summary>
     /// Members take the values 0 to 5 in declaration order, which must match the COM enum's values.
     /// </summary>
-    [TypeIdentifier("ac0714f2-3d04-11d1-ae7d-00a0c90f26f4", "Extensibility.ext_ConnectMode")]
     [Guid("289E9AF1-4973-11D1-AE81-00A0C90F26F4")]
     public enum ext_ConnectMode
     {
@@ -23,7 +22,6 @@ namespace Extensibility
         ext_cm_UISetup
     }
 
-    [TypeIdentifier("ac0714f2-3d04-11d1-ae7d-00a0c90f26f4", "Extensibility.ext_DisconnectMode")]
     [Guid("289E9AF2-4973-11D1-AE81-00A0C90F26F4")]
     public enum ext_DisconnectMode
     {
@@ -39,7 +37,6 @@ namespace Extensibility
     /// </summary>
     [ComImport]
     [Guid("B65AD801-ABAF-11D0-BB8B-00A0C90F2744")]
-    [TypeIdentifier]
     public interface IDTExtensibility2
     {
         [DispId(1)]

@@ -8,7 +8,6 @@ namespace Microsoft.Office.Core
     /// named by its ProgId.
     /// </summary>
     [ComImport]
-    [TypeIdentifier]
     [Guid("000C033D-0000-0000-C000-000000000046")]
     public interface ICTPFactory
     {

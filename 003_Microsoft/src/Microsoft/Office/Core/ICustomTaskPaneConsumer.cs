@@ -7,7 +7,6 @@ namespace Microsoft.Office.Core
     /// An add-in implements this so Office can hand over its task pane factory.
     /// </summary>
     [ComImport]
-    [TypeIdentifier]
     [Guid("000C033E-0000-0000-C000-000000000046")]
     public interface ICustomTaskPaneConsumer
     {

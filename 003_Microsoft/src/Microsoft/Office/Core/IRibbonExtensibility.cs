@@ -7,7 +7,6 @@ namespace Microsoft.Office.Core
     /// Office calls GetCustomUI to get the ribbon XML for the given ribbon ID.
     /// </summary>
     [ComImport]
-    [TypeIdentifier]
     [Guid("000C0396-0000-0000-C000-000000000046")]
     public interface IRibbonExtensibility
     {

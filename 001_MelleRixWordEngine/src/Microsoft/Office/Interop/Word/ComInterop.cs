@@ -9,7 +9,6 @@ namespace Microsoft.Office.Interop.Word
     /// the GUID must stay as it is or the cast from Word's object fails.
     /// </summary>
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002093B-0000-0000-C000-000000000046")]
     [DefaultMember("Visible")]
     public interface Border
@@ -20,7 +19,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002093C-0000-0000-C000-000000000046")]
     public interface Borders : IEnumerable
     {
@@ -50,7 +48,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002094E-0000-0000-C000-000000000046")]
     [DefaultMember("Range")]
     public interface Cell
@@ -78,7 +75,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002094A-0000-0000-C000-000000000046")]
     public interface Cells : IEnumerable
     {
@@ -114,7 +110,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002095D-0000-0000-C000-000000000046")]
     public interface Characters : IEnumerable
     {
@@ -131,7 +126,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("000209C6-0000-0000-C000-000000000046")]
     [DefaultMember("RGB")]
     public interface ColorFormat
@@ -144,7 +138,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002094F-0000-0000-C000-000000000046")]
     public interface Column
     {
@@ -164,7 +157,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002094B-0000-0000-C000-000000000046")]
     public interface Columns : IEnumerable
     {
@@ -178,7 +170,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002093D-0000-0000-C000-000000000046")]
     public interface Comment
     {
@@ -187,12 +178,16 @@ namespace Microsoft.Office.Interop.Word
         /// </summary>
         Range Range { [DispId(1003)] [return: MarshalAs(UnmanagedType.Interface)] get; }
         Range Scope { [DispId(1005)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+        /// <summary>
+        /// Replies to this comment (Word 2013 and later). The engine reads it late-bound, by name,
+        /// so it also runs against older object models that lack it.
+        /// </summary>
+        Comments Replies { [DispId(1012)] [return: MarshalAs(UnmanagedType.Interface)] get; }
         [DispId(10)]
         void Delete();
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("00020940-0000-0000-C000-000000000046")]
     public interface Comments : IEnumerable
     {
@@ -218,7 +213,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("804CD967-F83B-432D-9446-C61A45CFEFF0")]
     [DefaultMember("Item")]
     public interface ContentControls : IEnumerable
@@ -230,7 +224,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002096C-0000-0000-C000-000000000046")]
     public interface Documents : IEnumerable
     {
@@ -264,7 +257,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("0002092F-0000-0000-C000-000000000046")]
     [DefaultMember("Code")]
     public interface Field
@@ -284,7 +276,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("00020930-0000-0000-C000-000000000046")]
     [DefaultMember("Item")]
     public interface Fields : IEnumerable
@@ -310,7 +301,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("000209C8-0000-0000-C000-000000000046")]
     public interface FillFormat
     {
@@ -324,7 +314,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("000209B0-0000-0000-C000-000000000046")]
     public interface Find
     {
@@ -357,7 +346,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("00020985-0000-0000-C000-000000000046")]
     [DefaultMember("Range")]
     public interface HeaderFooter
@@ -379,7 +367,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("00020984-0000-0000-C000-000000000046")]
     public interface HeadersFooters : IEnumerable
     {
@@ -400,7 +387,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("000209A8-0000-0000-C000-000000000046")]
     public interface InlineShape
     {
@@ -414,7 +400,6 @@ namespace Microsoft.Office.Interop.Word
     }
 
     [ComImport]
-    [TypeIdentifier]
     [Guid("000209A9-0000-0000-C000-000000000046")]
     public interface InlineShapes : IEnumerable
     {
