@@ -55,8 +55,8 @@ namespace MelleRix.WordEngine
             bool isDecisionFrame = false;
             // The rule-pack flags are read once, before the loop. Every per-paragraph branch below
             // tests these cached values.
-            bool isConstitutionFrame = profile.RulePack == RulePackType.CONSTITUTION;
-            bool isRegulationFrame = profile.RulePack == RulePackType.REGULATION;
+            bool isConstitutionFrame = profile.RulePack == RulePackType.HD05_VPTW;
+            bool isRegulationFrame = profile.RulePack == RulePackType.TT68_2023_BQP;
             bool isYouthUnionFrame = RulePackTraits.IsYouthUnion(profile.RulePack);
             bool hasSeenArticle = false;
 
@@ -199,17 +199,17 @@ namespace MelleRix.WordEngine
                     SemanticRole currentRole = _ruleEngine.ClassifyParagraph(pText, i, paraCount, false);
 
                     // A sign-position guess that is not a standalone sign position is body text.
-                    if (currentRole == SemanticRole.SIGN_PRODUCTIVITY_LINE
+                    if (currentRole == SemanticRole.SignTitle
                         && !RegexPatterns.IsStandaloneSignPosition(cleanText))
                     {
-                        currentRole = SemanticRole.BODY_FOLLOW_ON_TEXT;
+                        currentRole = SemanticRole.BodyText;
                     }
 
                     // A title guess that does not look like a document title is body text.
-                    if (currentRole == SemanticRole.DOCUMENT_MAIN_HEADER
+                    if (currentRole == SemanticRole.DocumentType
                         && !IsLikelyDocumentTitle(cleanText, i, isBodyStarted))
                     {
-                        currentRole = SemanticRole.BODY_FOLLOW_ON_TEXT;
+                        currentRole = SemanticRole.BodyText;
                     }
 
                     // =========================================================
@@ -232,7 +232,7 @@ namespace MelleRix.WordEngine
                         para.Range.ParagraphFormat.SpaceAfter = 6;
                         para.Range.ParagraphFormat.LineSpacingRule = WdLineSpacing.wdLineSpaceSingle;
                         para.Range.Font.Name = InsertFont;
-                        // The constitution and youth-union schemes use a 14 pt separator. All
+                        // The party (HD05) and youth-union schemes use a 14 pt separator. All
                         // other schemes use 10 pt.
                         para.Range.Font.Size = (isConstitutionFrame || isYouthUnionFrame) ? 14 : 10;
                         para.Range.Font.Bold = isYouthUnionFrame ? 0 : -1;
@@ -277,7 +277,7 @@ namespace MelleRix.WordEngine
                         }
                         else
                         {
-                            currentRole = SemanticRole.DOCUMENT_FORMULA_CONTINUATION;
+                            currentRole = SemanticRole.SubjectExcerpt;
                             synergyContinuationCount++;
                         }
                     }
@@ -289,7 +289,7 @@ namespace MelleRix.WordEngine
                     {
                         isDecisionFrame = true;
                         synergyContinuationCount = 0;
-                        currentRole = SemanticRole.DOCUMENT_MAIN_HEADER;
+                        currentRole = SemanticRole.DocumentType;
                         string normalizedUpper = ConvertToUnsigned(cleanText).ToUpperInvariant();
                         if (normalizedUpper.Contains("QUYET DINH") || normalizedUpper.Contains("NGHI QUYET") ||
                             normalizedUpper.Contains("QUY CHE") || normalizedUpper.Contains("QUY DINH"))
@@ -307,43 +307,43 @@ namespace MelleRix.WordEngine
                     {
                         if (IsRomanNumeralHeading(cleanText))
                         {
-                            currentRole = SemanticRole.GROUP_CLAUSE_HEADER;
+                            currentRole = SemanticRole.SectionHeader;
                             isBodyStarted = true;
                         }
                         else if (IsLetterHeading(cleanText))
                         {
                             // Lowercase letter items are list items; uppercase ones are clause headings.
-                            currentRole = (char.IsLower(cleanText[0]) ? SemanticRole.SYNERGY_CLAUSE_ITEM : SemanticRole.GROUP_CLAUSE_HEADER);
+                            currentRole = (char.IsLower(cleanText[0]) ? SemanticRole.PointText : SemanticRole.SectionHeader);
                             isBodyStarted = true;
                         }
                         else if (IsClauseHeading(cleanText))
                         {
-                            currentRole = SemanticRole.SYNERGY_CLAUSE_HEADER;
+                            currentRole = SemanticRole.ClauseText;
                             isBodyStarted = true;
                         }
                         else if (RegexPatterns.ArticleTitle.IsMatch(cleanText))
                         {
-                            currentRole = SemanticRole.GROUP_ARTICLE_HEADER;
+                            currentRole = SemanticRole.ArticleTitle;
                             isBodyStarted = true;
                         }
                         else if (RegexPatterns.PartHeader.IsMatch(cleanText))
                         {
-                            currentRole = SemanticRole.PART_HEADER;
+                            currentRole = SemanticRole.PartHeader;
                             isBodyStarted = true;
                         }
                         else if (RegexPatterns.ChapterHeader.IsMatch(cleanText))
                         {
-                            currentRole = SemanticRole.CHAPTER_HEADER;
+                            currentRole = SemanticRole.ChapterHeader;
                             isBodyStarted = true;
                         }
                         else if (RegexPatterns.SectionHeader.IsMatch(cleanText))
                         {
-                            currentRole = SemanticRole.GROUP_CLAUSE_HEADER;
+                            currentRole = SemanticRole.SectionHeader;
                             isBodyStarted = true;
                         }
                         else if (RegexPatterns.PointLetter.IsMatch(cleanText))
                         {
-                            currentRole = SemanticRole.SYNERGY_CLAUSE_ITEM;
+                            currentRole = SemanticRole.PointText;
                             isBodyStarted = true;
                         }
                         else if (cleanUpper == "QUYET DINH:" || cleanUpper.StartsWith("QUYET DINH:") || cleanUpper == "QUYET NGHI:" || cleanUpper.StartsWith("QUYET NGHI:") || cleanUpper == "YEU CAU:" || cleanUpper.StartsWith("YEU CAU:") || cleanText.EndsWith("như sau:") || cleanText.EndsWith("như sau :"))
@@ -358,7 +358,7 @@ namespace MelleRix.WordEngine
                     if (RegexPatterns.RecipientHeader.IsMatch(cleanText))
                     {
                         isRecipientList = true;
-                        currentRole = SemanticRole.RECIPIENT_SECTION_HEADER;
+                        currentRole = SemanticRole.RecipientHeader;
                     }
                     // Dash recipient item following a recipient header
                     else if (isRecipientList)
@@ -367,7 +367,7 @@ namespace MelleRix.WordEngine
                         // first line that does not ends the list and keeps its own role.
                         if (cleanText.StartsWith("-") || cleanText.StartsWith("+"))
                         {
-                            currentRole = SemanticRole.RECIPIENT_LIST_ITEM;
+                            currentRole = SemanticRole.RecipientItem;
                         }
                         else
                         {
@@ -375,11 +375,11 @@ namespace MelleRix.WordEngine
                             isRecipientList = false;
                         }
                     }
-                    else if (currentRole == SemanticRole.RECIPIENT_LIST_ITEM)
+                    else if (currentRole == SemanticRole.RecipientItem)
                     {
                         // Outside a recipient list, a recipient-item guess is treated as an
                         // ordinary list item.
-                        currentRole = SemanticRole.SYNERGY_CLAUSE_ITEM;
+                        currentRole = SemanticRole.PointText;
                     }
 
                     // Before the body starts, "Căn cứ ..." lines are legal grounds.
@@ -387,9 +387,9 @@ namespace MelleRix.WordEngine
                         && (cleanUpper.StartsWith("CAN CU")
                             || RegexPatterns.LegalGround.IsMatch(cleanText)))
                     {
-                        currentRole = SemanticRole.LEGAL_GROUND_ITEM;
+                        currentRole = SemanticRole.LegalGround;
 
-                        // The constitution scheme requires a leading "- " on every legal ground.
+                        // The party (HD05) scheme requires a leading "- " on every legal ground.
                         // Other schemes strip any such bullet.
                         if (isConstitutionFrame)
                         {
@@ -442,18 +442,18 @@ namespace MelleRix.WordEngine
                         }
                         catch { }
                     }
-                    else if (isBodyStarted && currentRole == SemanticRole.LEGAL_GROUND_ITEM)
+                    else if (isBodyStarted && currentRole == SemanticRole.LegalGround)
                     {
                         // Once the body has started, a legal-ground guess is treated as body text.
-                        currentRole = SemanticRole.BODY_FOLLOW_ON_TEXT;
+                        currentRole = SemanticRole.BodyText;
                     }
 
                     // A title line right after a bare Part/Chapter label takes the label's role.
                     if (lastChapterRole.HasValue && !isRecipientList && IsHeadingTitleLine(cleanText))
                     {
-                        if (currentRole == SemanticRole.BODY_FOLLOW_ON_TEXT
-                            || currentRole == SemanticRole.DOCUMENT_FORMULA_CONTINUATION
-                            || currentRole == SemanticRole.DOCUMENT_MAIN_HEADER)
+                        if (currentRole == SemanticRole.BodyText
+                            || currentRole == SemanticRole.SubjectExcerpt
+                            || currentRole == SemanticRole.DocumentType)
                         {
                             // A title line after a bare Part or Chapter label takes that label's
                             // role. It also closes any title frame the line may have opened.
@@ -463,7 +463,7 @@ namespace MelleRix.WordEngine
                     }
 
                     // Bare Part label: write "PHẦN" in its lowercase form.
-                    if (currentRole == SemanticRole.PART_HEADER && !isConstitutionFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
+                    if (currentRole == SemanticRole.PartHeader && !isConstitutionFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
                     {
                         try
                         {
@@ -487,7 +487,7 @@ namespace MelleRix.WordEngine
                     }
 
                     // Bare Chapter label: "CHƯƠNG" becomes "Chương".
-                    if (currentRole == SemanticRole.CHAPTER_HEADER && !isConstitutionFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
+                    if (currentRole == SemanticRole.ChapterHeader && !isConstitutionFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
                     {
                         try
                         {
@@ -508,7 +508,7 @@ namespace MelleRix.WordEngine
 
                     // The chapter role is remembered for exactly one paragraph, and only when the
                     // label is bare. Any other paragraph clears it.
-                    lastChapterRole = ((currentRole == SemanticRole.CHAPTER_HEADER || currentRole == SemanticRole.PART_HEADER) && IsBareHeadingLabel(cleanText)) ? currentRole : (SemanticRole?)null;
+                    lastChapterRole = ((currentRole == SemanticRole.ChapterHeader || currentRole == SemanticRole.PartHeader) && IsBareHeadingLabel(cleanText)) ? currentRole : (SemanticRole?)null;
 
                     ComponentStyle style = DocumentStyleResolver.Resolve(profile, currentRole, frameDocType);
 
@@ -517,7 +517,7 @@ namespace MelleRix.WordEngine
                     ParagraphFormatter.FormatParagraph(para, style, profile.Typography);
 
                     // Attached decision indicator line: upright bold off, italic on.
-                    if (currentRole == SemanticRole.DOCUMENT_FORMULA_CONTINUATION
+                    if (currentRole == SemanticRole.SubjectExcerpt
                         && SignatureRebuilder.IsAttachedDecisionIndicatorLine(cleanText))
                     {
                         para.Range.Font.Bold = 0;
@@ -525,15 +525,15 @@ namespace MelleRix.WordEngine
                     }
 
                     // Force italic off after FormatParagraph for body text and clause roles.
-                    if (currentRole == SemanticRole.BODY_FOLLOW_ON_TEXT
-                        || currentRole == SemanticRole.SYNERGY_CLAUSE_HEADER
-                        || currentRole == SemanticRole.SYNERGY_CLAUSE_ITEM)
+                    if (currentRole == SemanticRole.BodyText
+                        || currentRole == SemanticRole.ClauseText
+                        || currentRole == SemanticRole.PointText)
                     {
                         if (para.Range.Font.Italic == -1) { para.Range.Font.Italic = 0; }
                     }
 
                     // Long or body-starting body paragraphs must not stay bold.
-                    if (currentRole == SemanticRole.BODY_FOLLOW_ON_TEXT && para.Range.Font.Bold != 0)
+                    if (currentRole == SemanticRole.BodyText && para.Range.Font.Bold != 0)
                     {
                         // A bold body paragraph is un-bolded only if it is longer than 80
                         // characters or opens a body sentence. Short bold lines keep their bold.
@@ -543,7 +543,7 @@ namespace MelleRix.WordEngine
                         }
                     }
 
-                    if (currentRole == SemanticRole.GROUP_CLAUSE_HEADER || currentRole == SemanticRole.PART_HEADER)
+                    if (currentRole == SemanticRole.SectionHeader || currentRole == SemanticRole.PartHeader)
                     {
                         if (IsRomanNumeralHeading(cleanText) || IsLetterHeading(cleanText))
                         {
@@ -560,7 +560,7 @@ namespace MelleRix.WordEngine
 
                     // TITLED ROMAN CLAUSE CAPITALIZATION: a titled "I." heading is written
                     // in upper case (the text itself, not the AllCaps font flag) and bolded.
-                    if (currentRole == SemanticRole.GROUP_CLAUSE_HEADER || currentRole == SemanticRole.PART_HEADER)
+                    if (currentRole == SemanticRole.SectionHeader || currentRole == SemanticRole.PartHeader)
                     {
                         if (IsRomanNumeralHeading(cleanText)
                             && cleanText.Length <= 200
@@ -599,7 +599,7 @@ namespace MelleRix.WordEngine
                     }
 
                     // Titled letter items are bolded and kept with their content.
-                    if (currentRole == SemanticRole.SYNERGY_CLAUSE_ITEM && IsLetterHeading(cleanText))
+                    if (currentRole == SemanticRole.PointText && IsLetterHeading(cleanText))
                     {
                         if (IsTitledClause(cleanText.TrimEnd(':')))
                         {
@@ -611,7 +611,7 @@ namespace MelleRix.WordEngine
 
                     // TITLED CLAUSE ITEMS ("a) Khoản thu ...") are bolded, with the first
                     // letter of the title capitalized.
-                    if (currentRole == SemanticRole.SYNERGY_CLAUSE_ITEM && RegexPatterns.PointLetter.IsMatch(cleanText) && cleanText.Length <= 160 && !IsLeadInSentence(cleanText))
+                    if (currentRole == SemanticRole.PointText && RegexPatterns.PointLetter.IsMatch(cleanText) && cleanText.Length <= 160 && !IsLeadInSentence(cleanText))
                     {
                         string untagged = Regex.Replace(cleanText, @"^\s*[a-zđA-ZĐ]\)\s*", "");
                         if (IsTitledClause(untagged.TrimEnd(':')))
@@ -640,14 +640,14 @@ namespace MelleRix.WordEngine
                         }
                     }
 
-                    if (currentRole == SemanticRole.GROUP_ARTICLE_HEADER)
+                    if (currentRole == SemanticRole.ArticleTitle)
                     {
                         hasSeenArticle = true;
                     }
 
                     // ARTICLE BODY: bold only the "Điều x." head when the article carries
                     // its body text on the same line.
-                    if (currentRole == SemanticRole.GROUP_ARTICLE_HEADER)
+                    if (currentRole == SemanticRole.ArticleTitle)
                     {
                         Match headMatch = ArticleContentPrefix.Match(cleanText);
                         string contentBody = headMatch.Success ? cleanText.Substring(headMatch.Length).Trim() : "";
@@ -674,7 +674,7 @@ namespace MelleRix.WordEngine
                         }
                     }
 
-                    if (currentRole == SemanticRole.SYNERGY_CLAUSE_HEADER)
+                    if (currentRole == SemanticRole.ClauseText)
                     {
                         // Normalize the gap after a leading "1." marker to a single space.
                         string clauseText = para.Range.Text ?? "";
@@ -771,7 +771,7 @@ namespace MelleRix.WordEngine
                     }
 
                     // "Kính gửi:" direct recipient line.
-                    if (currentRole == SemanticRole.DIRECT_RECIPIENT || RegexPatterns.DirectRecipient.IsMatch(cleanText))
+                    if (currentRole == SemanticRole.DirectRecipient || RegexPatterns.DirectRecipient.IsMatch(cleanText))
                     {
                         try
                         {
@@ -783,7 +783,7 @@ namespace MelleRix.WordEngine
                             para.Format.FirstLineIndent = 0;
                             para.Format.LeftIndent = 0;
                             para.Range.Font.Bold = 0;
-                            para.Range.Font.Size = GetComponentSizeOrDefault(profile, SemanticRole.DIRECT_RECIPIENT, 14f);
+                            para.Range.Font.Size = GetComponentSizeOrDefault(profile, SemanticRole.DirectRecipient, 14f);
 
                             if (RulePackTraits.IsYouthUnion(profile.RulePack))
                             {
@@ -805,7 +805,7 @@ namespace MelleRix.WordEngine
                                     ComReleaser.Release(ref restRng);
                                 }
                             }
-                            else if (profile.RulePack == RulePackType.CONSTITUTION)
+                            else if (profile.RulePack == RulePackType.HD05_VPTW)
                             {
                                 int colonIdx = cleanText.IndexOf(':');
                                 int labelEnd = colonIdx > 0 ? colonIdx + 1 : Math.Min(cleanText.Length, 9);
@@ -831,7 +831,7 @@ namespace MelleRix.WordEngine
                         catch { }
                     }
 
-                    if (currentRole == SemanticRole.DOCUMENT_MAIN_HEADER || currentRole == SemanticRole.DOCUMENT_FORMULA_CONTINUATION)
+                    if (currentRole == SemanticRole.DocumentType || currentRole == SemanticRole.SubjectExcerpt)
                     {
                         try
                         {
@@ -849,7 +849,7 @@ namespace MelleRix.WordEngine
                         catch { }
                     }
 
-                    if (style != null && style.UnderlineRule != UnderlineRuleType.NoUnderline)
+                    if (style != null && style.UnderlineRule != UnderlineRuleType.None)
                     {
                         UnderlineFormatter.ApplyUnderlineRule(para, style.UnderlineRule);
                     }

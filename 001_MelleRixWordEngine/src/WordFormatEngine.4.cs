@@ -10,7 +10,6 @@ using MelleRix.Core.Models;
 using MelleRix.Core.Personalization;
 using MelleRix.Core.Rules;
 using MelleRix.WordEngine.Builders;
-using MelleRix.WordEngine.Cleaners;
 using MelleRix.WordEngine.Formatters;
 using MelleRix.WordEngine.Interop;
 
@@ -426,7 +425,7 @@ namespace MelleRix.WordEngine
                     {
                         return FormattingResult.NotApplied(rulePack,
                             "Không tìm thấy đủ thành phần tiêu đề (Quốc hiệu/Tiêu đề Đảng, tên cơ quan, số ký hiệu) để chuẩn hóa an toàn. V-Format đã giữ nguyên văn bản.",
-                            replaceExisting: true);
+                            canInsertTemplate: true);
                     }
 
                     // Counts are reported as 0 paragraphs and 1 component. ManualFormatTitle
@@ -474,7 +473,7 @@ namespace MelleRix.WordEngine
                     {
                         return FormattingResult.NotApplied(rulePack,
                              "Không tìm thấy Tên loại văn bản (QUYẾT ĐỊNH, BÁO CÁO, KẾ HOẠCH...) trong phần đầu văn bản. Nếu đây là Công văn, trích yếu \"V/v...\" được chuẩn hóa bằng nút Tiêu đề Đầu trang.",
-                             replaceExisting: false);
+                             canInsertTemplate: false);
                     }
 
                     return FormattingResult.Succeeded(rulePack, 1, 0, sw.ElapsedMilliseconds);
@@ -573,7 +572,7 @@ namespace MelleRix.WordEngine
                     {
                         return FormattingResult.NotApplied(rulePack,
                              "Không tìm thấy khối Nơi nhận / Chữ ký ở cuối văn bản. V-Format đã giữ nguyên văn bản.",
-                             replaceExisting: true);
+                             canInsertTemplate: true);
                     }
 
                     var result = FormattingResult.Succeeded(rulePack, 0, 1, sw.ElapsedMilliseconds);
@@ -660,7 +659,7 @@ namespace MelleRix.WordEngine
 
         private static void AddTitleSeparator(ProfileModel profile, Word.Paragraph p)
         {
-            bool ktsDots = profile.RulePack == RulePackType.KhoiTinhThan;
+            bool ktsDots = profile.RulePack == RulePackType.HD05_VPTW;
             bool youthDots = RulePackTraits.IsYouthUnion(profile.RulePack);
             StyleInsertedParagraph(p, Word.WdParagraphAlignment.wdAlignParagraphCenter,
                 ktsDots || youthDots ? 14f : 10f, !youthDots, false, before: 2f, after: 6f);
@@ -668,7 +667,7 @@ namespace MelleRix.WordEngine
 
         private static string TitleSeparatorText(ProfileModel profile)
         {
-            if (profile.RulePack == RulePackType.KhoiTinhThan) return "-----"; // 5 gạch
+            if (profile.RulePack == RulePackType.HD05_VPTW) return "-----"; // 5 gạch
             return RulePackTraits.IsYouthUnion(profile.RulePack)
                 ? "---------------" // 15 gạch
                 : "————————————————"; // 16 gạch dài

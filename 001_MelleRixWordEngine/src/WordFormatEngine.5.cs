@@ -25,7 +25,7 @@ namespace MelleRix.WordEngine
             var profile = _ruleEngine.ActiveProfile;
 
             // Phân hóa trường hợp chỉ có một dòng tiêu đề hoặc có thêm dòng trích yếu
-            bool isYouth = (pack == RulePackType.YouthUnion);
+            bool isYouth = (pack == RulePackType.HD29_TWDTN);
             string safeSub = subject ?? "";
             // Only the first letter is lowered, so "Về việc A" becomes "về việc A" and the rest of
             // the subject is kept as typed.
@@ -46,16 +46,16 @@ namespace MelleRix.WordEngine
                 // Dòng 1: tên loại văn bản — [style role:TITLE]
                 StyleInsertedParagraph(rng.Paragraphs[1],
                     Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    StyleSize(profile, SemanticRole.TITLE, 14), bold: true, italic: false,
-                    spaceBefore: 6, spaceAfter: 0);
+                    StyleSize(profile, SemanticRole.DocumentType, 14), bold: true, italic: false,
+                    before: 6, after: 0);
 
                 if (lines.Length > 1)
                 {
                     // Dòng 2: trích yếu — [style role:SUBTITLE]
                     StyleInsertedParagraph(rng.Paragraphs[2],
                         Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                        StyleSize(profile, SemanticRole.SUBTITLE, 14), bold: true, italic: false,
-                        spaceBefore: 0, spaceAfter: 0);
+                        StyleSize(profile, SemanticRole.SubjectExcerpt, 14), bold: true, italic: false,
+                        before: 0, after: 0);
 
                     // Dòng 3: đường kẻ ngắn
                     AddTitleSeparator(profile, rng.Paragraphs[3]);
@@ -69,9 +69,9 @@ namespace MelleRix.WordEngine
             _ruleEngine.SetActiveProfile(pack);
             var profile = _ruleEngine.ActiveProfile;
 
-            bool isYouth = (pack == RulePackType.YouthUnion);
-            float sizeVV = StyleSize(profile, SemanticRole.DISPATCH_SUBJECT_LINE, 12);
-            float sizeKG = StyleSize(profile, SemanticRole.RECIPIENT_DIRECT_LINE, 14);
+            bool isYouth = (pack == RulePackType.HD29_TWDTN);
+            float sizeVV = StyleSize(profile, SemanticRole.DispatchSubject, 12);
+            float sizeKG = StyleSize(profile, SemanticRole.DirectRecipient, 14);
 
             using (var undo = new SafeUndoScope(doc.Application, "V-Format Chèn Trích Yếu Công Văn"))
             {
@@ -88,7 +88,7 @@ namespace MelleRix.WordEngine
                     var pV = col2.Range.Paragraphs[col2.Range.Paragraphs.Count];
                     pV.Range.InsertBefore("V/v ...");
                     StyleInsertedParagraph(pV, Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                        sizeVV, bold: false, italic: isYouth, spaceBefore: 6, spaceAfter: 0);
+                        sizeVV, bold: false, italic: isYouth, before: 6, after: 0);
 
                     Word.Range afterTable = doc.Range(headerTable.Range.End, headerTable.Range.End);
                     // The trailing "\r" makes the placeholder its own paragraph directly after the
@@ -98,16 +98,16 @@ namespace MelleRix.WordEngine
                     // Paragraphs[1] is the "Kính gửi" paragraph that was just inserted.
                     var pKg = doc.Range(headerTable.Range.End, headerTable.Range.End).Paragraphs[1];
                     StyleInsertedParagraph(pKg, Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                        sizeKG, bold: false, italic: isYouth, spaceBefore: 6, spaceAfter: 6);
+                        sizeKG, bold: false, italic: isYouth, before: 6, after: 6);
                     return;
                 }
 
                 // Fallback: tạo độc lập tại vị trí con trỏ
                 var rng = InsertParagraphsAtCursor(doc, sel, new[] { "V/v ...", "Kính gửi: ..." });
                 StyleInsertedParagraph(rng.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    sizeVV, bold: false, italic: isYouth, spaceBefore: 6, spaceAfter: 6);
+                    sizeVV, bold: false, italic: isYouth, before: 6, after: 6);
                 StyleInsertedParagraph(rng.Paragraphs[2], Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    sizeKG, bold: false, italic: isYouth, spaceBefore: 0, spaceAfter: 6);
+                    sizeKG, bold: false, italic: isYouth, before: 0, after: 6);
             }
         }
 
@@ -117,7 +117,7 @@ namespace MelleRix.WordEngine
             _ruleEngine.SetActiveProfile(pack);
             var profile = _ruleEngine.ActiveProfile;
 
-            bool isYouth = (pack == RulePackType.YouthUnion);
+            bool isYouth = (pack == RulePackType.HD29_TWDTN);
             string[] lines = {
                 isYouth ? "Phụ lục 1" : "Phụ lục I",
                 "TÊN PHỤ LỤC",
@@ -129,9 +129,9 @@ namespace MelleRix.WordEngine
             using (var undo = new SafeUndoScope(doc.Application, "V-Format Chèn Phụ Lục"))
             {
                 rng = InsertParagraphsAtCursor(doc, sel, lines);
-                StyleInsertedParagraph(rng.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter, 14, bold: true, italic: false, spaceBefore: 0, spaceAfter: 0);
-                StyleInsertedParagraph(rng.Paragraphs[2], Word.WdParagraphAlignment.wdAlignParagraphCenter, 14, bold: true, italic: false, spaceBefore: 0, spaceAfter: 0);
-                StyleInsertedParagraph(rng.Paragraphs[3], Word.WdParagraphAlignment.wdAlignParagraphCenter, 14, bold: false, italic: true, spaceBefore: 0, spaceAfter: 0);
+                StyleInsertedParagraph(rng.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter, 14, bold: true, italic: false, before: 0, after: 0);
+                StyleInsertedParagraph(rng.Paragraphs[2], Word.WdParagraphAlignment.wdAlignParagraphCenter, 14, bold: true, italic: false, before: 0, after: 0);
+                StyleInsertedParagraph(rng.Paragraphs[3], Word.WdParagraphAlignment.wdAlignParagraphCenter, 14, bold: false, italic: true, before: 0, after: 0);
                 // Dòng 4: đường kẻ ngắn
                 AddTitleSeparator(profile, rng.Paragraphs[4]);
             }
@@ -146,7 +146,7 @@ namespace MelleRix.WordEngine
             _ruleEngine.SetActiveProfile(pack);
             var profile = _ruleEngine.ActiveProfile;
 
-            bool isYouth = (pack == RulePackType.YouthUnion);
+            bool isYouth = (pack == RulePackType.HD29_TWDTN);
             bool isDecision = RulePackTraits.IsYouthUnion(pack);
             var lines = new List<string> { "Nơi nhận:" };
             // CRLF is normalised first, so Windows line endings do not leave stray CR characters.
@@ -157,10 +157,10 @@ namespace MelleRix.WordEngine
             {
                 var rng = InsertParagraphsAtCursor(doc, sel, lines.ToArray());
                 // [style role:RECIPIENT_HEAD] — Đoàn: nhãn không đậm, 14pt; Hành chính: đậm nghiêng, 12pt.
-                float sizeHead = StyleSize(profile, SemanticRole.RECIPIENT_HEAD, (isYouth ? 14 : 12));
-                float sizeItems = StyleSize(profile, SemanticRole.RECIPIENT_ITEM, (isYouth ? 12 : 11));
+                float sizeHead = StyleSize(profile, SemanticRole.RecipientHeader, (isYouth ? 14 : 12));
+                float sizeItems = StyleSize(profile, SemanticRole.RecipientItem, (isYouth ? 12 : 11));
                 StyleInsertedParagraph(rng.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphLeft,
-                    sizeHead, bold: !isYouth, italic: (!isYouth && !isDecision), spaceBefore: 6, spaceAfter: 0);
+                    sizeHead, bold: !isYouth, italic: (!isYouth && !isDecision), before: 6, after: 0);
 
                 // Đoàn: gạch chân nhãn "Nơi nhận".
                 if (isYouth) rng.Paragraphs[1].Range.Font.Underline = Word.WdUnderline.wdUnderlineSingle;
@@ -170,7 +170,7 @@ namespace MelleRix.WordEngine
                 for (int i = 2; i <= lines.Count; i++)
                     // [style role:RECIPIENT_ITEM]
                     StyleInsertedParagraph(rng.Paragraphs[i], Word.WdParagraphAlignment.wdAlignParagraphLeft,
-                        sizeItems, bold: false, italic: false, spaceBefore: 0, spaceAfter: 0);
+                        sizeItems, bold: false, italic: false, before: 0, after: 0);
             }
         }
 
@@ -213,13 +213,13 @@ namespace MelleRix.WordEngine
 
                 // Cỡ chữ lấy theo profile, mặc định 13/14pt.
                 StyleInsertedParagraph(tbl.Cell(1, 1).Range.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    StyleSize(profile, SemanticRole.COPY_ORG, 13), bold: true, italic: false, spaceBefore: 0, spaceAfter: 0);
+                    StyleSize(profile, SemanticRole.IssuingAgency, 13), bold: true, italic: false, before: 0, after: 0);
                 StyleInsertedParagraph(tbl.Cell(1, 2).Range.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    14, bold: true, italic: false, spaceBefore: 0, spaceAfter: 0);
+                    14, bold: true, italic: false, before: 0, after: 0);
                 StyleInsertedParagraph(tbl.Cell(2, 1).Range.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    StyleSize(profile, SemanticRole.COPY_NUMBER, 13), bold: false, italic: false, spaceBefore: 4, spaceAfter: 0);
+                    StyleSize(profile, SemanticRole.DocumentNumber, 13), bold: false, italic: false, before: 4, after: 0);
                 StyleInsertedParagraph(tbl.Cell(2, 2).Range.Paragraphs[1], Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                    StyleSize(profile, SemanticRole.COPY_PLACE, 14), bold: false, italic: true, spaceBefore: 4, spaceAfter: 0);
+                    StyleSize(profile, SemanticRole.DocumentDate, 14), bold: false, italic: true, before: 4, after: 0);
 
                 // Khối ký và nơi nhận mẫu cho bản sao
                 var mockSigner = new SignerProfile()
@@ -426,7 +426,7 @@ namespace MelleRix.WordEngine
         {
             // Chỉ áp dụng khi style dòng gửi trực tiếp được căn giữa.
             if (doc == null || profile == null) return;
-            var style = profile.GetComponentStyle(SemanticRole.RECIPIENT_DIRECT_LINE);
+            var style = profile.GetComponentStyle(SemanticRole.DirectRecipient);
             if (style == null || style.Alignment != AlignmentType.Center)
                 return;
 
@@ -571,7 +571,7 @@ namespace MelleRix.WordEngine
 
                     if (isTitleCandidate && !IsLikelyDocumentTitle(query, 0, false))
                     {
-                        var preambleTitleStyle = profile.GetComponentStyle(SemanticRole.AUTHORITY_LINE);
+                        var preambleTitleStyle = profile.GetComponentStyle(SemanticRole.SignAuthority);
                         leadParagraph.Format.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
                         leadParagraph.Format.LeftIndent = 0f;
                         leadParagraph.Format.RightIndent = 0f;

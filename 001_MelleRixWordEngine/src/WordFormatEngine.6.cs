@@ -146,7 +146,7 @@ namespace MelleRix.WordEngine
                     // choice stays on that profile after this call returns.
                     if (profile?.PageSetup != null && printLayoutMode.HasValue)
                     {
-                        profile.PageSetup.MirrorMargins = printLayoutMode.Value == PrintLayoutMode.PrintOnBothSides;
+                        profile.PageSetup.MirrorMargins = printLayoutMode.Value == PrintLayoutMode.TwoSidedMirror;
                     }
 
                     ReportProgress(5, 100, "Đang thiết lập phông chữ chuẩn Times New Roman...");
@@ -322,7 +322,7 @@ namespace MelleRix.WordEngine
                                             // packs with an organisation header and 13 otherwise.
                                             cell.Range.Text = normCell;
                                             cell.Range.Font.Name = InsertFont;
-                                            cell.Range.Font.Size = GetComponentSizeOrDefault(profile, SemanticRole.HeaderLine, MelleRix.Core.Rules.RulePackTraits.UsesOrganizationHeader(rulePack) ? 14f : 13f);
+                                            cell.Range.Font.Size = GetComponentSizeOrDefault(profile, SemanticRole.DocumentNumber, MelleRix.Core.Rules.RulePackTraits.UsesOrganizationHeader(rulePack) ? 14f : 13f);
                                             cell.Range.Font.Bold = 0;
                                             cell.Range.Font.Italic = 0;
                                             cell.Range.Font.Underline = WdUnderline.wdUnderlineNone;
@@ -512,20 +512,20 @@ namespace MelleRix.WordEngine
                             {
                                 continue;
                             }
-                            // LegalBasis is only kept when the text really starts a legal ground;
+                            // LegalGround is only kept when the text really starts a legal ground;
                             // otherwise it is formatted as a normal body paragraph.
-                            if (role == SemanticRole.LegalBasis
+                            if (role == SemanticRole.LegalGround
                                 && !RegexPatterns.LegalGround.IsMatch(text))
                             {
-                                role = SemanticRole.Paragraph; // bare continuation line
+                                role = SemanticRole.BodyText; // bare continuation line
                             }
 
                             var style = DocumentStyleResolver.Resolve(profile, role, docType);
                             ParagraphFormatter.FormatParagraph(para, style, profile.Typography);
 
                             // Italic out of italic-prohibited roles (base rule: never oblique).
-                            if ((role == SemanticRole.Paragraph || role == SemanticRole.LegalNote
-                                || role == SemanticRole.ClosingClause)
+                            if ((role == SemanticRole.BodyText || role == SemanticRole.ClauseText
+                                || role == SemanticRole.PointText)
                                 && para.Range.Font.Italic == -1)   // wdTrue
                             {
                                 para.Range.Font.Italic = 0;
@@ -851,26 +851,22 @@ namespace MelleRix.WordEngine
         {
             switch (role)
             {
-                case SemanticRole.ExactPreserve:
-                case SemanticRole.LowestAgencyHeader:
-                case SemanticRole.TopAgencyHeader:
-                case SemanticRole.HeaderLine:
-                case SemanticRole.NationalProverb:
-                case SemanticRole.NationalMotto:
-                case SemanticRole.LegalDocumentType:
-                case SemanticRole.Abstract:
-                case SemanticRole.Dateline:
+                case SemanticRole.IssuingAgency:
+                case SemanticRole.SuperiorAgency:
+                case SemanticRole.PartyHeader:
+                case SemanticRole.NationalHeader:
+                case SemanticRole.Motto:
+                case SemanticRole.DocumentType:
+                case SemanticRole.SubjectExcerpt:
+                case SemanticRole.DispatchSubject:
+                case SemanticRole.DocumentDate:
                 case SemanticRole.DocumentNumber:
-                case SemanticRole.Preamble:
-                case SemanticRole.Recipients:
-                case SemanticRole.SigningAuthority:
-                case SemanticRole.SigningPosition:
-                case SemanticRole.SigningOfficerName:
-                case SemanticRole.SeniorMilitaryTitle:
-                case SemanticRole.SigningOrgName:
-                case SemanticRole.Stamp:
-                case SemanticRole.Signature:
-                case SemanticRole.SigningDate:
+                case SemanticRole.RecipientHeader:
+                case SemanticRole.RecipientItem:
+                case SemanticRole.SignAuthority:
+                case SemanticRole.SignTitle:
+                case SemanticRole.SignerName:
+                case SemanticRole.SignRankName:
                     return true;
                 default:
                     return false;
@@ -898,7 +894,7 @@ namespace MelleRix.WordEngine
                     {
                         // As in StandardizeDocument, this writes the mirror setting into the
                         // profile object that is passed in or active.
-                        activeProfile.PageSetup.MirrorMargins = printLayoutMode.Value == PrintLayoutMode.PrintOnBothSides;
+                        activeProfile.PageSetup.MirrorMargins = printLayoutMode.Value == PrintLayoutMode.TwoSidedMirror;
                     }
 
                     PageSetupFormatter.ApplyPageSetup(doc, activeProfile);

@@ -37,7 +37,7 @@ namespace MelleRix.WordEngine
             "ỳýỷỹỵĂÂĐÊÔƠƯ";
         public static void ApplyPageSetupA4(Document doc, RulePackType rulePack)
         {
-            ApplyPageSetupA4(doc, rulePack, PrintLayoutMode.PortraitSingleSided);
+            ApplyPageSetupA4(doc, rulePack, PrintLayoutMode.SingleSided);
         }
 
         public static void ApplyPageSetupA4(Document doc, RulePackType rulePack, PrintLayoutMode printLayoutMode)
@@ -84,7 +84,7 @@ namespace MelleRix.WordEngine
                 }
             }
 
-            bool mirror = printLayoutMode == PrintLayoutMode.DoubleSidedMirror;
+            bool mirror = printLayoutMode == PrintLayoutMode.TwoSidedMirror;
             using (ScreenFreezeScope freeze = new ScreenFreezeScope(doc.Application))
             using (var undo = new SafeUndoScope(doc.Application, "V-Format Căn Lề Trang A4"))
             {
@@ -176,12 +176,12 @@ namespace MelleRix.WordEngine
             // above 1 is then rejected by the range checks below.
             try { pageCount = Math.Max(1, doc.ComputeStatistics(WdStatistic.wdStatisticPages)); } catch { }
 
-            WdParagraphAlignment alignment = request.Position == PageNumberPosition.BottomOutside
+            WdParagraphAlignment alignment = request.Position == PageNumberPosition.BottomRight
                 ? WdParagraphAlignment.wdAlignParagraphRight
                 : WdParagraphAlignment.wdAlignParagraphCenter;
-            // TopOutside puts the number in the header. The two bottom positions use the footer,
-            // and only BottomOutside aligns it to the right.
-            bool isHeader = request.Position == PageNumberPosition.TopOutside;
+            // TopCenter puts the number in the header. The two bottom positions use the footer,
+            // and only BottomRight aligns it to the right.
+            bool isHeader = request.Position == PageNumberPosition.TopCenter;
 
             int firstPage = request.TwoPart ? 1 : request.FromPage;
             // In two-part mode the front part runs from page 1 to FrontEndPage and the back part
@@ -301,7 +301,7 @@ namespace MelleRix.WordEngine
             PageNumbers nums = hf.PageNumbers;
             // Style 2 gives uppercase Roman numerals, style 1 lowercase Roman, and any other value
             // Arabic.
-            nums.NumberStyle = style == 2 ? WdPageNumberStyle.wdPageNumberStyleUpperRoman
+            nums.NumberStyle = style == 2 ? WdPageNumberStyle.wdPageNumberStyleUppercaseRoman
                 : style == 1 ? WdPageNumberStyle.wdPageNumberStyleLowercaseRoman
                 : WdPageNumberStyle.wdPageNumberStyleArabic;
             hf.PageNumbers.RestartNumberingAtSection = restart.HasValue;
@@ -519,7 +519,7 @@ namespace MelleRix.WordEngine
                         }
                         finally
                         {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(sec);
+                            ComReleaser.ReleaseAll(sec);
                         }
                     }
 
@@ -616,7 +616,7 @@ namespace MelleRix.WordEngine
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(shape);
+                    ComReleaser.ReleaseAll(shape);
                 }
             }
 
@@ -1963,15 +1963,15 @@ namespace MelleRix.WordEngine
                     }
                     finally
                     {
-                        if (rng != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(rng);
-                        if (reply != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(reply);
+                        if (rng != null) ComReleaser.Release(ref rng);
+                        if (reply != null) ComReleaser.Release(ref reply);
                     }
                 }
                 return false;
             }
             finally
             {
-                if (replies != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(replies);
+                if (replies != null) ComReleaser.Release(ref replies);
             }
         }
 
@@ -2038,8 +2038,8 @@ namespace MelleRix.WordEngine
                     }
                     finally
                     {
-                        if (rng != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(rng);
-                        if (comment != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(comment);
+                        if (rng != null) ComReleaser.Release(ref rng);
+                        if (comment != null) ComReleaser.Release(ref comment);
                     }
                 }
                 } // end undo scope
@@ -2047,7 +2047,7 @@ namespace MelleRix.WordEngine
             }
             finally
             {
-                if (comments != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(comments);
+                if (comments != null) ComReleaser.Release(ref comments);
             }
         }
 
@@ -2096,7 +2096,7 @@ namespace MelleRix.WordEngine
                     // and paragraph marks. Re-running the audit then adds no duplicate comment at
                     // the same place.
                     try { existingComments.Add(comment.Scope.Start + "|" + (comment.Range.Text ?? "").TrimEnd('\r', '\a')); }
-                    finally { System.Runtime.InteropServices.Marshal.ReleaseComObject(comment); }
+                    finally { ComReleaser.ReleaseAll(comment); }
                 }
             }
             catch { unreadable++; }
@@ -2114,7 +2114,7 @@ namespace MelleRix.WordEngine
                     {
                         Comments comments = rng.Document.Comments;
                         Comment comment = comments.Add(rng, commentMsg);
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(comment);
+                        ComReleaser.Release(ref comment);
                         existingComments.Add(commentKey);
                         commentsAdded++;
                     }
@@ -2138,14 +2138,12 @@ namespace MelleRix.WordEngine
                     secRange.Collapse(WdCollapseDirection.wdCollapseStart);
 
                     // Size checks allow 5 pt of tolerance and accept either orientation by
-                    // comparing the short and long sides. A5 passes only for HD29, or for
-                    // XoSoKienThiet with an A5 profile.
+                    // comparing the short and long sides. A5 passes only for HD29.
                     bool isA5 = Math.Abs(Math.Min(ps.PageWidth, ps.PageHeight) - UnitConverter.MmToPt(148.0f)) < 5.0f &&
                                 Math.Abs(Math.Max(ps.PageWidth, ps.PageHeight) - UnitConverter.MmToPt(210.0f)) < 5.0f;
                     bool isA4 = Math.Abs(Math.Min(ps.PageWidth, ps.PageHeight) - UnitConverter.MmToPt(210.0f)) < 5.0f &&
                                 Math.Abs(Math.Max(ps.PageWidth, ps.PageHeight) - UnitConverter.MmToPt(297.0f)) < 5.0f;
-                    bool expectA5 = rulePack == RulePackType.HD29 ||
-                        (rulePack == RulePackType.XoSoKienThiet && string.Equals(profile.PageSetup.PaperSizeName, "A5", StringComparison.OrdinalIgnoreCase));
+                    bool expectA5 = rulePack == RulePackType.HD29_TWDTN;
                     if (isA4 || (isA5 && expectA5))
                     {
                         passCount++;
@@ -2215,7 +2213,7 @@ namespace MelleRix.WordEngine
                                     if (cell.Range.Font.Bold == 0)
                                     {
                                             bool partyHeader = upperTxt.Contains("DANG CONG SAN");
-                                            var quoc = profile.GetComponentStyle(partyHeader ? SemanticRole.PartyHeader : SemanticRole.OrganHeader);
+                                            var quoc = profile.GetComponentStyle(partyHeader ? SemanticRole.PartyHeader : SemanticRole.NationalHeader);
                                             // A heading is flagged only when the active profile
                                             // also requires bold for that role. Personalized
                                             // profiles without bold do not warn.
@@ -2246,7 +2244,7 @@ namespace MelleRix.WordEngine
 
                                     if (upperTxt.Contains("NGAY") && upperTxt.Contains("THANG") && upperTxt.Contains("NAM"))
                                     {
-                                        if (cell.Range.Font.Italic == 0 && profile.GetComponentStyle(SemanticRole.Place).Italic)
+                                        if (cell.Range.Font.Italic == 0 && profile.GetComponentStyle(SemanticRole.DocumentDate).Italic)
                                         {
                                             warningCount++;
                                             addComment(cell.Range, "Địa danh và ngày tháng năm phải in nghiêng (Italic), chữ thường, cỡ 13-14pt.");
@@ -2295,10 +2293,10 @@ namespace MelleRix.WordEngine
                                 }
                             }
 
-                            if (rulePack != RulePackType.HD29 && up.StartsWith("NOI NHAN"))
+                            if (rulePack != RulePackType.HD29_TWDTN && up.StartsWith("NOI NHAN"))
                             {
-                                if ((para.Range.Font.Italic == 0 && profile.GetComponentStyle(SemanticRole.Recipients).Italic) ||
-                                    (para.Range.Font.Bold == 0 && profile.GetComponentStyle(SemanticRole.Recipients).Bold))
+                                if ((para.Range.Font.Italic == 0 && profile.GetComponentStyle(SemanticRole.RecipientHeader).Italic) ||
+                                    (para.Range.Font.Bold == 0 && profile.GetComponentStyle(SemanticRole.RecipientHeader).Bold))
                                 {
                                     warningCount++;
                                     addComment(para.Range, "Từ 'Nơi nhận:' phải in đậm và nghiêng (Italic).");
@@ -2311,7 +2309,7 @@ namespace MelleRix.WordEngine
             }
             catch (OperationCanceledException) { throw; } catch { unreadable++; }
 
-            if (rulePack == RulePackType.HD29)
+            if (rulePack == RulePackType.HD29_TWDTN)
             {
                 try
                 {
@@ -2357,7 +2355,7 @@ namespace MelleRix.WordEngine
                     if (!string.IsNullOrWhiteSpace(text) && text != "\a" && !StringComparer.OrdinalIgnoreCase.Equals(rc.Font.Name, expected))
                         return false;
                 }
-                finally { System.Runtime.InteropServices.Marshal.ReleaseComObject(rc); }
+                finally { ComReleaser.Release(ref rc); }
             }
             return true;
         }

@@ -343,7 +343,7 @@ namespace MelleRix.WordEngine.Builders
             // Default labels fallback
             if (string.IsNullOrEmpty(data.IssuingAgency))
             {
-                if (rulePack == RulePackType.Party)
+                if (rulePack == RulePackType.HD05_VPTW)
                 {
                     data.SuperiorAgency = "TỈNH ỦY...";
                     data.IssuingAgency = "ĐẢNG ỦY...";
@@ -355,7 +355,7 @@ namespace MelleRix.WordEngine.Builders
                     data.IssuingAgency = "BCH ĐOÀN...";
                     data.HasAsterisk = true;
                 }
-                else if (rulePack == RulePackType.ArmyCategoryA)
+                else if (rulePack == RulePackType.TT68_2023_BQP)
                 {
                     data.SuperiorAgency = "BỘ QUỐC PHÒNG";
                     data.IssuingAgency = "BỘ CHỈ HUY QUÂN SỰ...";
@@ -759,12 +759,12 @@ namespace MelleRix.WordEngine.Builders
             }
 
             // Placeholder signer names are used per category when no signer line was found.
-            data.SignerName = !string.IsNullOrEmpty(signer) ? signer : (rulePack == RulePackType.Party || RulePackTraits.IsYouthUnion(rulePack) ? "Nguyễn Văn A" : "Trần Văn B");
+            data.SignerName = !string.IsNullOrEmpty(signer) ? signer : (rulePack == RulePackType.HD05_VPTW || RulePackTraits.IsYouthUnion(rulePack) ? "Nguyễn Văn A" : "Trần Văn B");
 
             // Default position fallbacks
             if (string.IsNullOrEmpty(data.Title))
             {
-                if (rulePack == RulePackType.Party)
+                if (rulePack == RulePackType.HD05_VPTW)
                 {
                     if (string.IsNullOrEmpty(data.Authority)) data.Authority = "T/M BAN CHẤP HÀNH";
                     data.Title = "BÍ THƯ";

@@ -18,7 +18,7 @@ namespace MelleRix.WordEngine.Builders
     /// <summary>
     /// Utility class to clean up and convert headers into a standard unified borderless authority table.
     /// </summary>
-    public static class HeaderRebuilder
+    public static partial class HeaderRebuilder
     {
         // Office shape type of a line (msoLine).
         private const int MsoShapeTypeLine = 9;
@@ -405,7 +405,7 @@ namespace MelleRix.WordEngine.Builders
                 }
                 // Falls back to the military formatting, then turns its "Số " into "Số: ".
                 // Example: "Số 2-KH/TĐTN" becomes "Số 02-KH/TĐTN", and then "Số: 02-KH/TĐTN".
-                string yf = NormalizeDocNumber(rawNum, RulePackType.MilitaryUnit);
+                string yf = NormalizeDocNumber(rawNum, RulePackType.HD05_VPTW);
                 if (string.IsNullOrEmpty(yf)) return yf;
                 if (yf.StartsWith("Số "))
                     return "Số: " + yf.Substring(3);
@@ -413,7 +413,7 @@ namespace MelleRix.WordEngine.Builders
             }
 
             string trimmed = (rawNum ?? "").Trim();
-            bool isMil = rulePack == RulePackType.MilitaryUnit;
+            bool isMil = rulePack == RulePackType.HD05_VPTW;
             // Empty or null input gives an empty result, not a placeholder. Callers that need a
             // placeholder use `EmptyNumberPlaceholder`.
             if (string.IsNullOrEmpty(trimmed)) return "";
@@ -2090,7 +2090,7 @@ namespace MelleRix.WordEngine.Builders
                             // stay the same.
                             p.Range.Text = NormalizeDocNumber(ptTextNew, rulePack) + "\r";
                             p.Range.Font.Size = profile != null
-                                ? profile.GetComponentStyle(SemanticRole.DocNumber).SizePt
+                                ? profile.GetComponentStyle(SemanticRole.DocumentNumber).SizePt
                                 : 14f;
                             p.Range.Font.Bold = 0;
                             p.Range.Font.Italic = 0;
@@ -2132,7 +2132,7 @@ namespace MelleRix.WordEngine.Builders
                 {
                     float baseSize = profile != null
                         ? profile.GetComponentStyle(SemanticRole.IssuingAgency).SizePt
-                        : (rulePack == RulePackType.Policeless ? 13f : (hasLongUnit ? 12f : 13f));
+                        : (rulePack == RulePackType.TT68_2023_BQP ? 13f : (hasLongUnit ? 12f : 13f));
                     for (int i = 1; i <= c1r1.Range.Paragraphs.Count; i++)
                     {
                         Paragraph p = c1r1.Range.Paragraphs[i];
@@ -2187,7 +2187,7 @@ namespace MelleRix.WordEngine.Builders
                             }
                             else
                             {
-                                if (rulePack != RulePackType.Policeless)
+                                if (rulePack != RulePackType.TT68_2023_BQP)
                                 {
                                     if (ptTextNew.Length >= 25 || hasLongUnit) { p.Range.Font.Size = 12f; }
                                     else { p.Range.Font.Size = 13f; }
@@ -2254,7 +2254,7 @@ namespace MelleRix.WordEngine.Builders
                         c1r2.Range.ParagraphFormat.SpaceAfter = 0f;
                         c1r2.Range.Font.Name = "Times New Roman";
                         c1r2.Range.Font.Size = profile != null
-                            ? profile.GetComponentStyle(SemanticRole.OrganizationTitle).SizePt
+                            ? profile.GetComponentStyle(SemanticRole.PartyHeader).SizePt
                             : 15f;
                         c1r2.Range.Font.Bold = -1;
                         c1r2.Range.Font.Italic = 0;
@@ -2283,7 +2283,7 @@ namespace MelleRix.WordEngine.Builders
                                 if (!pText.Contains("ngày"))
                                     p.Range.Text = NormalizeDocDate(pText);
                                 p.Range.Font.Size = profile != null
-                                    ? profile.GetComponentStyle(SemanticRole.DateSignature).SizePt
+                                    ? profile.GetComponentStyle(SemanticRole.DocumentDate).SizePt
                                     : 14f;
                                 p.Range.Font.Bold = 0;
                                 p.Range.Font.Italic = -1;
@@ -2295,7 +2295,7 @@ namespace MelleRix.WordEngine.Builders
                                 if (pText != targetTitle)
                                     p.Range.Text = targetTitle;
                                 p.Range.Font.Size = profile != null
-                                    ? profile.GetComponentStyle(SemanticRole.OrganizationTitle).SizePt
+                                    ? profile.GetComponentStyle(SemanticRole.PartyHeader).SizePt
                                     : 15f;
                                 p.Range.Font.Bold = -1;
                                 p.Range.Font.Italic = 0;
@@ -2346,8 +2346,8 @@ namespace MelleRix.WordEngine.Builders
                         p1.Format.SpaceAfter = 0f;
                         p1.Range.Font.Name = "Times New Roman";
                         p1.Range.Font.Size = profile != null
-                            ? profile.GetComponentStyle(SemanticRole.NationalTitle).SizePt
-                            : (rulePack == RulePackType.Policeless ? 13f : 12f);
+                            ? profile.GetComponentStyle(SemanticRole.NationalHeader).SizePt
+                            : (rulePack == RulePackType.TT68_2023_BQP ? 13f : 12f);
                         p1.Range.Font.Bold = -1;
                         p1.Range.Font.Italic = 0;
                         p1.Range.Font.Underline = WdUnderline.wdUnderlineNone;
@@ -2380,7 +2380,7 @@ namespace MelleRix.WordEngine.Builders
                         p2.Format.SpaceAfter = 0f;
                         p2.Range.Font.Name = "Times New Roman";
                         p2.Range.Font.Size = profile != null
-                            ? profile.GetComponentStyle(SemanticRole.NationalMotto).SizePt
+                            ? profile.GetComponentStyle(SemanticRole.Motto).SizePt
                             : 13f;
                         p2.Range.Font.Bold = -1;
                         p2.Range.Font.Italic = 0;
@@ -2402,8 +2402,8 @@ namespace MelleRix.WordEngine.Builders
                         p3.Format.SpaceAfter = 0f;
                         p3.Range.Font.Name = "Times New Roman";
                         p3.Range.Font.Size = profile != null
-                            ? profile.GetComponentStyle(SemanticRole.DateSignature).SizePt
-                            : (rulePack == RulePackType.Policeless ? 13f : 14f);
+                            ? profile.GetComponentStyle(SemanticRole.DocumentDate).SizePt
+                            : (rulePack == RulePackType.TT68_2023_BQP ? 13f : 14f);
                         p3.Range.Font.Bold = 0;
                         p3.Range.Font.Italic = -1;
                         p3.Range.Font.Underline = WdUnderline.wdUnderlineNone;
@@ -2487,7 +2487,7 @@ namespace MelleRix.WordEngine.Builders
                         c2r1.Range.Text = finalDocText + "\r" + mergedKngSubject;
                         if (c2r1.Range.Paragraphs.Count >= 2)
                         {
-                            ComponentStyle secondaryStyle = profile != null ? profile.GetComponentStyle(SemanticRole.DocNumber) : null;
+                            ComponentStyle secondaryStyle = profile != null ? profile.GetComponentStyle(SemanticRole.DocumentNumber) : null;
 
                             Paragraph pP1 = c2r1.Range.Paragraphs[1];
                             pP1.Range.Font.Name = "Times New Roman";
@@ -2523,7 +2523,7 @@ namespace MelleRix.WordEngine.Builders
                     }
                     else
                     {
-                        ComponentStyle secondaryStyle = profile != null ? profile.GetComponentStyle(SemanticRole.DocNumber) : null;
+                        ComponentStyle secondaryStyle = profile != null ? profile.GetComponentStyle(SemanticRole.DocumentNumber) : null;
                         c2r1.Range.Text = finalDocText;
                         c2r1.Range.Font.Name = "Times New Roman";
                         c2r1.Range.Font.Size = secondaryStyle != null ? secondaryStyle.SizePt : (isNationalHeaderBuilder ? 14f : 13f);
@@ -2552,11 +2552,11 @@ namespace MelleRix.WordEngine.Builders
                     c2r2.Range.ParagraphFormat.RightIndent = 0f;
                     c2r2.Range.Font.Name = "Times New Roman";
 
-                    // Policeless packs use a 13 pt date when there is no profile. All others use
+                    // The TT68 pack uses a 13 pt date when there is no profile. All others use
                     // 14 pt.
                     float dateSize = profile != null
-                        ? profile.GetComponentStyle(SemanticRole.DateSignature).SizePt
-                        : (rulePack == RulePackType.Policeless ? 13f : 14f);
+                        ? profile.GetComponentStyle(SemanticRole.DocumentDate).SizePt
+                        : (rulePack == RulePackType.TT68_2023_BQP ? 13f : 14f);
                     c2r2.Range.Font.Size = dateSize;
                     c2r2.Range.Font.Bold = 0;
                     c2r2.Range.Font.Italic = -1;

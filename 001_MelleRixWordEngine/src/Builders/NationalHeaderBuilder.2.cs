@@ -67,14 +67,14 @@ namespace MelleRix.WordEngine.Builders
                 string parentAgency = agency?.ParentAgency ?? "";
                 string agencyName = agency?.AgencyName ?? "";
 
-                ComponentStyle agencyLineStyle = profile.GetComponentStyle(SemanticRole.OrganizationLine);
+                ComponentStyle agencyLineStyle = profile.GetComponentStyle(SemanticRole.IssuingAgency);
                 bool isYouthUnion = RulePackTraits.UsesOrganizationHeader(profile.RulePack);
                 // Every size follows the same rule: a profile size above zero wins, and otherwise
                 // a built-in default per rule pack applies.
                 float agencyFontSize = (agencyLineStyle != null && agencyLineStyle.SizePt > 0)
                     ? agencyLineStyle.SizePt
                     : (isYouthUnion ? 14 : 13);
-                ComponentStyle orgStyle = profile.GetComponentStyle(SemanticRole.ParentAgency);
+                ComponentStyle orgStyle = profile.GetComponentStyle(SemanticRole.SuperiorAgency);
                 float orgFontSize = (orgStyle != null && orgStyle.SizePt > 0)
                     ? orgStyle.SizePt
                     : agencyFontSize;
@@ -127,7 +127,7 @@ namespace MelleRix.WordEngine.Builders
 
                 if (isYouthUnion)
                 {
-                    ComponentStyle partyTitleStyle = profile.GetComponentStyle(SemanticRole.PartyTitle);
+                    ComponentStyle partyTitleStyle = profile.GetComponentStyle(SemanticRole.PartyHeader);
                     float partyFontSize = (partyTitleStyle != null && partyTitleStyle.SizePt > 0) ? partyTitleStyle.SizePt : 15;
                     r12.Text = RulePackTraits.GetOrganizationHeaderText(profile.RulePack);
                     r12.Font.Size = partyFontSize;
@@ -136,12 +136,12 @@ namespace MelleRix.WordEngine.Builders
                 }
                 else
                 {
-                    ComponentStyle rep1Style = profile.GetComponentStyle(SemanticRole.Line1);
+                    ComponentStyle rep1Style = profile.GetComponentStyle(SemanticRole.NationalHeader);
                     float rep1FontSize = (rep1Style != null && rep1Style.SizePt > 0)
                         ? rep1Style.SizePt
-                        : (profile.RulePack == RulePackType.Party ? 13 : 12);
+                        : (profile.RulePack == RulePackType.TT68_2023_BQP ? 13 : 12);
 
-                    ComponentStyle rep2Style = profile.GetComponentStyle(SemanticRole.Line2);
+                    ComponentStyle rep2Style = profile.GetComponentStyle(SemanticRole.Motto);
                     float rep2FontSize = (rep2Style != null && rep2Style.SizePt > 0) ? rep2Style.SizePt : 13;
 
                     r12.Text = "CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM\rĐộc lập - Tự do - Hạnh phúc";
@@ -160,7 +160,7 @@ namespace MelleRix.WordEngine.Builders
                 r21.ParagraphFormat.LineSpacingRule = WdLineSpacing.wdLineSpaceSingle;
 
                 bool uppercaseCode = isYouthUnion;
-                ComponentStyle codeStyle = profile.GetComponentStyle(SemanticRole.CodeField);
+                ComponentStyle codeStyle = profile.GetComponentStyle(SemanticRole.DocumentNumber);
                 float codeFontSize = (codeStyle != null && codeStyle.SizePt > 0)
                     ? codeStyle.SizePt
                     : (uppercaseCode ? 14 : 13);
@@ -192,10 +192,10 @@ namespace MelleRix.WordEngine.Builders
                 r22.ParagraphFormat.SpaceAfter = 0;
                 r22.ParagraphFormat.LineSpacingRule = WdLineSpacing.wdLineSpaceSingle;
 
-                ComponentStyle locationDateStyle = profile.GetComponentStyle(SemanticRole.LocationDate);
+                ComponentStyle locationDateStyle = profile.GetComponentStyle(SemanticRole.DocumentDate);
                 float locationFontSize = (locationDateStyle != null && locationDateStyle.SizePt > 0)
                     ? locationDateStyle.SizePt
-                    : (profile.RulePack == RulePackType.Party || isYouthUnionCode ? 13 : 14);
+                    : (profile.RulePack == RulePackType.TT68_2023_BQP || isYouthUnionCode ? 13 : 14);
 
                 r22.Font.Size = locationFontSize;
                 r22.Font.Italic = -1;

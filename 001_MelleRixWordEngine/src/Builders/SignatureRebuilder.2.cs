@@ -710,7 +710,7 @@ namespace MelleRix.WordEngine.Builders
             float fontSize = 14f;
             try
             {
-                var style = profile?.GetComponentStyle(SemanticRole.SignatureMultiSignerLine);
+                var style = profile?.GetComponentStyle(SemanticRole.SignAuthority);
                 if (style != null && style.SizePt >= 12f && style.SizePt <= 15f)
                     fontSize = style.SizePt;
             }
@@ -1116,7 +1116,7 @@ namespace MelleRix.WordEngine.Builders
             {
                 // Defaults for a missing signer use template names. IsOwnedPlaceholderSignature
                 // only recognises them when the table also has the template title.
-                if (rulePack == RulePackType.PartyCell) signerStr = "T/M BAN CHẤP HÀNH\r\nBÍ THƯ\r\n\r\n\r\n\r\nNguyễn Văn A";
+                if (rulePack == RulePackType.HD05_VPTW) signerStr = "T/M BAN CHẤP HÀNH\r\nBÍ THƯ\r\n\r\n\r\n\r\nNguyễn Văn A";
                 else if (RulePackTraits.IsYouthUnion(rulePack)) signerStr = "TM. BAN THƯỜNG VỤ\r\nBÍ THƯ\r\n\r\n\r\n\r\nNguyễn Văn A";
                 else signerStr = "TM. ỦY BAN NHÂN DÂN\r\nCHỦ TỊCH\r\n\r\n\r\n\r\nTrần Văn B";
             }
@@ -1279,7 +1279,7 @@ namespace MelleRix.WordEngine.Builders
                     }
                 }
 
-                bool usesRank = rulePack == RulePackType.PartyCell;
+                bool usesRank = rulePack == RulePackType.HD05_VPTW;
                 bool isYouthUnion = RulePackTraits.IsYouthUnion(rulePack);
 
                 float totalW = 0;
@@ -1782,7 +1782,7 @@ namespace MelleRix.WordEngine.Builders
             sigLines.Add("");
 
             string nameStr = !string.IsNullOrEmpty(data.SignerName) ? data.SignerName :
-                             (rulePack == RulePackType.PartyCell || RulePackTraits.IsYouthUnion(rulePack)
+                             (rulePack == RulePackType.HD05_VPTW || RulePackTraits.IsYouthUnion(rulePack)
                                  ? "Nguyễn Văn A" : "Trần Văn B");
             // The rank is prefixed only when it is not already contained in the name, compared
             // case-insensitively. This keeps "Đại tá" from appearing twice.

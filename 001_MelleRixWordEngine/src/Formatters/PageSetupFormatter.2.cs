@@ -38,14 +38,13 @@ namespace MelleRix.WordEngine.Formatters
                         // section is already landscape and holds tables.
                         bool isLandscape = layout.Orientation == PaperOrientation.Landscape
                             || (ps.Orientation == Word.WdOrientation.wdOrientLandscape && section.Range.Tables.Count > 0);
-                        // useB5 actually selects A5: only these two rule packs, and only when the
+                        // useB5 actually selects A5: only this rule pack, and only when the
                         // preset names A5, case-insensitively.
-                        bool useB5 = (profile.RulePack == RulePackType.MechanicaEngineering
-                                      || profile.RulePack == RulePackType.MechanicalTurbulenceLab)
+                        bool useB5 = profile.RulePack == RulePackType.HD29_TWDTN
                                      && string.Equals(layout.PaperSizeName, "A5", StringComparison.OrdinalIgnoreCase);
-                        // The turbulence-lab pack also keeps A5 when the section is already A5,
+                        // The HD29 pack also keeps A5 when the section is already A5,
                         // even if the preset asks for something else.
-                        if (!useB5 && profile.RulePack == RulePackType.MechanicalTurbulenceLab)
+                        if (!useB5 && profile.RulePack == RulePackType.HD29_TWDTN)
                         {
                             try { useB5 = ps.PaperSize == Word.WdPaperSize.wdPaperA5; } catch { }
                         }

@@ -19,8 +19,8 @@ namespace MelleRix.WordEngine.Formatters
     /// Áp dụng kiểu gạch chân theo rule MelleRix.
     /// Đã ổn định các rule:
     /// - None: xoá gạch dưới, xoá border paragraph, xoá border dưới nếu có
-    /// - FullLine: gạch dưới toàn dòng/cell
-    /// - OneThirdToHalf: thay dòng kẻ ngang có sẵn phía dưới bằng dải gạch dài khoảng 1/3 số ký tự của dòng
+    /// - SolidFullWidth, SolidFullCell: gạch dưới toàn dòng/cell
+    /// - SolidOneThirdToHalf: thay dòng kẻ ngang có sẵn phía dưới bằng dải gạch dài khoảng 1/3 số ký tự của dòng
     /// - FiveDashes: chèn dòng "-----" khi đoạn kế tiếp là phần nội dung, không gạch dưới toàn dòng
     /// Các helper phía dưới giữ lại để các builder/hỗ trợ tìm dòng kẻ ngang, không áp dụng thành rule mặc định.
     /// </summary>
@@ -60,14 +60,15 @@ namespace MelleRix.WordEngine.Formatters
 
                 switch (rule)
                 {
-                    case UnderlineRuleType.FullLine:
+                    case UnderlineRuleType.SolidFullWidth:
+                    case UnderlineRuleType.SolidFullCell:
                         // Character underline and a bottom border would both draw a line, so the
                         // border is removed to leave one line.
                         p.Range.Font.Underline = WdUnderline.wdUnderlineSingle;
                         try { p.Borders[WdBorderType.wdBorderBottom].LineStyle = WdLineStyle.wdLineStyleNone; } catch { }
                         break;
 
-                    case UnderlineRuleType.OneThirdToHalf:
+                    case UnderlineRuleType.SolidOneThirdToHalf:
                         // The helper only rewrites a separator paragraph that already follows;
                         // when there is none, the paragraph is left without any underline.
                         UnderlineMiddleOneThirdToHalf(p);

@@ -500,9 +500,10 @@ namespace MelleRix.WordEngine.SpellCheck
                 {
                     continue;
                 }
-                // Issues of type MissingReplacement keep their suggestion exactly as given; every
-                // other type has its casing adapted to the original.
-                if (ctx.Issue.Type != SpellCheckIssueType.MissingReplacement)
+                // Issues of type Abbreviation keep their suggestion exactly as given, so a full
+                // form such as "Ủy ban nhân dân (UBND)" does not take the capitals of "UBND";
+                // every other type has its casing adapted to the original.
+                if (ctx.Issue.Type != SpellCheckIssueType.Abbreviation)
                 {
                     replacement = MatchCase(ctx.Issue.Original, replacement);
                 }

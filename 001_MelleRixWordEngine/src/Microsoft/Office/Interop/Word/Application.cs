@@ -29,6 +29,7 @@ namespace Microsoft.Office.Interop.Word
         /// Groups edits into one named entry on Word's undo list.
         /// </summary>
         UndoRecord UndoRecord { [DispId(484)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+        Options Options { [DispId(93)] [return: MarshalAs(UnmanagedType.Interface)] get; }
 
         /// <summary>
         /// Raised when a document is created or opened, or when another document becomes active.
@@ -40,6 +41,16 @@ namespace Microsoft.Office.Interop.Word
     /// Handler for Word's DocumentChange event, which passes no arguments.
     /// </summary>
     public delegate void ApplicationEvents4_DocumentChangeEventHandler();
+
+    /// <summary>
+    /// Word's application options; only the print order is used.
+    /// </summary>
+    [ComImport]
+    [Guid("000209B7-0000-0000-C000-000000000046")]
+    public interface Options
+    {
+        bool PrintReverse { [DispId(23)] get; [DispId(23)] [param: In] set; }
+    }
 
     [ComImport]
     [Guid("E598E358-2852-42D4-8775-160BD91B7244")]
