@@ -133,12 +133,14 @@ namespace MelleRix.LicenseServer
 
         private static Dictionary<string, object> UnsignedManifest()
         {
-            // The fields UpdateManifestVerifier reads, without update_signature.
+            // The fields UpdateManifestVerifier reads, without update_signature. The package
+            // address is on the one host the verifier and the updater accept (brivinex.com), so
+            // the manifest is refused for its missing signature alone.
             return new Dictionary<string, object>
             {
                 { "manifest_version", "1" },
                 { "version", "2.0.1" },
-                { "update_url", "https://brivinex.example/downloads/V-Format.zip" },
+                { "update_url", "https://brivinex.com/downloads/V-Format.zip" },
                 { "sha256", new string('0', 64) },
                 { "message", "Unsigned manifest from the stand-in server." }
             };

@@ -2,10 +2,16 @@
  * Stand-in for Microsoft Word, the host program the add-in runs in; not Word; no layout.
  * The stand-in's program does Word's part of a session and no more:
  *
- *     mono MelleRix.WordHost.exe FILE [RIBBON_CALLBACK ...]
+ *     mono MelleRix.WordHost.exe FILE [RIBBON_CALLBACK[=VALUE] ...]
  *
- * opens FILE (.txt: one paragraph a line; .docx: see WordFiles) and prints the document as text
- * (WordHostPrinter). Exit code 2 for a wrong command line, 1 when the file can't be opened.
+ * opens FILE (.txt: one paragraph a line; .docx: see WordFiles), loads the add-in
+ * MelleRix.Addin.Addin as Word loads a COM add-in (OfficeHost: connection, task-pane factory,
+ * ribbon XML, ribbon load), calls the named ribbon callbacks in order with the control their
+ * ribbon element passes (VALUE: a dropDown's item id or index, a toggle's true/false), unloads the
+ * add-in and prints the document as text (WordHostPrinter). What the ribbon shows and what each
+ * callback did go to stderr. Dialogs are suppressed (SetSuppressDialogs), as in a batch run.
+ * Exit code 2 for a wrong command line, 1 when the file can't be opened, 3 when a callback isn't
+ * on the ribbon or failed.
  * The objects are plain C# classes implementing the Word interfaces declared in
  * 001_MelleRixWordEngine/src/Microsoft/Office/Interop/Word; the engine runs on them unchanged.
  */
@@ -24,8 +30,10 @@ namespace MelleRix.WordHost
             Console.OutputEncoding = new UTF8Encoding(false);
             if (args.Length < 1 || args[0] == "--help" || args[0] == "-h")
             {
-                Console.Error.WriteLine("usage: MelleRix.WordHost.exe FILE [RIBBON_CALLBACK ...]");
-                Console.Error.WriteLine("  Opens FILE (.txt or .docx) in the stand-in Word and prints it.");
+                Console.Error.WriteLine("usage: MelleRix.WordHost.exe FILE [RIBBON_CALLBACK[=VALUE] ...]");
+                Console.Error.WriteLine("  Opens FILE (.txt or .docx) in the stand-in Word, starts the V-Format add-in, calls the");
+                Console.Error.WriteLine("  ribbon callbacks named (VALUE: a dropDown's item id or index, a toggle's true/false),");
+                Console.Error.WriteLine("  and prints the document.");
                 return 2;
             }
 
@@ -42,19 +50,27 @@ namespace MelleRix.WordHost
                 return 1;
             }
 
-            // ---- the add-in's session goes here (issue 7) ----
-            // Word's part when it loads the COM add-in, in this order: create MelleRix.Addin.Addin;
-            // SetSuppressDialogs(true); OnConnection(word, ext_cm_Startup, null, ref custom);
-            // CTPFactoryAvailable(null: the stand-in has no task pane factory); OnStartupComplete;
-            // GetCustomUI("Microsoft.Word.Document"); Ribbon_OnLoad(ribbon); then each callback named
-            // in args.Skip(1), called with the control its ribbon button passes; then
-            // OnBeginShutdown(ref custom) and OnDisconnection(ext_dm_HostShutdown, ref custom).
-            string[] callbacks = args.Skip(1).ToArray();
-            if (callbacks.Length > 0)
-                Console.Error.WriteLine("Ribbon callbacks are not run yet (the add-in start comes with issue 7): " + string.Join(", ", callbacks));
+            // Word's part when it loads the COM add-in, then the ribbon callbacks named in args.
+            // The add-in reports the errors it catches to Trace; they go to stderr with the rest.
+            System.Diagnostics.Trace.Listeners.Add(new AddinTrace(Console.Error));
+            int exit = 0;
+            AddinSession session = AddinSession.Start(word, Console.Error);
+            foreach (string callback in args.Skip(1))
+            {
+                try
+                {
+                    session.Invoke(callback);
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine(callback + ": " + ex.GetType().Name + ": " + ex.Message);
+                    exit = 3;
+                }
+            }
+            session.Shutdown();
 
             Console.Write(WordHostPrinter.Print(doc));
-            return 0;
+            return exit;
         }
     }
 }

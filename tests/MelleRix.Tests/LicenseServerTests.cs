@@ -87,16 +87,28 @@ namespace MelleRix.Tests
         }
 
         [Fact]
-        public void TheUpdateCheckGetsOnlyAnUnsignedManifest()
+        public void TheUpdateCheckGetsOnlyAnUnsignedManifestAndRefusesIt()
         {
-            // Ribbon_CheckUpdate's first step; its UpdateManifestVerifier.TryVerify step lives in
-            // 003, which is not in the build yet.
+            // Ribbon_CheckUpdate's two steps: fetch the manifest, then verify it before anything
+            // is downloaded or started.
             var manifest = new BrivinexClient().CheckVersion();
 
             Assert.NotNull(manifest);
             Assert.Equal("1", manifest!["manifest_version"]);
             Assert.False(manifest.ContainsKey("update_signature"));
             Assert.Equal(new[] { "GET /version.json" }, _server.Requests);
+
+            // Well formed and on the allowed host, so the missing signature is what refuses it
+            // (an empty signature can't be checked at all; Mono's RSA reports that as an error).
+            Assert.False(MelleRix.Addin.UpdateManifestVerifier.TryVerify(manifest, out var verified, out string error));
+            Assert.Null(verified);
+            Assert.False(string.IsNullOrEmpty(error));
+
+            // A signature of the right length that doesn't match fails the signature check itself.
+            manifest["update_signature"] = Convert.ToBase64String(new byte[256]);
+            Assert.False(MelleRix.Addin.UpdateManifestVerifier.TryVerify(manifest, out verified, out error));
+            Assert.Null(verified);
+            Assert.Equal("Chữ ký bản cập nhật không hợp lệ.", error);
         }
 
         [Fact]

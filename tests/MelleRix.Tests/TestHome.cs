@@ -9,12 +9,26 @@ namespace MelleRix.Tests
     /// </summary>
     internal static class TestHome
     {
+        private static readonly object Gate = new object();
+        private static bool _cleaned;
+
+        /// <summary>
+        /// The first call of a run empties the temporary folder, so each run starts from nothing.
+        /// </summary>
         public static string Ensure()
         {
             string home = Environment.GetEnvironmentVariable("HOME");
             if (string.IsNullOrEmpty(home) || !home.StartsWith(Path.GetTempPath().TrimEnd('/'), StringComparison.Ordinal))
                 throw new InvalidOperationException("Run the tests with test.runsettings: HOME must be a temporary folder.");
-            Directory.CreateDirectory(home);
+            lock (Gate)
+            {
+                if (!_cleaned)
+                {
+                    _cleaned = true;
+                    try { Directory.Delete(Path.GetDirectoryName(home), true); } catch (IOException) { }
+                }
+                Directory.CreateDirectory(home);
+            }
             return home;
         }
 

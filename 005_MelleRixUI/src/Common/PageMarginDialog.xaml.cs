@@ -42,7 +42,7 @@ namespace MelleRix.UI.Common
             ViewModel.SelectedRulePack = rulePack;
             // Mirrored margins start on only for two-sided printing; the user can still toggle the
             // box.
-            ViewModel.MirrorMargins = (printLayoutMode == PrintLayoutMode.TwoSides);
+            ViewModel.MirrorMargins = (printLayoutMode == PrintLayoutMode.TwoSidedMirror);
         }
 
         /// <summary>
@@ -201,23 +201,23 @@ namespace MelleRix.UI.Common
             {
                 switch (_selectedRegulationIndex)
                 {
-                    case 1: return RulePackType.PartyGuide05;
-                    case 2: return RulePackType.MilitaryCircular68;
-                    case 3: return RulePackType.UnionGuide29;
-                    case 4: return RulePackType.CandDecree30;
-                    case 5: return RulePackType.UnionVietnam933;
-                    default: return RulePackType.Decree30;
+                    case 1: return RulePackType.HD05_VPTW;
+                    case 2: return RulePackType.TT68_2023_BQP;
+                    case 3: return RulePackType.HD29_TWDTN;
+                    case 4: return RulePackType.CAND_TT26_BCA;
+                    case 5: return RulePackType.CONGDOAN_QD933_TLD;
+                    default: return RulePackType.ND30_2020;
                 }
             }
             set
             {
                 switch (value)
                 {
-                    case RulePackType.PartyGuide05: SelectedRegulationIndex = 1; break;
-                    case RulePackType.MilitaryCircular68: SelectedRegulationIndex = 2; break;
-                    case RulePackType.UnionGuide29: SelectedRegulationIndex = 3; break;
-                    case RulePackType.CandDecree30: SelectedRegulationIndex = 4; break;
-                    case RulePackType.UnionVietnam933: SelectedRegulationIndex = 5; break;
+                    case RulePackType.HD05_VPTW: SelectedRegulationIndex = 1; break;
+                    case RulePackType.TT68_2023_BQP: SelectedRegulationIndex = 2; break;
+                    case RulePackType.HD29_TWDTN: SelectedRegulationIndex = 3; break;
+                    case RulePackType.CAND_TT26_BCA: SelectedRegulationIndex = 4; break;
+                    case RulePackType.CONGDOAN_QD933_TLD: SelectedRegulationIndex = 5; break;
                     default: SelectedRegulationIndex = 0; break;
                 }
             }

@@ -28,25 +28,25 @@ namespace MelleRix.UI.Common
             // here and presets there must be kept in step by hand.
             switch (rulePack)
             {
-                case RulePackType.PartyGuide05:
+                case RulePackType.HD05_VPTW:
                     txtRegulationName.Text = "Văn bản Đảng bộ (Hướng dẫn 05-HD/VPTW)";
                     txtTypography.Text = "Font Times New Roman 14pt, Dãn dòng Exactly 20pt, Cách đoạn 0pt, Trích yếu 5 gạch";
                     txtMargins.Text = "Trên 20, Dưới 20, Trái 30, Phải 15 mm (Chuẩn HĐ 05)";
                     break;
 
-                case RulePackType.MilitaryCircular68:
+                case RulePackType.TT68_2023_BQP:
                     txtRegulationName.Text = "Văn bản Quân đội (Thông tư 68/2023/TT-BQP)";
                     txtTypography.Text = "Font Times New Roman 14pt, Dãn dòng 1.15 lines, Cấp bậc quân hàm, Độ Mật/Khẩn";
                     txtMargins.Text = "Trên 20, Dưới 20, Trái 30, Phải 15 mm (Chuẩn TT 68 BQP)";
                     break;
 
-                case RulePackType.UnionGuide29:
+                case RulePackType.HD29_TWDTN:
                     txtRegulationName.Text = "Văn bản Đoàn TNCS Hồ Chí Minh (Hướng dẫn 29-HD/TWĐTN-VP)";
                     txtTypography.Text = "Font Times New Roman 14pt, Tiêu đề Đoàn 15pt, Tên loại 16pt, Thụt dòng 1,27cm, Cách đoạn tối đa 6pt";
                     txtMargins.Text = "Trên 20, Dưới 20, Trái 30, Phải 20 mm (Chuẩn HD 29)";
                     break;
 
-                case RulePackType.CandDecree30:
+                case RulePackType.CAND_TT26_BCA:
                     txtRegulationName.Text = "Văn bản Công an nhân dân (Thông tư 26/2019/TT-BCA, VBHN 08/VBHN-BCA)";
                     txtTypography.Text = "Trình bày theo Điều 8, 9 NĐ 30: Times New Roman 14pt, giãn dòng 1.15, cách đoạn 6pt; ghi cấp bậc hàm trước họ tên người ký";
                     // CandDecree30 and UnionVietnam933 state a 15 mm right margin here, while the
@@ -54,7 +54,7 @@ namespace MelleRix.UI.Common
                     txtMargins.Text = "Trên 20, Dưới 20, Trái 30, Phải 15 mm (theo NĐ 30)";
                     break;
 
-                case RulePackType.UnionVietnam933:
+                case RulePackType.CONGDOAN_QD933_TLD:
                     txtRegulationName.Text = "Văn bản Công đoàn Việt Nam (Quyết định 933/QĐ-TLĐ)";
                     txtTypography.Text = "Times New Roman 14pt, giãn dòng 1.15, cách đoạn 6pt; căn cứ ban hành chữ đứng; Chương in thường, tên chương in hoa";
                     txtMargins.Text = "Trên 20, Dưới 20, Trái 30, Phải 15 mm (QĐ 933: trên, dưới 20-25; trái 30-35; phải 15-20)";

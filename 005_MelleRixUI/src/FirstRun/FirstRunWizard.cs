@@ -93,12 +93,12 @@ namespace MelleRix.UI.FirstRun
             // default in the XAML.
             get
             {
-                if (rbHD05.IsChecked == true) return RulePackType.Dang_HD05;
-                if (rbTT68.IsChecked == true) return RulePackType.QuanDoi_TT68;
-                if (rbHD29.IsChecked == true) return RulePackType.Doan_HD29;
-                if (rbCAND.IsChecked == true) return RulePackType.CongAn_CAND;
-                if (rbCDVN.IsChecked == true) return RulePackType.CongDoan_QD933;
-                return RulePackType.NghiDinh30;
+                if (rbHD05.IsChecked == true) return RulePackType.HD05_VPTW;
+                if (rbTT68.IsChecked == true) return RulePackType.TT68_2023_BQP;
+                if (rbHD29.IsChecked == true) return RulePackType.HD29_TWDTN;
+                if (rbCAND.IsChecked == true) return RulePackType.CAND_TT26_BCA;
+                if (rbCDVN.IsChecked == true) return RulePackType.CONGDOAN_QD933_TLD;
+                return RulePackType.ND30_2020;
             }
         }
 
@@ -110,11 +110,11 @@ namespace MelleRix.UI.FirstRun
         {
             switch (pack)
             {
-                case RulePackType.Dang_HD05: rbHD05.IsChecked = true; break;
-                case RulePackType.QuanDoi_TT68: rbTT68.IsChecked = true; break;
-                case RulePackType.Doan_HD29: rbHD29.IsChecked = true; break;
-                case RulePackType.CongAn_CAND: rbCAND.IsChecked = true; break;
-                case RulePackType.CongDoan_QD933: rbCDVN.IsChecked = true; break;
+                case RulePackType.HD05_VPTW: rbHD05.IsChecked = true; break;
+                case RulePackType.TT68_2023_BQP: rbTT68.IsChecked = true; break;
+                case RulePackType.HD29_TWDTN: rbHD29.IsChecked = true; break;
+                case RulePackType.CAND_TT26_BCA: rbCAND.IsChecked = true; break;
+                case RulePackType.CONGDOAN_QD933_TLD: rbCDVN.IsChecked = true; break;
                 default: rbND30.IsChecked = true; break;
             }
         }
@@ -200,11 +200,11 @@ namespace MelleRix.UI.FirstRun
             string pack;
             switch (SelectedPack)
             {
-                case RulePackType.Dang_HD05: pack = "Văn bản của Đảng (HD 05)"; break;
-                case RulePackType.QuanDoi_TT68: pack = "Văn bản quân đội (TT 68)"; break;
-                case RulePackType.Doan_HD29: pack = "Văn bản của Đoàn (HD 29)"; break;
-                case RulePackType.CongAn_CAND: pack = "Văn bản Công an nhân dân (CAND)"; break;
-                case RulePackType.CongDoan_QD933: pack = "Văn bản Công đoàn (QĐ 933)"; break;
+                case RulePackType.HD05_VPTW: pack = "Văn bản của Đảng (HD 05)"; break;
+                case RulePackType.TT68_2023_BQP: pack = "Văn bản quân đội (TT 68)"; break;
+                case RulePackType.HD29_TWDTN: pack = "Văn bản của Đoàn (HD 29)"; break;
+                case RulePackType.CAND_TT26_BCA: pack = "Văn bản Công an nhân dân (CAND)"; break;
+                case RulePackType.CONGDOAN_QD933_TLD: pack = "Văn bản Công đoàn (QĐ 933)"; break;
                 default: pack = "Văn bản hành chính (NĐ 30)"; break;
             }
             return "✔ Loại văn bản: " + pack + "\n" +

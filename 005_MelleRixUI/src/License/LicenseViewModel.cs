@@ -157,13 +157,13 @@ namespace MelleRix.UI.License
 
             BuyLicenseCommand = new RelayCommand(ExecuteBuyLicense);
             // Transfer is only offered once a status has been loaded (_transferChecked). NoCredits
-            // and NetworkError are included so the click can show the buy offer or the retry
-            // warning instead of leaving the button dead.
+            // and Unknown (a network error) are included so the click can show the buy offer or
+            // the retry warning instead of leaving the button dead.
             DeviceTransferCommand = new RelayCommand(ExecuteDeviceTransfer,
                 () => !IsProcessing && _transferChecked &&
-                      (_transferState == DeviceTransferState.CanTransferOnline
+                      (_transferState == DeviceTransferState.Eligible
                        || _transferState == DeviceTransferState.NoCredits
-                       || _transferState == DeviceTransferState.NetworkError));
+                       || _transferState == DeviceTransferState.Unknown));
             RefreshCommand = new RelayCommand(ExecuteRefresh, () => !IsProcessing);
             BuyTransferCreditCommand = new RelayCommand(ExecuteBuyTransferCredit, () => !IsProcessing);
         }
@@ -178,10 +178,11 @@ namespace MelleRix.UI.License
             var state = _licenseManager.CheckLicenseAtStartup();
             if (state.IsSuccess)
             {
-                // Trial and GracePeriod count as activated here, next to Active. ApplyLicenseCheck
-                // uses IsLicensed instead, so the two paths can disagree for a given result.
+                // OfflineActive and GracePeriod count as activated here, next to Active.
+                // ApplyLicenseCheck uses IsLicensed instead, so the two paths can disagree for a
+                // given result.
                 if (state.Status == MelleRix.License.Models.LicenseStatus.Active ||
-                    state.Status == MelleRix.License.Models.LicenseStatus.Trial ||
+                    state.Status == MelleRix.License.Models.LicenseStatus.OfflineActive ||
                     state.Status == MelleRix.License.Models.LicenseStatus.GracePeriod)
                 {
                     IsSuccess = true;
@@ -396,19 +397,17 @@ namespace MelleRix.UI.License
             }
 
             _transferChecked = true;
-            // Transferred is stored as DeviceRequired. Neither value is in the set that
+            // Transferred and TransferDone are stored as they are. Neither is in the set that
             // DeviceTransferCommand accepts, so after a successful transfer the button stays
             // disabled on this machine, while TransferText still shows the same message for both.
-            _transferState = (st.State == DeviceTransferState.Transferred)
-                ? DeviceTransferState.DeviceRequired
-                : st.State;
+            _transferState = st.State;
 
             TransferStatusText = TransferText(st);
             // The buy-credits button needs a known credit count and a server-side permission to
             // buy. It also needs a state where buying makes sense, so an offline, blocked or
             // transferred licence never shows it.
             ShowBuyTransferButton = st.CreditsKnown && st.CanBuyCredits &&
-                                    (st.State == DeviceTransferState.CanTransferOnline ||
+                                    (st.State == DeviceTransferState.Eligible ||
                                      st.State == DeviceTransferState.NoCredits);
             System.Windows.Input.CommandManager.InvalidateRequerySuggested();
         }
@@ -418,29 +417,29 @@ namespace MelleRix.UI.License
         {
             switch (st.State)
             {
-                case DeviceTransferState.CanTransferOnline:
+                case DeviceTransferState.Eligible:
                     return string.Format("Số lượt đổi máy còn lại: {0} lượt.", st.CreditsRemaining);
                 case DeviceTransferState.NoCredits:
                     return "Bạn đã sử dụng hết lượt đổi máy.";
                 case DeviceTransferState.OfflineLicense:
                     return "Bản quyền kích hoạt offline không hỗ trợ đổi máy.";
-                case DeviceTransferState.OnlineLifetimeRequired:
+                case DeviceTransferState.TimedPlan:
                     return "Tính năng đổi máy chỉ áp dụng cho bản vĩnh viễn kích hoạt online.";
-                case DeviceTransferState.ActivateOnlineRequired:
+                case DeviceTransferState.NotActivated:
                     return "Kích hoạt bản quyền V-Format trên máy này (Kích Hoạt Online) để xem thông tin đổi máy.";
                 case DeviceTransferState.Transferred:
-                case DeviceTransferState.DeviceRequired:
+                case DeviceTransferState.TransferDone:
                     return "Bản quyền V-Format trên máy tính này đã được chuyển sang máy khác. " +
                            "Bạn có thể nhập mã bản quyền trên máy tính mới để tiếp tục sử dụng.";
-                case DeviceTransferState.TransferBlocked:
+                case DeviceTransferState.Blocked:
                     // The server message for a blocked transfer is preferred. The fixed support
                     // text is used only when it is empty.
                     return string.IsNullOrEmpty(st.Message)
                         ? "Bản quyền này không thể đổi máy. Vui lòng liên hệ hỗ trợ BRIVINEX."
                         : st.Message;
                 default:
-                    // Any unlisted state, including NetworkError, falls through to the network
-                    // message.
+                    // Any unlisted state, including Unknown (a network error), falls through to the
+                    // network message.
                     return NetworkTransferMessage;
             }
         }
@@ -457,7 +456,7 @@ namespace MelleRix.UI.License
 
                     switch (st.State)
                     {
-                        case DeviceTransferState.CanTransferOnline:
+                        case DeviceTransferState.Eligible:
                             // AskAndTransfer is posted rather than called directly. At this point
                             // the done callback is still inside RunInBackground with IsProcessing
                             // true, so a direct call would hit the guard and return without
@@ -478,7 +477,7 @@ namespace MelleRix.UI.License
                             }
                             break;
 
-                        case DeviceTransferState.NetworkError:
+                        case DeviceTransferState.Unknown:
                             ModernMessageDialog.ShowWarning(NetworkTransferMessage, "Đổi máy", OwnerHandle);
                             break;
 
@@ -503,7 +502,7 @@ namespace MelleRix.UI.License
                 () => _licenseManager.ExecuteDeviceTransfer(),
                 delegate(DeviceTransferStatus st)
                 {
-                    if (st.State == DeviceTransferState.Transferred)
+                    if (st.State == DeviceTransferState.TransferDone)
                     {
                         ApplyTransferStatus(st);
                         // After a transfer, the licence view is rebuilt from the manager's cached
@@ -518,7 +517,7 @@ namespace MelleRix.UI.License
                         // làm mới để kiểm tra lại.
                         TransferStatusText = "Chưa nhận được kết quả đổi máy từ máy chủ.";
                         _transferChecked = true;
-                        _transferState = DeviceTransferState.NetworkError;
+                        _transferState = DeviceTransferState.Unknown;
                         ModernMessageDialog.ShowWarning(
                             "Chưa nhận được kết quả đổi máy từ máy chủ. Vui lòng kết nối Internet rồi bấm \"Làm mới\" để kiểm tra lại. " +
                             "Nếu máy chủ đã thực hiện, bản quyền trên máy này sẽ được ngắt; nếu chưa, lượt đổi máy không bị trừ.",

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,7 +12,6 @@ using MelleRix.Core.SpellCheck.Models;
 using MelleRix.Core.Enums;
 using MelleRix.WordEngine.SpellCheck;
 using MelleRix.UI.Common;
-using MelleRix.UI.Theme;
 using Application = Microsoft.Office.Interop.Word.Application;
 using Window = System.Windows.Window;
 
@@ -28,6 +28,28 @@ namespace MelleRix.UI.SpellCheck
         public string Replacement { get; set; }
         public string Before { get; set; }
         public string After { get; set; }
+    }
+
+    /// <summary>
+    /// One row of the issue list: the issue with the paragraph it was found in.
+    /// </summary>
+    public sealed class SpellIssueViewModel
+    {
+        public SpellIssueViewModel(WordSpellIssueContext context)
+        {
+            Context = context;
+        }
+
+        public WordSpellIssueContext Context { get; private set; }
+
+        public SpellCheckIssue Issue => Context.Issue;
+
+        /// <summary>
+        /// Spelling issues at Info severity are foreign terms or undefined symbols, which the
+        /// service reports for reference only and without suggestions.
+        /// </summary>
+        public bool IsForeignTermNote =>
+            Issue.Type == SpellCheckIssueType.Spelling && Issue.Severity == SpellCheckSeverity.Info;
     }
 
     /// <summary>
@@ -65,6 +87,28 @@ namespace MelleRix.UI.SpellCheck
         }
 
         /// <summary>
+        /// The first scan starts once the window has rendered; each timer tick reads a batch of
+        /// paragraphs from Word on the UI thread and checks them on a pool thread.
+        /// </summary>
+        public SpellCheckWindow(Application app, Document doc, SpellCheckProfile profile)
+        {
+            InitializeComponent();
+            _app = app;
+            _doc = doc;
+            _initialProfile = profile;
+            _sharedSpellService = SpellCheckService.Instance;
+            _controller = new WordSpellCheckController(_app, _sharedSpellService);
+            _allViewModels = new List<SpellIssueViewModel>();
+            _scanTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(1) };
+            _scanTimer.Tick += ScanTimer_Tick;
+            lstSuggestions.SelectionChanged += (s, e) =>
+            {
+                if (lstSuggestions.SelectedItem is string text) txtCustomReplacement.Text = text;
+            };
+            Closed += SpellCheckWindow_Closed;
+        }
+
+        /// <summary>
         /// Only Military and Party have their own rule packs; every other pack, including ones
         /// added later, maps to the administrative profile.
         /// </summary>
@@ -72,8 +116,8 @@ namespace MelleRix.UI.SpellCheck
         {
             switch (rulePack)
             {
-                case RulePackType.Military: return SpellCheckProfile.Military;
-                case RulePackType.Party: return SpellCheckProfile.Party;
+                case RulePackType.TT68_2023_BQP: return SpellCheckProfile.Military;
+                case RulePackType.HD05_VPTW: return SpellCheckProfile.Party;
                 default: return SpellCheckProfile.Administrative;
             }
         }
@@ -193,6 +237,123 @@ namespace MelleRix.UI.SpellCheck
             CancelScan(true);
         }
 
+        private const int ScanBatchSize = 20;
+
+        /// <summary>
+        /// Starts a new scan with the selected profile; a scan already running is cancelled first,
+        /// so its pending results are dropped.
+        /// </summary>
+        private void RunScan()
+        {
+            CancelScan(false);
+            _scanCancellation = new CancellationTokenSource();
+            _scanProfile = GetCurrentProfile();
+            _allViewModels.Clear();
+            lstIssues.ItemsSource = null;
+            pnlNoIssues.Visibility = Visibility.Collapsed;
+            pnlDetail.Visibility = Visibility.Collapsed;
+            _nextParagraph = 1;
+            try
+            {
+                _paragraphCount = _controller.BeginScan(_doc);
+            }
+            catch (Exception ex)
+            {
+                FailScan(ex.Message);
+                return;
+            }
+
+            if (_paragraphCount == 0)
+            {
+                UpdateCountersAndList();
+                return;
+            }
+
+            barScanProgress.Minimum = 0;
+            barScanProgress.Maximum = _paragraphCount;
+            barScanProgress.Value = 0;
+            barScanProgress.Visibility = Visibility.Visible;
+            btnCancelScan.Visibility = Visibility.Visible;
+            lblFooterStatus.Text = $"Đang quét {_paragraphCount} đoạn văn...";
+            _scanTimer.Start();
+        }
+
+        /// <summary>
+        /// Word's objects are read here, on the UI thread; only the text snapshots go to the pool
+        /// thread. The timer stays stopped until the batch's results are back.
+        /// </summary>
+        private void ScanTimer_Tick(object sender, EventArgs e)
+        {
+            _scanTimer.Stop();
+            int generation = _scanGeneration;
+            SpellCheckProfile profile = _scanProfile;
+            CancellationToken token = _scanCancellation.Token;
+            var snapshots = new List<SpellParagraphSnapshot>();
+            int index = _nextParagraph;
+            try
+            {
+                for (; index <= _paragraphCount && snapshots.Count < ScanBatchSize; index++)
+                {
+                    snapshots.Add(_controller.CaptureParagraph(_doc, index));
+                }
+            }
+            catch (Exception ex)
+            {
+                _nextParagraph = index;
+                FailScan(ex.Message);
+                return;
+            }
+
+            int current = _nextParagraph;
+            Task.Factory.StartNew(() =>
+                {
+                    var found = new List<WordSpellIssueContext>();
+                    foreach (SpellParagraphSnapshot snapshot in snapshots)
+                    {
+                        current = snapshot.ParagraphIndex;
+                        found.AddRange(_controller.AnalyzeSnapshot(snapshot, profile, token));
+                    }
+                    return found;
+                }, token, TaskCreationOptions.None, TaskScheduler.Default)
+                .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => ScanBatchDone(t, generation, current, snapshots.Count))),
+                    TaskScheduler.Default);
+        }
+
+        /// <summary>
+        /// Results of a cancelled or replaced scan (a stale generation) are dropped.
+        /// </summary>
+        private void ScanBatchDone(Task<List<WordSpellIssueContext>> task, int generation, int paragraph, int count)
+        {
+            if (generation != _scanGeneration || task.IsCanceled)
+                return;
+            if (task.IsFaulted)
+            {
+                Exception ex = task.Exception.GetBaseException();
+                if (ex is OperationCanceledException) return;
+                _nextParagraph = paragraph;
+                FailScan(ex.Message);
+                return;
+            }
+
+            _controller.AddIssues(task.Result);
+            foreach (WordSpellIssueContext context in task.Result)
+            {
+                _allViewModels.Add(new SpellIssueViewModel(context));
+            }
+            _nextParagraph += count;
+            barScanProgress.Value = _nextParagraph - 1;
+            if (_nextParagraph <= _paragraphCount)
+            {
+                lblFooterStatus.Text = $"Đang quét đoạn {_nextParagraph}/{_paragraphCount}...";
+                _scanTimer.Start();
+                return;
+            }
+
+            barScanProgress.Visibility = Visibility.Collapsed;
+            btnCancelScan.Visibility = Visibility.Collapsed;
+            UpdateCountersAndList();
+        }
+
         private void UpdateCountersAndList()
         {
             int spellingCount = 0;
@@ -224,10 +385,10 @@ namespace MelleRix.UI.SpellCheck
                     case SpellCheckIssueType.Abbreviation:
                         abbrCount++;
                         break;
-                    case SpellCheckIssueType.StyleVariant:
-                    // Punctuation issues are counted and filtered together with style variants
+                    case SpellCheckIssueType.Variant:
+                    // Repetition issues are counted and filtered together with style variants
                     // under the "Từ ngữ" label.
-                    case SpellCheckIssueType.Punctuation:
+                    case SpellCheckIssueType.Repetition:
                         variantCount++;
                         break;
                 }
@@ -260,7 +421,7 @@ namespace MelleRix.UI.SpellCheck
                 if (radFilterSpelling.IsChecked == true && (vm.Issue.Type != SpellCheckIssueType.Spelling || vm.IsForeignTermNote)) continue;
                 if (radFilterCap.IsChecked == true && vm.Issue.Type != SpellCheckIssueType.Capitalization) continue;
                 if (radFilterAbbr.IsChecked == true && vm.Issue.Type != SpellCheckIssueType.Abbreviation) continue;
-                if (radFilterVariant.IsChecked == true && vm.Issue.Type != SpellCheckIssueType.StyleVariant && vm.Issue.Type != SpellCheckIssueType.Punctuation) continue;
+                if (radFilterVariant.IsChecked == true && vm.Issue.Type != SpellCheckIssueType.Variant && vm.Issue.Type != SpellCheckIssueType.Repetition) continue;
 
                 filtered.Add(vm);
             }
@@ -282,6 +443,146 @@ namespace MelleRix.UI.SpellCheck
             }
         }
 
+
+        private void LstIssues_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!(lstIssues.SelectedItem is SpellIssueViewModel vm)) return;
+
+            SpellCheckIssue issue = vm.Issue;
+            lblIssueTypeBadge.Text = IssueTypeLabel(vm);
+            txtOriginalWord.Text = issue.Original;
+            txtIssueDescription.Text = issue.Description ?? "";
+            txtIssueSource.Text = issue.Source ?? "";
+            txtIssueSource.Visibility = string.IsNullOrEmpty(issue.Source) ? Visibility.Collapsed : Visibility.Visible;
+
+            string examples = issue.Examples == null ? "" : string.Join("\n", issue.Examples);
+            ShowGuide(boxWhenToUse, txtWhenToUse, issue.WhenToUse);
+            ShowGuide(boxWhenNotToUse, txtWhenNotToUse, issue.WhenNotToUse);
+            ShowGuide(boxUsageGuide, txtUsageGuide, issue.UsageGuide);
+            ShowGuide(boxExamples, txtExamples, examples);
+            pnlUsageGuide.Visibility = issue.HasUsageGuide || examples.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+
+            lstSuggestions.ItemsSource = issue.Suggestions == null
+                ? new List<string>()
+                : issue.Suggestions.Select(x => x.Text).ToList();
+            txtCustomReplacement.Text = issue.FirstSuggestion;
+
+            _controller.HighlightIssue(_doc, vm.Context);
+        }
+
+        private static void ShowGuide(System.Windows.Controls.Border box, TextBlock text, string value)
+        {
+            text.Text = value ?? "";
+            box.Visibility = string.IsNullOrEmpty(value) ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        private static string IssueTypeLabel(SpellIssueViewModel vm)
+        {
+            if (vm.IsForeignTermNote) return "Thuật ngữ nước ngoài (tham khảo)";
+            switch (vm.Issue.Type)
+            {
+                case SpellCheckIssueType.Spelling: return "Chính tả";
+                case SpellCheckIssueType.Capitalization: return "Viết hoa";
+                case SpellCheckIssueType.Abbreviation: return "Viết tắt";
+                case SpellCheckIssueType.Consistency: return "Nhất quán";
+                default: return "Từ ngữ";
+            }
+        }
+
+        /// <summary>
+        /// Replaces the selected issue with the text in the replacement box, after the user has
+        /// confirmed the preview.
+        /// </summary>
+        private void BtnReplace_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(lstIssues.SelectedItem is SpellIssueViewModel vm)) return;
+
+            string replacement = (txtCustomReplacement.Text ?? "").Trim();
+            if (replacement.Length == 0)
+            {
+                lblFooterStatus.Text = "Hãy chọn một gợi ý hoặc nhập từ thay thế.";
+                return;
+            }
+
+            string before, after;
+            if (!_controller.TryGetReplacementPreview(_doc, vm.Context, replacement, false, out before, out after))
+            {
+                lblFooterStatus.Text = "Đoạn văn đã thay đổi sau lần quét. Hãy quét lại.";
+                return;
+            }
+
+            var item = new ReplacementPreviewItem
+            {
+                Paragraph = vm.Context.ParagraphIndex,
+                Original = vm.Issue.Original,
+                Replacement = replacement,
+                Before = before,
+                After = after
+            };
+            var preview = new ReplacementPreviewWindow(new List<ReplacementPreviewItem> { item }, 0, false) { Owner = this };
+            if (preview.ShowDialog() != true) return;
+
+            int curIdx = lstIssues.SelectedIndex;
+            if (!_controller.ReplaceIssue(_doc, vm.Context, replacement))
+            {
+                lblFooterStatus.Text = "Chưa thay được từ này. Hãy quét lại rồi thử lần nữa.";
+                return;
+            }
+            _allViewModels.Remove(vm);
+            UpdateCountersAndList();
+            if (lstIssues.Items.Count > 0)
+            {
+                lstIssues.SelectedIndex = Math.Min(curIdx, lstIssues.Items.Count - 1);
+            }
+            lblFooterStatus.Text = $"Đã thay '{item.Original}' bằng '{replacement}'.";
+        }
+
+        /// <summary>
+        /// Replaces every issue in the list, filtered out or not, with its own first suggestion.
+        /// Issues without a usable suggestion and overlapping ones are left as they are.
+        /// </summary>
+        private void BtnReplaceAll_Click(object sender, RoutedEventArgs e)
+        {
+            int skipped;
+            List<SpellReplacement> plan = _controller.BuildReplacementPlan(out skipped);
+            if (plan.Count == 0)
+            {
+                lblFooterStatus.Text = "Không có lỗi nào có gợi ý để thay tự động.";
+                return;
+            }
+
+            var items = new List<ReplacementPreviewItem>();
+            foreach (SpellReplacement replacement in plan)
+            {
+                string before, after;
+                if (!_controller.TryGetReplacementPreview(_doc, replacement.Context, replacement.Replacement, false, out before, out after))
+                {
+                    lblFooterStatus.Text = "Tài liệu đã thay đổi sau lần quét. Hãy quét lại.";
+                    return;
+                }
+                items.Add(new ReplacementPreviewItem
+                {
+                    Paragraph = replacement.Context.ParagraphIndex,
+                    Original = replacement.Original,
+                    Replacement = replacement.Replacement,
+                    Before = before,
+                    After = after
+                });
+            }
+
+            var preview = new ReplacementPreviewWindow(items, skipped, true) { Owner = this };
+            if (preview.ShowDialog() != true) return;
+
+            int count = _controller.ReplaceAllIssues(_doc, plan);
+            if (count == 0)
+            {
+                lblFooterStatus.Text = "Chưa thay được. Tài liệu đã thay đổi sau lần quét; hãy quét lại.";
+                return;
+            }
+            _allViewModels.RemoveAll(x => !_controller.ActiveIssues.Contains(x.Context));
+            UpdateCountersAndList();
+            lblFooterStatus.Text = $"Đã sửa {count} lỗi, giữ nguyên {skipped} lỗi. Có thể hoàn tác bằng Ctrl+Z trong Word.";
+        }
 
         private void BtnIgnore_Click(object sender, RoutedEventArgs e)
         {

@@ -33,8 +33,8 @@ namespace MelleRix.UI.TaskPane
     /// </summary>
     public class TaskPaneViewModel : ViewModelBase
     {
-        private RulePackType _selectedRulePack = RulePackType.Decree30_2020;
-        private PrintLayoutMode _selectedPrintLayout = PrintLayoutMode.PrintSingleSided;
+        private RulePackType _selectedRulePack = RulePackType.ND30_2020;
+        private PrintLayoutMode _selectedPrintLayout = PrintLayoutMode.SingleSided;
         private bool _isProcessing;
         private string _statusMessage = "Sẵn sàng chuẩn hóa văn bản.";
         private int _progressValue;
@@ -213,44 +213,44 @@ namespace MelleRix.UI.TaskPane
             {
                 new RulePackOption 
                 { 
-                    Type = RulePackType.Decree30_2020, 
+                    Type = RulePackType.ND30_2020, 
                     Title = "Nghị định 30/2020/NĐ-CP (Hành chính)", 
                     Subtitle = "Font Times New Roman 14pt, giãn dòng 1.15, lề 20-20-30-15mm" 
                 },
                 new RulePackOption 
                 { 
-                    Type = RulePackType.PartyHD05_VPTW, 
+                    Type = RulePackType.HD05_VPTW, 
                     Title = "Hướng dẫn 05-HD/VPTW (Đảng bộ)", 
                     Subtitle = "Font 14pt, giãn dòng Exactly 20pt, trích yếu 5 gạch" 
                 },
                 new RulePackOption
                 {
-                    Type = RulePackType.ArmyTT68_2023_BQP,
+                    Type = RulePackType.TT68_2023_BQP,
                     Title = "Thông tư 68/2023/TT-BQP (Quân đội)",
                     Subtitle = "Chuẩn Bộ Quốc phòng, Cấp bậc quân hàm, Độ khẩn/mật"
                 },
                 new RulePackOption
                 {
-                    Type = RulePackType.TnclHD29_TWDTN_VP,
+                    Type = RulePackType.HD29_TWDTN,
                     Title = "Hướng dẫn 29-HD/TWĐTN-VP (Đoàn TNCS Hồ Chí Minh)",
                     Subtitle = "Tiêu đề ĐOÀN TNCS HỒ CHÍ MINH, dấu ***, tên loại 16pt, lề 20-20-30-20mm"
                 },
                 new RulePackOption
                 {
-                    Type = RulePackType.PoliceTT26_2019_BCA,
+                    Type = RulePackType.CAND_TT26_BCA,
                     Title = "Thông tư 26/2019/TT-BCA (Công an nhân dân - CAND)",
                     Subtitle = "Trình bày theo NĐ 30, Quyết định theo Mẫu 01/02, cấp bậc hàm trước họ tên người ký"
                 },
                 new RulePackOption
                 {
-                    Type = RulePackType.VnclQD933_2016_TLD,
+                    Type = RulePackType.CONGDOAN_QD933_TLD,
                     Title = "Quyết định 933/QĐ-TLĐ (Công đoàn Việt Nam)",
                     Subtitle = "Có Quốc hiệu, tên công đoàn cấp trên và công đoàn ban hành, căn cứ chữ đứng, TM. Ban Chấp hành"
                 }
             };
             // Setting this here fires no change callback, because the value already equals the
             // field's starting value and the callbacks are not yet assigned.
-            SelectedRulePack = RulePackType.Decree30_2020;
+            SelectedRulePack = RulePackType.ND30_2020;
         }
 
         private void InitPrintLayoutOptions()
@@ -259,20 +259,20 @@ namespace MelleRix.UI.TaskPane
             {
                 new PrintLayoutOption 
                 { 
-                    Type = PrintLayoutMode.PrintSingleSided, 
+                    Type = PrintLayoutMode.SingleSided, 
                     Title = "Gửi file (1 mặt - Lề đơn)", 
                     Subtitle = "Lề cố định mọi trang (Trái 30, Phải 15/20mm). Chuẩn gửi mạng, xem trên máy." 
                 },
                 new PrintLayoutOption 
                 { 
-                    Type = PrintLayoutMode.PrintDoubleSided, 
+                    Type = PrintLayoutMode.TwoSidedMirror, 
                     Title = "In 2 mặt (Đối xứng)", 
                     Subtitle = "Mirror Margins: Lề gáy so le mặt trước - mặt sau theo HĐ 05/TT 68/NĐ 30." 
                 }
             };
             // This has the same effect as the rule pack case: the value is unchanged, so no print
             // layout callback fires.
-            SelectedPrintLayout = PrintLayoutMode.PrintSingleSided;
+            SelectedPrintLayout = PrintLayoutMode.SingleSided;
         }
 
         private void InitCommands()
@@ -404,7 +404,7 @@ namespace MelleRix.UI.TaskPane
 
         /// <summary>
         /// A null state always means trial and not licensed; a result counts as licensed only if it
-        /// succeeded and is Valid, GracePeriod or OfflineGrace.
+        /// succeeded and is Active, GracePeriod or OfflineActive.
         /// </summary>
         public void ApplyLicenseStatus(MelleRix.License.Models.LicenseCheckResult state)
         {
@@ -416,9 +416,9 @@ namespace MelleRix.UI.TaskPane
             }
 
             IsLicenseValid = state.IsSuccess && (
-                state.Status == MelleRix.License.Models.LicenseStatus.Valid ||
+                state.Status == MelleRix.License.Models.LicenseStatus.Active ||
                 state.Status == MelleRix.License.Models.LicenseStatus.GracePeriod ||
-                state.Status == MelleRix.License.Models.LicenseStatus.OfflineGrace);
+                state.Status == MelleRix.License.Models.LicenseStatus.OfflineActive);
 
             if (!IsLicenseValid)
             {
@@ -426,7 +426,7 @@ namespace MelleRix.UI.TaskPane
             }
             else
             {
-                if (state.Status == MelleRix.License.Models.LicenseStatus.OfflineGrace)
+                if (state.Status == MelleRix.License.Models.LicenseStatus.GracePeriod)
                 {
                     LicenseStatusBadge = $"Bản quyền Pro (ngoại tuyến, còn {state.DaysLeft} ngày)";
                 }

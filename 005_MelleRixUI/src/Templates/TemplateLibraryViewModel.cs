@@ -280,6 +280,9 @@ namespace MelleRix.UI.Templates
                 OnPropertyChanged(nameof(SearchText));
                 
                 IsSearching = false;
+                IsDetailView = true;
+                HeaderTitle = _selectedCategory.Name;
+                HeaderSubtitle = $"{_selectedCategory.BadgeText} ({_selectedCategory.Description})";
                 RefreshGroupSections();
                 return;
             }

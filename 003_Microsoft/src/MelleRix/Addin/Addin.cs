@@ -17,12 +17,8 @@ using Extensibility;
 using Microsoft.Office.Interop.Word;
 using Microsoft.Office.Core;
 using MelleRix.WordEngine;
-using MelleRix.WordEngine.Formatting;
-using MelleRix.WordEngine.Numbering;
-using MelleRix.WordEngine.Tables;
 using MelleRix.Core.Models;
 using MelleRix.Core.Enums;
-using MelleRix.Core.Calculations;
 using MelleRix.Core.Serialization;
 using MelleRix.License;
 using MelleRix.UI.Common;
@@ -107,10 +103,10 @@ namespace MelleRix.Addin
 
         /// <summary>
         /// The current rule pack and its regulation dropdown index are always written together.
-        /// Chung is 0, QuanDoi is 1 and Dang is 2: GetRegulationIndexFromRulePack maps one way and
-        /// Ribbon_SelectRegulation maps the other.
+        /// ND30_2020 is 0, TT68_2023_BQP is 1 and HD05_VPTW is 2: GetRegulationIndexFromRulePack
+        /// maps one way and Ribbon_SelectRegulation maps the other.
         /// </summary>
-        private RulePackType _selectedRulePack = RulePackType.Chung;
+        private RulePackType _selectedRulePack = RulePackType.ND30_2020;
         private int _selectedRegulationIndex = 0;
 
         /// <summary>
@@ -120,10 +116,10 @@ namespace MelleRix.Addin
         private int _selectedOrgLevelIndex = 0;
         private int _selectedDocTypeIndex = 0;
         /// <summary>
-        /// Print layout and its dropdown index move as a pair: Hai_Cot is index 1 and every other
-        /// mode is index 0.
+        /// Print layout and its dropdown index move as a pair: TwoSidedMirror is index 1 and every
+        /// other mode is index 0.
         /// </summary>
-        private PrintLayoutMode _selectedPrintLayout = PrintLayoutMode.Hanh_Chinh_Dang;
+        private PrintLayoutMode _selectedPrintLayout = PrintLayoutMode.SingleSided;
         private int _selectedPrintLayoutIndex = 0;
 
         /// <summary>
@@ -179,17 +175,17 @@ namespace MelleRix.Addin
         }
 
         /// <summary>
-        /// Maps a rule pack to its regulation dropdown position, and every pack other than QuanDoi
-        /// and Dang falls to 0. Ribbon_SelectRegulation holds the reverse mapping, so the two must
-        /// change together.
+        /// Maps a rule pack to its regulation dropdown position, and every pack other than
+        /// TT68_2023_BQP and HD05_VPTW falls to 0. Ribbon_SelectRegulation holds the reverse
+        /// mapping, so the two must change together.
         /// </summary>
         private int GetRegulationIndexFromRulePack(RulePackType rulePack)
         {
             switch (rulePack)
             {
-                case RulePackType.QuanDoi: return 1;
-                case RulePackType.Dang: return 2;
-                default: return 0; // Chung (Admin)
+                case RulePackType.TT68_2023_BQP: return 1;
+                case RulePackType.HD05_VPTW: return 2;
+                default: return 0; // ND30_2020 (Admin)
             }
         }
 
@@ -382,7 +378,7 @@ namespace MelleRix.Addin
         /// dialog closes; under the default mode, closing the last window would shut the
         /// application down.
         /// </summary>
-        private static void EnsureWpfApplication()
+        internal static void EnsureWpfApplication()
         {
             if (System.Windows.Application.Current == null)
             {
@@ -418,12 +414,15 @@ namespace MelleRix.Addin
                     _taskPaneControl = _taskPane.ContentControl as TaskPaneControl;
                     if (_taskPaneControl != null)
                     {
-                        // The control receives the Word object and the two dialog methods, so its
-                        // buttons open the same dialogs as the ribbon.
+                        // The control receives the Word object and the dialog methods, so its
+                        // buttons open the same dialogs as the ribbon, plus the spell check and
+                        // the template library, which only the pane offers.
                         _taskPaneControl.Initialize(
                             _wordApp,
                             ShowPersonalizationDialog,
-                            ShowLicenseDialog
+                            ShowLicenseDialog,
+                            ShowSpellCheckDialog,
+                            ShowTemplateLibraryDialog
                         );
 
                         if (_taskPaneControl.ViewModel != null)
@@ -462,19 +461,22 @@ namespace MelleRix.Addin
                             };
 
                             _taskPaneControl.ViewModel.SelectedPrintLayout = _selectedPrintLayout;
-                            // Copies the task pane's layout choice into the field pair: Hai_Cot
-                            // gives index 1 and any other mode gives index 0. It then refreshes
-                            // the ribbon's layout dropdown.
+                            // Copies the task pane's layout choice into the field pair:
+                            // TwoSidedMirror gives index 1 and any other mode gives index 0. It
+                            // then refreshes the ribbon's layout dropdown.
                             _taskPaneControl.ViewModel.OnPrintLayoutChangedAction = (mode) =>
                             {
                                 _selectedPrintLayout = mode;
-                                _selectedPrintLayoutIndex = (mode == PrintLayoutMode.Hai_Cot) ? 1 : 0;
+                                _selectedPrintLayoutIndex = (mode == PrintLayoutMode.TwoSidedMirror) ? 1 : 0;
                                 if (_ribbon != null)
                                 {
                                     try { _ribbon.InvalidateControl("ddPrintLayout"); }
                                     catch { }
                                 }
                             };
+
+                            // The pane's standardize, insert and first-run buttons.
+                            WireTaskPaneActions(_taskPaneControl.ViewModel);
                         }
                     }
                 }
@@ -709,8 +711,7 @@ namespace MelleRix.Addin
                 // skipped.
                 if (!SuppressDialogs)
                 {
-                    EnsureWpfApplication();
-                    MelleRix.UI.Common.RegulationDetectDialog.ShowDetectResult(detected, detectedAgency, detectedNumber, GetWordHwnd());
+                    ShowDetectResultDialog(detected, detectedAgency, detectedNumber);
                 }
             }
             catch (Exception ex)
@@ -769,18 +770,18 @@ namespace MelleRix.Addin
         }
 
         /// <summary>
-        /// Ribbon choice of regulation: indexes 0, 1 and 2 map to Chung, QuanDoi and Dang, and any
-        /// other index falls back to Chung.
+        /// Ribbon choice of regulation: indexes 0, 1 and 2 map to ND30_2020, TT68_2023_BQP and
+        /// HD05_VPTW, and any other index falls back to ND30_2020.
         /// </summary>
         public void Ribbon_SelectRegulation(IRibbonControl control, string selectedId, int selectedIndex)
         {
             _selectedRegulationIndex = selectedIndex;
             switch (selectedIndex)
             {
-                case 0: _selectedRulePack = RulePackType.Chung; break;
-                case 1: _selectedRulePack = RulePackType.QuanDoi; break;
-                case 2: _selectedRulePack = RulePackType.Dang; break;
-                default: _selectedRulePack = RulePackType.Chung; break;
+                case 0: _selectedRulePack = RulePackType.ND30_2020; break;
+                case 1: _selectedRulePack = RulePackType.TT68_2023_BQP; break;
+                case 2: _selectedRulePack = RulePackType.HD05_VPTW; break;
+                default: _selectedRulePack = RulePackType.ND30_2020; break;
             }
 
             // Loud persistence & manual override enforcement
@@ -845,14 +846,14 @@ namespace MelleRix.Addin
         }
 
         /// <summary>
-        /// Index 1 selects Hai_Cot and every other index selects Hanh_Chinh_Dang. This is the
+        /// Index 1 selects TwoSidedMirror and every other index selects SingleSided. This is the
         /// reverse of the task pane mapping in EnsureTaskPane, and the task pane is then told the
         /// new layout.
         /// </summary>
         public void Ribbon_SelectPrintLayout(IRibbonControl control, string selectedId, int selectedIndex)
         {
             _selectedPrintLayoutIndex = selectedIndex;
-            _selectedPrintLayout = (selectedIndex == 1) ? PrintLayoutMode.Hai_Cot : PrintLayoutMode.Hanh_Chinh_Dang;
+            _selectedPrintLayout = (selectedIndex == 1) ? PrintLayoutMode.TwoSidedMirror : PrintLayoutMode.SingleSided;
 
             if (_taskPaneControl != null && _taskPaneControl.ViewModel != null)
             {
@@ -897,33 +898,12 @@ namespace MelleRix.Addin
             {
                 EnsureWpfApplication();
                 PageMarginDialog dialog = new PageMarginDialog(_selectedRulePack, _selectedPrintLayout);
-                dialog.OnApplyMargins = (top, bottom, left, right, header, footer, diffOdd, diffP1, markGutter) =>
+                dialog.OnApplyMargins = (top, bottom, left, right, header, footer, landscape, currentSectionOnly, mirror) =>
                 {
-                    // The dialog gives centimetres and Word wants points, so each value is
-                    // multiplied by 72/2.54 in decimal before narrowing to float. For example, 2
-                    // cm gives 2 × 72 / 2.54 ≈ 56.69 pt, and 3 cm gives ≈ 85.04 pt.
-                    doc.PageSetup.TopMargin = System.Convert.ToSingle(System.Convert.ToDecimal(top) * 72.0m / 2.54m);
-                    doc.PageSetup.BottomMargin = System.Convert.ToSingle(System.Convert.ToDecimal(bottom) * 72.0m / 2.54m);
-                    doc.PageSetup.LeftMargin = System.Convert.ToSingle(System.Convert.ToDecimal(left) * 72.0m / 2.54m);
-                    doc.PageSetup.RightMargin = System.Convert.ToSingle(System.Convert.ToDecimal(right) * 72.0m / 2.54m);
-                    doc.PageSetup.HeaderDistance = System.Convert.ToSingle(System.Convert.ToDecimal(header) * 72.0m / 2.54m);
-                    doc.PageSetup.FooterDistance = System.Convert.ToSingle(System.Convert.ToDecimal(footer) * 72.0m / 2.54m);
-                    // Word's boolean page-setup properties take -1 for true and 0 for false, hence
-                    // the mapping from the dialog flags.
-                    doc.PageSetup.DifferentFirstPageHeaderFooter = diffP1 ? -1 : 0;
-                    doc.PageSetup.OddAndEvenPagesHeaderFooter = diffOdd ? -1 : 0;
-
-                    // A gutter is added only when asked for. A failure to set it is ignored, so
-                    // the margins above stay in place and success is still reported.
-                    if (markGutter)
-                    {
-                        try
-                        {
-                            doc.PageSetup.Gutter = 14.173f; // 0.5 cm
-                            doc.PageSetup.GutterPos = WdGutterStyle.wdGutterPosLeft;
-                        }
-                        catch { }
-                    }
+                    // The dialog gives millimetres, then landscape, current section only and
+                    // mirror margins; ApplyCustomPageMargins takes them as they are (A4, in one
+                    // undo step).
+                    WordToolEngine.ApplyCustomPageMargins(doc, top, bottom, left, right, header, footer, landscape, currentSectionOnly, mirror);
                     ShowModernSuccess("Căn lề trang văn bản theo quy chuẩn mới thành công!");
                 };
                 // The dialog is owned by the process's main window when one exists, which keeps it
@@ -956,55 +936,31 @@ namespace MelleRix.Addin
             {
                 EnsureWpfApplication();
                 PageNumberDialog dialog = new PageNumberDialog();
-                dialog.OnApplyPageNumbering = (align, startVal, skipFirst, addYear) =>
+                dialog.OnApplyPageNumbering = (request) =>
                 {
-                    // Adds a document variable whose text names a five-year span. The current year
-                    // is rounded down to its decade, and when its last digit is 0, 1 or 2 the
-                    // start moves back one more decade. So a year ending in 7 starts at its own
-                    // decade, a year ending in 1 starts ten years earlier, and the span ends four
-                    // years after the start.
-                    if (addYear)
-                    {
-                        int currentYear = System.DateTime.Now.Year;
-                        int yearStart = (currentYear / 10) * 10;
-                        if (currentYear % 10 < 3)
-                        {
-                            yearStart -= 10;
-                        }
-                        doc.Variables.Add("Quy_Chuan_Text", $"QUY CHUẨN QUỐC GIA {yearStart} - {yearStart + 4}-S2");
-                    }
-
-                    MelleRix.Core.Numbering.PageNumberSettings settings = new MelleRix.Core.Numbering.PageNumberSettings();
-                    // Dialog positions 0 to 5 map to the alignment values. Any other value leaves
-                    // the default alignment of the settings object.
-                    switch (align)
-                    {
-                        case 0: settings.Alignment = MelleRix.Core.Numbering.PageNumberAlignment.Left; break;
-                        case 1: settings.Alignment = MelleRix.Core.Numbering.PageNumberAlignment.Right; break;
-                        case 2: settings.Alignment = MelleRix.Core.Numbering.PageNumberAlignment.Center; break;
-                        case 3: settings.Alignment = MelleRix.Core.Numbering.PageNumberAlignment.Shifting; break;
-                        case 4: settings.Alignment = MelleRix.Core.Numbering.PageNumberAlignment.None; break;
-                        case 5: settings.Alignment = MelleRix.Core.Numbering.PageNumberAlignment.ReversedZigzag; break;
-                    }
-                    settings.DoNotNumberFirstPage = skipFirst;
-                    settings.AddBienSoiding = addYear;
-
                     // Existing numbers are removed first, so a second run replaces them instead of
                     // adding to them.
-                    _engine.PageNumberer.RemoveAllPageNumbers(doc);
+                    WordToolEngine.RemoveAllPageNumbers(doc);
                     // A starting number is written, to the first section only, when it is greater
-                    // than 1. Otherwise the document's current starting setting stays as it is.
-                    if (doc.Sections.Count > 0 && startVal > 1)
+                    // than 1: Word keeps it in the PageNumbers of the section's primary header or
+                    // footer, whichever carries the number. ApplyPageNumbering then sets the
+                    // position, style and restart of every section from the request.
+                    if (doc.Sections.Count > 0 && request.StartNumber > 1)
                     {
-                        doc.Sections[1].Range.PageSetup.PageNumbering.StartingNumber = startVal;
+                        Section first = doc.Sections[1];
+                        HeaderFooter numbered = request.Position == PageNumberPosition.TopCenter
+                            ? first.Headers[WdHeaderFooterIndex.wdHeaderFooterPrimary]
+                            : first.Footers[WdHeaderFooterIndex.wdHeaderFooterPrimary];
+                        numbered.PageNumbers.RestartNumberingAtSection = true;
+                        numbered.PageNumbers.StartingNumber = request.StartNumber;
                     }
-                    _engine.PageNumberer.ApplyPageNumbers(doc, settings);
+                    WordToolEngine.ApplyPageNumbering(doc, request);
                     ShowModernSuccess("Đánh số trang văn bản thành công!");
                 };
                 // Removes the numbers without applying new ones.
                 dialog.OnRemovePageNumbers = () =>
                 {
-                    _engine.PageNumberer.RemoveAllPageNumbers(doc);
+                    WordToolEngine.RemoveAllPageNumbers(doc);
                     ShowModernSuccess("Đã xóa bỏ số trang!");
                 };
                 System.IntPtr parentHandle = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
@@ -1484,7 +1440,7 @@ namespace MelleRix.Addin
         private bool EnsureLicenseActive()
         {
             string? error = string.Empty;
-            if (_licenseManager != null && _licenseManager.IsLicenseActive(ref error))
+            if (_licenseManager != null && _licenseManager.IsLicenseActive(out error))
             {
                 return true;
             }
@@ -1494,7 +1450,7 @@ namespace MelleRix.Addin
                 ShowModernWarning("Vui lòng kích hoạt bản quyền V-Format để sử dụng tính năng này!", "V-Format 2.0.4 - Yêu Cầu Bản Quyền");
                 ShowLicenseDialog();
             }
-            return _licenseManager != null && _licenseManager.IsLicenseActive(ref error);
+            return _licenseManager != null && _licenseManager.IsLicenseActive(out error);
         }
 
         /// <summary>

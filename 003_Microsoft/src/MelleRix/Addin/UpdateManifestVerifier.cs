@@ -15,14 +15,6 @@ using System.Text.RegularExpressions;
 
 namespace MelleRix.Addin
 {
-    internal sealed class UpdateManifest
-    {
-        public Version Version { get; set; }
-        public string VersionText { get; set; }
-        public string UpdateUrl { get; set; }
-        public string Sha256 { get; set; }
-    }
-
     internal static class UpdateManifestVerifier
     {
         private const string PublicKeyXml = "<RSAKeyValue><Modulus>uVOdgqa2R6F9uISawTrZnQMBULMZB8Oi3Fx3DaPXTf5DORvfAVqCjquRaHzY6e9uwR3LU+Dc7GWYiwqSF8mV4iAY8p2StFADujkjPjHDKGa/ywQ91Dhrg5Hkk9E1fYmLxuUnmf4q47m1qbP09xg/EOOCDEEMSuQBArliY2Oxuhi5GaMNGkcH+O45v4sq6OcKst7CRQ4CZbP/yU69vlv8FegwD8iS35BSEReD9OG6t7oblXUscuOhapPf3Y9iXYz71zEGOKmti+MAEZJFlXz2XkMao56ZdpyjbnDwr/Bzo2h/hSOw/K/qWbmgdciAM2e4mP3E2rwf0ROGvTRpiay9dQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
