@@ -1542,11 +1542,13 @@ namespace MelleRix.WordEngine.Builders
             try
             {
                 // Colour, highlight and strike-through carried over from pasted text are cleared
-                // first.
+                // first. So is all caps: the cell rewrites below would spread it from the first
+                // line to the motto and separators; ApplyAgencyAllCaps puts it back on the agency.
                 tbl.Range.Font.ColorIndex = WdColorIndex.wdAuto;
                 tbl.Range.HighlightColorIndex = WdColorIndex.wdAuto;
                 tbl.Range.Font.StrikeThrough = 0;
                 tbl.Range.Font.DoubleStrikeThrough = 0;
+                tbl.Range.Font.AllCaps = 0;
             }
             catch { }
 
@@ -2167,8 +2169,9 @@ namespace MelleRix.WordEngine.Builders
                         else if (i == sepParaIdx || IsSeparatorLine(ptTextNew))
                         {
                             // Every separator line is replaced by a solid separator at 10 pt bold,
-                            // so all headers show the same mark.
-                            p.Range.Text = UnderlineFormatter.CreateSolidSeparator(7) + "\r";
+                            // so all headers show the same mark; one already solid is kept, since
+                            // rewriting the cell's last paragraph would add an empty one.
+                            if (ptTextNew != UnderlineFormatter.CreateSolidSeparator(7)) p.Range.Text = UnderlineFormatter.CreateSolidSeparator(7) + "\r";
                             p.Range.Font.Size = 10f;
                             p.Range.Font.Bold = -1;
                             p.Range.Font.Italic = 0;

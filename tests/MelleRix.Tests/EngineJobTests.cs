@@ -1,0 +1,292 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using MelleRix.Core.Enums;
+using MelleRix.Core.Models;
+using MelleRix.Core.Personalization;
+using MelleRix.Core.Rules;
+using MelleRix.Core.SpellCheck;
+using MelleRix.Core.SpellCheck.Models;
+using MelleRix.WordEngine;
+using MelleRix.WordEngine.SpellCheck;
+using MelleRix.WordHost;
+using Microsoft.Office.Interop.Word;
+using Xunit;
+
+namespace MelleRix.Tests
+{
+    /// <summary>
+    /// The engine's jobs on documents built in the stand-in Word, called as the add-in calls them
+    /// once its licence check has passed (the ribbon and task-pane callbacks and their dialogs).
+    /// </summary>
+    public class EngineJobTests
+    {
+        private const WdHeaderFooterIndex Primary = WdHeaderFooterIndex.wdHeaderFooterPrimary;
+
+        public EngineJobTests() { TestHome.Ensure(); }
+
+        private static FormattingResult Standardize(WordFormatEngine engine, Document doc, RulePackType pack, StandardizeOptions options = null) =>
+            engine.StandardizeDocument(doc, pack, PrintLayoutMode.SingleSided, false, options ?? StandardizeOptions.All);
+
+        private static ProfileModel Rules(RulePackType pack)
+        {
+            var rules = new RuleEngine();
+            rules.SetActiveProfile(pack);
+            return rules.ActiveProfile;
+        }
+
+        private static string Text(Range range) => range.Text.TrimEnd('\r', '\a');
+
+        [Theory]
+        [InlineData(RulePackType.ND30_2020, "UBND TỈNH BẮC NINH", "SỞ TÀI CHÍNH", "Số: 12/QĐ-STC")]
+        [InlineData(RulePackType.HD05_VPTW, "ĐẢNG BỘ TỈNH BẮC NINH", "TỈNH ỦY", "Số 15-QĐ/TU")]
+        [InlineData(RulePackType.TT68_2023_BQP, "BỘ QUỐC PHÒNG", "BỘ CHỈ HUY QUÂN SỰ TỈNH", "Số: 25/QĐ-BCH")]
+        [InlineData(RulePackType.HD29_TWDTN, "", "BCH ĐOÀN TỈNH BẮC NINH", "Số: 10-QĐ/TĐTN")]
+        [InlineData(RulePackType.CAND_TT26_BCA, "BỘ CÔNG AN", "CÔNG AN TỈNH BẮC NINH", "Số: 30/QĐ-CAT")]
+        [InlineData(RulePackType.CONGDOAN_QD933_TLD, "LIÊN ĐOÀN LAO ĐỘNG TỈNH BẮC NINH", "CÔNG ĐOÀN SỞ TÀI CHÍNH", "Số: 05/QĐ-CĐ")]
+        public void StandardizingADecisionAppliesItsRulePackAndASecondRunChangesNothing(RulePackType pack, string upper, string agency, string number)
+        {
+            Document doc = WordDocs.Decision(pack, upper, agency, number);
+            var engine = new WordFormatEngine();
+            Assert.True(Standardize(engine, doc, pack).Success);
+
+            ProfileModel profile = Rules(pack);
+            ComponentStyle bodyStyle = profile.GetComponentStyle(SemanticRole.BodyText);
+            Range body = WordDocs.Find(doc, "Các phòng, ban").Range;
+            Assert.Equal(profile.Typography.FontName, body.Font.Name);
+            Assert.Equal(bodyStyle.SizePt, body.Font.Size);
+            Assert.Equal(bodyStyle.SpacingAfterPt ?? profile.Typography.SpacingAfterPt, body.ParagraphFormat.SpaceAfter);
+            Assert.Equal(WdParagraphAlignment.wdAlignParagraphJustify, body.ParagraphFormat.Alignment);
+            PageSetup page = doc.Sections[1].PageSetup;
+            Assert.Equal(new[] { profile.PageSetup.MarginTopPt, profile.PageSetup.MarginBottomPt, profile.PageSetup.MarginLeftPt, profile.PageSetup.MarginRightPt },
+                new[] { page.TopMargin, page.BottomMargin, page.LeftMargin, page.RightMargin });
+
+            Table header = doc.Tables[1];
+            Assert.Contains(agency, header.Cell(1, 1).Range.Text);
+            Assert.StartsWith(RulePackTraits.UsesOrganizationHeader(pack) ? RulePackTraits.GetOrganizationHeaderText(pack) : "CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM",
+                header.Cell(1, 2).Range.Text);
+            Assert.Equal(number, Text(header.Cell(2, 1).Range));
+            Table signature = doc.Tables[doc.Tables.Count];
+            Assert.StartsWith("Nơi nhận:", signature.Cell(1, 1).Range.Text);
+            Assert.EndsWith("Nguyễn Văn An", Text(signature.Cell(1, 2).Range));
+
+            string once = WordHostPrinter.Print(doc);
+            Assert.True(Standardize(engine, doc, pack).Success);
+            Assert.Equal(once, WordHostPrinter.Print(doc));
+        }
+
+        [Fact]
+        public void StandardizingWithOnlyPageSetupSetsTheMarginsAndLeavesTheFontsAlone()
+        {
+            Document doc = WordDocs.Decision();
+            Assert.True(Standardize(new WordFormatEngine(), doc, RulePackType.ND30_2020, new StandardizeOptions { PageSetup = true }).Success);
+
+            Assert.Equal(Rules(RulePackType.ND30_2020).PageSetup.MarginLeftPt, doc.PageSetup.LeftMargin);
+            Assert.Equal(0, doc.Tables.Count);
+            Assert.All(doc.Paragraphs.Cast<Paragraph>(), p => Assert.Equal("Calibri 11", p.Range.Font.Name + " " + p.Range.Font.Size));
+        }
+
+        [Fact]
+        public void StandardizingASelectionFormatsOnlyTheParagraphsSelected()
+        {
+            Document doc = WordDocs.Decision();
+            Selection selection = doc.Application.Selection;
+            selection.SetRange(WordDocs.Find(doc, "Điều 1.").Range.Start, WordDocs.Find(doc, "Các phòng, ban").Range.End);
+
+            Assert.True(new WordFormatEngine().StandardizeSelection(selection, RulePackType.ND30_2020).Success);
+
+            Range body = WordDocs.Find(doc, "Các phòng, ban").Range;
+            Assert.Equal("Times New Roman 14", body.Font.Name + " " + body.Font.Size);
+            Assert.Equal(-1, WordDocs.Find(doc, "Điều 1.").Range.Characters[1].Font.Bold);
+            Assert.Equal("Calibri", WordDocs.Find(doc, "Điều 2.").Range.Font.Name);
+            Assert.Equal("Calibri", doc.Paragraphs[1].Range.Font.Name);
+        }
+
+        [Fact]
+        public void CleaningSpacingErrorsKeepsTheBlanksLeftForFillingIn()
+        {
+            Document doc = WordDocs.New("Số:     /QĐ-UBND  ngày   tháng   năm", "Trong  năm  qua ,  đơn vị đã ( hoàn thành ) nhiệm vụ .");
+            WordToolEngine.CleanSpacingErrors(doc);
+            Assert.Equal("Số:     /QĐ-UBND ngày   tháng   năm\rTrong năm qua, đơn vị đã (hoàn thành) nhiệm vụ.\r", doc.Content.Text);
+        }
+
+        [Fact]
+        public void ToneMarksMoveToTheNewPlaceAndBack()
+        {
+            const string old = "Hoà bình và thoả thuận, thuỷ lợi, tuỳ ý.\r";
+            Document doc = WordDocs.New(old.TrimEnd('\r'));
+            WordToolEngine.StandardizeToneMarks(doc);
+            Assert.Equal("Hòa bình và thỏa thuận, thủy lợi, tùy ý.\r", doc.Content.Text);
+            WordToolEngine.ConvertToTraditionalToneMarks(doc);
+            Assert.Equal(old, doc.Content.Text);
+        }
+
+        [Fact]
+        public void DeletingBlankPagesLeavesThePagesWithText()
+        {
+            Document doc = WordDocs.New("Trang một.\f", "", "  \f", "Trang ba.", "", "");
+            Assert.Equal(3, doc.ComputeStatistics(WdStatistic.wdStatisticPages));
+
+            Assert.Equal(2, WordToolEngine.DeleteBlankPages(doc));
+            Assert.Equal(2, doc.ComputeStatistics(WdStatistic.wdStatisticPages));
+            Assert.Equal("Trang một.\f\rTrang ba.\r", doc.Content.Text);
+        }
+
+        [Fact]
+        public void PageSetupMakesAnA4PageWithTheRuleMarginsThenTheMarginsTypedInMillimetres()
+        {
+            Document doc = WordDocs.Decision();
+            PageSetup page = doc.Sections[1].PageSetup;
+            page.PaperSize = WdPaperSize.wdPaperLetter;
+
+            WordToolEngine.ApplyPageSetupA4(doc, RulePackType.ND30_2020);
+            LayoutPreset rules = Rules(RulePackType.ND30_2020).PageSetup;
+            Assert.Equal(new[] { 595.3f, 841.9f, rules.MarginTopPt, rules.MarginBottomPt, rules.MarginLeftPt, rules.MarginRightPt },
+                new[] { (float)Math.Round(page.PageWidth, 1), (float)Math.Round(page.PageHeight, 1), page.TopMargin, page.BottomMargin, page.LeftMargin, page.RightMargin });
+
+            // The margin dialog passes millimetres: top, bottom, left, right, header, footer.
+            WordToolEngine.ApplyCustomPageMargins(doc, 25f, 20f, 35f, 15f, 12f, 10f, false, false, false);
+            Assert.Equal(new[] { 70.87f, 56.69f, 99.21f, 42.52f, 34.02f, 28.35f },
+                new[] { page.TopMargin, page.BottomMargin, page.LeftMargin, page.RightMargin, page.HeaderDistance, page.FooterDistance }.Select(v => (float)Math.Round(v, 2)));
+        }
+
+        [Fact]
+        public void ALandscapePageAtTheCursorGetsItsOwnSectionBetweenPortraitOnes()
+        {
+            Document doc = WordDocs.Decision();
+            doc.Application.Selection.SetRange(WordDocs.Find(doc, "Về việc").Range.Start, WordDocs.Find(doc, "Về việc").Range.Start);
+
+            WordToolEngine.InsertLandscapePage(doc.Application);
+
+            Assert.Equal(3, doc.Sections.Count);
+            Assert.Equal("wdOrientPortrait wdOrientLandscape wdOrientPortrait", string.Join(" ", doc.Sections.Cast<Section>().Select(s => s.PageSetup.Orientation)));
+            Assert.True(doc.Sections[2].PageSetup.PageWidth > doc.Sections[2].PageSetup.PageHeight);
+            Assert.Equal(2, doc.Application.Selection.Sections[1].Index);
+            Assert.StartsWith("Về việc", doc.Sections[3].Range.Text);
+        }
+
+        [Fact]
+        public void PageNumbersFromPageTwoAreAppliedRemovedAndAPageBeyondTheEndIsRefused()
+        {
+            Document doc = WordDocs.Pages();
+            WordToolEngine.RemoveAllPageNumbers(doc);
+            WordToolEngine.ApplyPageNumbering(doc, new PageNumberRequest { FromPage = 1, StartNumber = 1, HideFirstPage = true, Position = PageNumberPosition.TopCenter });
+
+            HeaderFooter header = doc.Sections[1].Headers[Primary];
+            Assert.Equal(WdFieldType.wdFieldPage, Assert.Single(header.Range.Fields.Cast<Field>()).Type);
+            Assert.Equal(-1, doc.Sections[1].PageSetup.DifferentFirstPageHeaderFooter);
+            Assert.Equal("", Text(doc.Sections[1].Headers[WdHeaderFooterIndex.wdHeaderFooterFirstPage].Range));
+
+            WordToolEngine.RemoveAllPageNumbers(doc);
+            Assert.Equal(0, header.Range.Fields.Count);
+
+            var refused = Assert.Throws<InvalidOperationException>(() =>
+                WordToolEngine.ApplyPageNumbering(doc, new PageNumberRequest { FromPage = 5, Position = PageNumberPosition.BottomCenter }));
+            Assert.Contains("4 trang", refused.Message);
+            Assert.Equal(0, doc.Sections[1].Footers[Primary].Range.Fields.Count);
+        }
+
+        [Fact]
+        public void TwoPartPageNumbersStartTheBackPartInANewSectionWithItsOwnStyle()
+        {
+            Document doc = WordDocs.Pages();
+            WordToolEngine.RemoveAllPageNumbers(doc);
+            WordToolEngine.ApplyPageNumbering(doc, new PageNumberRequest
+            {
+                TwoPart = true, FrontEndPage = 1, FrontStyle = 1, BackStyle = 0, BackStartNumber = 1, Position = PageNumberPosition.BottomCenter
+            });
+
+            Assert.Equal(2, doc.Sections.Count);
+            Assert.StartsWith("Đoạn 41.", doc.Sections[2].Range.Text);
+            HeaderFooter front = doc.Sections[1].Footers[Primary], back = doc.Sections[2].Footers[Primary];
+            Assert.Equal(WdPageNumberStyle.wdPageNumberStyleLowercaseRoman, front.PageNumbers.NumberStyle);
+            Assert.Equal(WdPageNumberStyle.wdPageNumberStyleArabic, back.PageNumbers.NumberStyle);
+            Assert.True(back.PageNumbers.RestartNumberingAtSection);
+            Assert.Equal(1, back.PageNumbers.StartingNumber);
+            Assert.Equal(new[] { 1, 1 }, new[] { front.Range.Fields.Count, back.Range.Fields.Count });
+        }
+
+        [Fact]
+        public void HeaderTitleSignatureAndUrgencyMarkAreInsertedWhereTheUserPutsTheCursor()
+        {
+            Document doc = WordDocs.New("Nội dung văn bản.");
+            Selection selection = doc.Application.Selection;
+
+            // Ribbon_InsertAdminAgency3: the third built-in administrative agency.
+            AgencyProfile agency = UserPersonalization.CreateDefault().AgenciesAdmin[2];
+            WordToolEngine.InsertCustomHeader(selection, agency.ParentAgency, agency.AgencyName, "Số: .../" + agency.CodePrefix,
+                agency.Location + ", ngày ... tháng ... năm 20...", false, false);
+            Table header = doc.Tables[1];
+            Assert.Equal(new[] { agency.ParentAgency, agency.AgencyName }, header.Cell(1, 1).Range.Paragraphs.Cast<Paragraph>().Select(p => Text(p.Range)));
+            Assert.StartsWith("CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM", header.Cell(1, 2).Range.Text);
+
+            // The selection sits in the header's first cell; the user clicks below the table.
+            selection.SetRange(header.Range.End, header.Range.End);
+            new WordFormatEngine().InsertTitleBlock(doc, selection, RulePackType.ND30_2020, "QUYẾT ĐỊNH", "Về việc ...");
+            Paragraph title = doc.Paragraphs[header.Range.Paragraphs.Count + 1];
+            Assert.Equal("QUYẾT ĐỊNH", Text(title.Range));
+            Assert.Equal(new[] { -1, (int)WdParagraphAlignment.wdAlignParagraphCenter }, new[] { title.Range.Font.Bold, (int)title.Format.Alignment });
+
+            selection.SetRange(doc.Content.End - 1, doc.Content.End - 1);
+            WordToolEngine.InsertCustomSignature(selection, "- Như trên;\n- Lưu: VT.", "KT. CHỦ TỊCH\r\nPHÓ CHỦ TỊCH", "Nguyễn Văn C");
+            Table signature = doc.Tables[2];
+            Assert.Equal("Nơi nhận:\r- Như trên;\r- Lưu: VT.", Text(signature.Cell(1, 1).Range));
+            Assert.StartsWith("KT. CHỦ TỊCH\rPHÓ CHỦ TỊCH", signature.Cell(1, 2).Range.Text);
+            Assert.True(signature.Range.Start > WordDocs.Find(doc, "Nội dung văn bản.").Range.Start);
+
+            selection.SetRange(title.Range.Start, title.Range.Start);
+            WordToolEngine.InsertCalloutBox(doc.Application, "HỎA TỐC", true, 36f, 8.5f);
+            Shape mark = Assert.Single(doc.Shapes.Cast<Shape>());
+            Assert.Equal("HỎA TỐC", Text(mark.TextFrame.TextRange));
+            Assert.Equal(255, mark.Line.ForeColor.RGB);
+            Assert.Equal(header.Range.End, mark.Anchor.Start);
+        }
+
+        [Fact]
+        public void TheAuditReportsAndCommentsOnWrongMarginsAndFonts()
+        {
+            Document doc = WordDocs.Decision();
+            string report = WordToolEngine.AuditDocument(doc, RulePackType.ND30_2020);
+
+            Assert.Contains("Section 1: lề trên/dưới/trái/phải 25", report);
+            Assert.Contains("Đoạn 1: phông chữ chưa khớp cấu hình Times New Roman.", report);
+            string[] comments = doc.Comments.Cast<Comment>().Select(c => c.Range.Text).ToArray();
+            Assert.True(comments.Length > 1);
+            Assert.Contains(comments, c => c.StartsWith("[V-FORMAT] Section 1: lề trên/dưới/trái/phải 25"));
+            Assert.Contains("[V-FORMAT] Đoạn 12: phông chữ chưa khớp cấu hình Times New Roman.", comments);
+        }
+
+        [Fact]
+        public void SpellCheckFindsTheErrorsThenReplacesOneAndAllTheRest()
+        {
+            Document doc = WordDocs.New("Ủy ban nhân dân tỉnh đã ban hành quyêt định số 12.", "Các nghành chức năng và các các đơn vị thực hiện.");
+            var controller = new WordSpellCheckController(doc.Application,
+                new SpellCheckService(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dictionaries")));
+
+            var issues = controller.ScanDocument(doc, SpellCheckProfile.Administrative).ToList();
+            Assert.Equal(new[] { "quyêt", "nghành", "các các" }, issues.Select(i => i.Issue.Original));
+
+            Assert.True(controller.ReplaceIssue(doc, issues[0], issues[0].Issue.FirstSuggestion));
+            Assert.Equal(2, controller.ReplaceAllIssues(doc, controller.BuildReplacementPlan(out int skipped)));
+            Assert.Equal(0, skipped);
+            Assert.Equal("Ủy ban nhân dân tỉnh đã ban hành quyết định số 12.\rCác ngành chức năng và các đơn vị thực hiện.\r", doc.Content.Text);
+        }
+
+        [Fact]
+        public void UndoAfterStandardizingRestoresTheDocument()
+        {
+            Document doc = WordDocs.Decision();
+            string typed = doc.Content.Text;
+            Assert.True(Standardize(new WordFormatEngine(), doc, RulePackType.ND30_2020).Success);
+            Assert.NotEqual(typed, doc.Content.Text);
+
+            object times = Missing.Value;
+            doc.Undo(ref times);
+
+            Assert.Equal(typed, doc.Content.Text);
+            Assert.Equal(0, doc.Tables.Count);
+            Assert.Equal("Calibri", doc.Paragraphs[1].Range.Font.Name);
+        }
+    }
+}
