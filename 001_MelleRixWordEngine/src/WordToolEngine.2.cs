@@ -894,8 +894,13 @@ namespace MelleRix.WordEngine
             }
         }
 
-        private static void CollectLegacyFonts(Range story, System.Collections.Generic.HashSet<string> fonts)
+        /// <summary>
+        /// TCVN3 fonts (".Vn…"); with includeVni, VNI fonts ("VNI-…") too, in the same scan.
+        /// </summary>
+        private static void CollectLegacyFonts(Range story, System.Collections.Generic.HashSet<string> fonts, bool includeVni = false)
         {
+            Func<string, bool> isLegacy = f => f.StartsWith(".Vn", StringComparison.OrdinalIgnoreCase)
+                || (includeVni && f.StartsWith("VNI-", StringComparison.OrdinalIgnoreCase));
             // Quét theo đoạn để tránh quét từng ký tự.
             try
             {
@@ -908,13 +913,13 @@ namespace MelleRix.WordEngine
                     string font = paragraph.Range.Font.Name ?? "";
                     if (font.Length > 0)
                     {
-                        if (font.StartsWith(".Vn", StringComparison.OrdinalIgnoreCase)) fonts.Add(font);
+                        if (isLegacy(font)) fonts.Add(font);
                         continue;
                     }
                     foreach (Range word in paragraph.Range.Words)
                     {
                         string currentFont = word.Font.Name ?? "";
-                        if (currentFont.StartsWith(".Vn", StringComparison.OrdinalIgnoreCase)) fonts.Add(currentFont);
+                        if (isLegacy(currentFont)) fonts.Add(currentFont);
                     }
                 }
             }

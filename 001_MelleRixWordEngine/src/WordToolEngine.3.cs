@@ -59,41 +59,12 @@ namespace MelleRix.WordEngine
                 {
                     for (Range current = story; current != null; current = current.NextStoryRange)
                     {
-                        CollectLegacyFonts(current, fonts);
-                        CollectVniFonts(current, fonts);
+                        CollectLegacyFonts(current, fonts, includeVni: true);
                     }
                 }
             }
             catch { }
             return fonts;
-        }
-
-        /// <summary>
-        /// The VNI counterpart of CollectLegacyFonts, scanned the same way: one font read per
-        /// paragraph, and a word-by-word read only for paragraphs whose font name is empty (mixed
-        /// fonts).
-        /// </summary>
-        private static void CollectVniFonts(Range story, HashSet<string> fonts)
-        {
-            try
-            {
-                foreach (Paragraph paragraph in story.Paragraphs)
-                {
-                    OperationProgress.Step();
-                    string font = paragraph.Range.Font.Name ?? "";
-                    if (font.Length > 0)
-                    {
-                        if (font.StartsWith("VNI-", StringComparison.OrdinalIgnoreCase)) fonts.Add(font);
-                        continue;
-                    }
-                    foreach (Range word in paragraph.Range.Words)
-                    {
-                        string currentFont = word.Font.Name ?? "";
-                        if (currentFont.StartsWith("VNI-", StringComparison.OrdinalIgnoreCase)) fonts.Add(currentFont);
-                    }
-                }
-            }
-            catch { }
         }
     }
 }
