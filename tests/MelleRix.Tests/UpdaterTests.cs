@@ -1,4 +1,6 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -7,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MelleRix.Core.Common;
 using MelleRix.Updater.Services;
+using Microsoft.CSharp;
 using Microsoft.Win32;
 using Xunit;
 
@@ -126,6 +129,27 @@ namespace MelleRix.Tests
             Assert.True(ComRegistrationInfo.TryGetPathFromCodeBase(codeBase, out string path));
             Assert.Equal(dll, path);
             Assert.Throws<ArgumentException>(() => ComRegistrationInfo.ToRegAsmCodeBase(Path.Combine(root, "C#", "MelleRix.Addin.dll")));
+        }
+
+        [Fact]
+        public void TheUpdaterCopyTheAddinStartsLoadsItsServicesFromItsOwnFolder()
+        {
+            string copy = MelleRix.Addin.UpdaterLauncher.PrepareTemporaryCopy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelleRix.Updater.exe"));
+            // A one-line program beside the copy makes the updater's first service call (MainWindow's)
+            // in a process of its own, with the copy's folder as base, as the add-in starts it.
+            string probe = Path.Combine(Path.GetDirectoryName(copy), "probe.exe");
+            CompilerResults compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters(new[] { copy }, probe) { GenerateExecutable = true },
+                "class Probe { static void Main() { System.Console.Write(MelleRix.Updater.Services.UpdateService.ResolveInstallDirectory()); } }");
+            Assert.Empty(compiled.Errors);
+
+            using (Process run = Process.Start(new ProcessStartInfo("mono", "\"" + probe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!)
+            {
+                string output = run.StandardOutput.ReadToEnd(), error = run.StandardError.ReadToEnd();
+                run.WaitForExit();
+                Assert.True(run.ExitCode == 0, error);
+                Assert.NotEmpty(output);
+            }
         }
 
         /// <summary>The window's steps once Word has closed (MainWindow.StartUpdateProcess).</summary>

@@ -1,8 +1,8 @@
 /*
- * Copies the updater executable, plus its .config file when one sits beside it, into a new folder
- * under the user's temp directory and returns the path of the copy, so the caller can start the
- * copy instead of the original. Before copying, it tries to delete working folders left there for
- * more than a day.
+ * Copies the updater executable, plus its .config file and MelleRix.Core.dll (which it loads) when
+ * they sit beside it, into a new folder under the user's temp directory and returns the path of the
+ * copy, so the caller can start the copy instead of the original. Before copying, it tries to
+ * delete working folders left there for more than a day.
  */
 using System;
 using System.IO;
@@ -48,6 +48,11 @@ namespace MelleRix.Addin
             if (File.Exists(configPath))
             {
                 File.Copy(configPath, childPath + ".config", true);
+            }
+            string corePath = Path.Combine(Path.GetDirectoryName(updaterPath), "MelleRix.Core.dll");
+            if (File.Exists(corePath))
+            {
+                File.Copy(corePath, Path.Combine(workingDirectory, "MelleRix.Core.dll"), true);
             }
             return childPath;
         }
