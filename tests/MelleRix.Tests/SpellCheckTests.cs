@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using MelleRix.Core.SpellCheck;
 using MelleRix.Core.SpellCheck.Models;
+using MelleRix.WordEngine.SpellCheck;
+using MelleRix.WordHost;
 using Xunit;
 
 namespace MelleRix.Tests
@@ -47,6 +49,19 @@ namespace MelleRix.Tests
 
             Assert.DoesNotContain(service.CheckText(sentence), i => i.Original == "Vinaxom");
             Assert.DoesNotContain(new SpellCheckService(_dataDir).CheckText(sentence), i => i.Original == "Vinaxom");
+        }
+
+        [Fact]
+        public void AWordTheUserDictionaryCannotSaveReachesTheWindowAndStaysFlagged()
+        {
+            const string sentence = "Công ty Kao đã nộp hồ sơ.";
+            // A folder where vi_user.dic goes: the append fails, as in a folder the user may not write to.
+            Directory.CreateDirectory(Path.Combine(_dataDir, "vi_user.dic"));
+            var controller = new WordSpellCheckController(new WordApplication(), new SpellCheckService(_dataDir));
+
+            Assert.ThrowsAny<Exception>(() => controller.AddToDictionary("Kao"));
+
+            Assert.Contains(new SpellCheckService(_dataDir).CheckText(sentence), i => i.Original == "Kao");
         }
 
         [Fact]
