@@ -244,6 +244,27 @@ namespace MelleRix.Tests
         }
 
         [Fact]
+        public void TheDispatchSubjectGoesUnderTheNumberAndTheRecipientLineAfterTheHeader()
+        {
+            Document doc = WordDocs.New("Nội dung văn bản.");
+            Selection selection = doc.Application.Selection;
+            WordToolEngine.InsertCustomHeader(selection, "UBND TỈNH BẮC NINH", "SỞ TÀI CHÍNH", "Số: .../STC-VP", "Bắc Ninh, ngày ... tháng ... năm 20...", false, false);
+            Table header = doc.Tables[1];
+
+            // Ribbon_InsertTitleCongVan, past the licence check.
+            new WordFormatEngine().InsertDispatchSubjectBlock(doc, selection, RulePackType.ND30_2020);
+
+            Paragraph[] cell = header.Cell(2, 1).Range.Paragraphs.Cast<Paragraph>().ToArray();
+            Assert.Equal(new[] { "Số: .../STC-VP", "V/v ..." }, cell.Select(p => Text(p.Range)));
+            Paragraph recipient = doc.Range(header.Range.End, header.Range.End).Paragraphs[1];
+            Assert.Equal("Kính gửi: ...", Text(recipient.Range));
+            Assert.Equal(new[] { 0, 0 }, new[] { cell[1].Range.Font.Bold, recipient.Range.Font.Bold });
+            // No title separator: the header's empty paragraph and the body follow.
+            Assert.Equal(new[] { "", "Nội dung văn bản." }, doc.Paragraphs.Cast<Paragraph>().Skip(8).Select(p => Text(p.Range)));
+            Assert.Empty(doc.Shapes.Cast<Shape>());
+        }
+
+        [Fact]
         public void TheAuditReportsAndCommentsOnWrongMarginsAndFonts()
         {
             Document doc = WordDocs.Decision();

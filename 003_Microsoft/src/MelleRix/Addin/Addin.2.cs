@@ -173,7 +173,9 @@ namespace MelleRix.Addin
 
         /// <summary>
         /// The document-type name and its subject line, laid out for the current rule pack (size,
-        /// separator line, the youth-union lower case) at the cursor.
+        /// separator line, the youth-union lower case) at the cursor. An official letter's "V/v"
+        /// and "Kính gửi" pair goes to the dispatch subject block instead (under the number in the
+        /// header table, then after the table).
         /// </summary>
         private void InsertDocTitleHelper(string title, string subject)
         {
@@ -183,7 +185,10 @@ namespace MelleRix.Addin
 
             try
             {
-                _engine.InsertTitleBlock(doc, _wordApp.Selection, _selectedRulePack, title, subject);
+                if (title.StartsWith("V/v", StringComparison.Ordinal))
+                    _engine.InsertDispatchSubjectBlock(doc, _wordApp.Selection, _selectedRulePack);
+                else
+                    _engine.InsertTitleBlock(doc, _wordApp.Selection, _selectedRulePack, title, subject);
             }
             catch (Exception ex)
             {
