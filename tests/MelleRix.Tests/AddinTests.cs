@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Xml.Linq;
 using MelleRix.Addin;
@@ -45,7 +43,7 @@ namespace MelleRix.Tests
             TestHome.Ensure();
             RegistryLicenseStorage.UseTestStorage(@"Software\MelleRix\Tests\Release228\Addin" + Guid.NewGuid().ToString("N"));
             _previousServer = Environment.GetEnvironmentVariable(BrivinexClient.ServerVariable);
-            _server.Start(FreeLoopbackPort());
+            _server.Start(LicenseServerTests.FreeLoopbackPort());
             Environment.SetEnvironmentVariable(BrivinexClient.ServerVariable, _server.Url);
             _folder = TestHome.NewFolder("addin");
         }
@@ -240,15 +238,6 @@ namespace MelleRix.Tests
             object file = path;
             word.Documents.Open(ref file);
             return path;
-        }
-
-        private static int FreeLoopbackPort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 }

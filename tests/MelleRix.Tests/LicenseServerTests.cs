@@ -130,7 +130,7 @@ namespace MelleRix.Tests
             Assert.Empty(_server.Requests);
         }
 
-        private static int FreeLoopbackPort()
+        internal static int FreeLoopbackPort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
