@@ -239,6 +239,14 @@ namespace MelleRix.WordHost
         public TableData Table => Row.Table;
         public int RowIndex => Table.Rows.IndexOf(Row) + 1;
         public int ColumnIndex => Row.Cells.IndexOf(this) + 1;
+
+        /// <summary>A cell of the given row with this cell's widths, alignment, borders and padding.</summary>
+        public CellData CopyTo(RowData row) => new CellData
+        {
+            Row = row, Width = Width, PreferredWidth = PreferredWidth, PreferredWidthType = PreferredWidthType,
+            VerticalAlignment = VerticalAlignment, Borders = Borders.Clone(),
+            TopPadding = TopPadding, BottomPadding = BottomPadding, LeftPadding = LeftPadding, RightPadding = RightPadding,
+        };
     }
 
     /// <summary>A field; its result is the run of characters tagged with it.</summary>
@@ -398,12 +406,7 @@ namespace MelleRix.WordHost
                 tc.Rows.Add(rc);
                 foreach (CellData c in r.Cells)
                 {
-                    var cc = new CellData
-                    {
-                        Row = rc, Width = c.Width, PreferredWidth = c.PreferredWidth, PreferredWidthType = c.PreferredWidthType,
-                        VerticalAlignment = c.VerticalAlignment, Borders = c.Borders.Clone(),
-                        TopPadding = c.TopPadding, BottomPadding = c.BottomPadding, LeftPadding = c.LeftPadding, RightPadding = c.RightPadding,
-                    };
+                    var cc = c.CopyTo(rc);
                     rc.Cells.Add(cc);
                     map[c] = cc;
                 }

@@ -219,12 +219,7 @@ namespace MelleRix.WordHost
             var infos = new List<CharInfo>();
             foreach (CellData m in model.Cells)
             {
-                var cell = new CellData
-                {
-                    Row = row, Width = m.Width, PreferredWidth = m.PreferredWidth, PreferredWidthType = m.PreferredWidthType,
-                    VerticalAlignment = m.VerticalAlignment, Borders = m.Borders.Clone(),
-                    TopPadding = m.TopPadding, BottomPadding = m.BottomPadding, LeftPadding = m.LeftPadding, RightPadding = m.RightPadding,
-                };
+                var cell = m.CopyTo(row);
                 row.Cells.Add(cell);
                 infos.Add(new CharInfo { Font = font, Para = para.Clone(), Cell = cell });
                 infos.Add(new CharInfo { Font = font, Cell = cell });
