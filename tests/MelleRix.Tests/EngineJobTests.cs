@@ -77,6 +77,48 @@ namespace MelleRix.Tests
         }
 
         [Fact]
+        public void StandardizingKeepsTheTextOfTheHeaderSignatureAndBodyItRebuilds()
+        {
+            var engine = new WordFormatEngine();
+            // A công văn: no document title, so only the body's start ends the header's scan.
+            Document letter = WordDocs.New("Kính gửi: Sở Y tế tỉnh Bắc Ninh.",
+                "Vừa qua, ngày 10 tháng 02 năm 2024, trên địa bàn tỉnh đã xảy ra mưa lớn.", "Đề nghị các đơn vị báo cáo tình hình.");
+            WordDocs.Table(letter, 0, new[] { "UBND TỈNH BẮC NINH\rSỞ TÀI CHÍNH\rSố: 12/STC-VP\rV/v báo cáo tình hình mưa lũ",
+                "CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM\rĐộc lập - Tự do - Hạnh phúc\rBắc Ninh, ngày 05 tháng 3 năm 2024" });
+            Assert.True(Standardize(engine, letter, RulePackType.ND30_2020).Success);
+            Assert.NotNull(WordDocs.Find(letter, "Vừa qua, ngày 10 tháng 02 năm 2024"));
+
+            // Two signing-authority lines.
+            Document decision = WordDocs.New("QUYẾT ĐỊNH", "Điều 1. Quyết định này có hiệu lực kể từ ngày ký.", "");
+            WordDocs.Table(decision, decision.Content.End - 1, new[] { "Nơi nhận:\r- Như Điều 3;\r- Lưu: VT.", "TM. ỦY BAN NHÂN DÂN\rKT. CHỦ TỊCH\rPHÓ CHỦ TỊCH" },
+                new[] { "", "Nguyễn Văn An" });
+            Assert.True(Standardize(engine, decision, RulePackType.ND30_2020).Success);
+            string signer = Text(decision.Tables[decision.Tables.Count].Range);
+            Assert.Matches("TM. ỦY BAN NHÂN DÂN\rKT. CHỦ TỊCH\rPHÓ CHỦ TỊCH", signer);
+
+            // A header with no agency, number or date is formatted in place.
+            Document contract = WordDocs.New("HỢP ĐỒNG LAO ĐỘNG", "Hôm nay chúng tôi gồm có:");
+            WordDocs.Table(contract, 0, new[] { "", "CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM\rĐộc lập - Tự do - Hạnh phúc" });
+            Assert.True(Standardize(engine, contract, RulePackType.ND30_2020).Success);
+            Assert.DoesNotContain("ỦY BAN NHÂN DÂN", contract.Tables[1].Range.Text);
+            Assert.StartsWith("CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM", contract.Tables[1].Cell(1, 2).Range.Text);
+
+            // Two signers typed with tabs keep their signing space.
+            Document minutes = WordDocs.New("BIÊN BẢN", "Về việc họp giao ban tháng 3", "Cuộc họp kết thúc lúc 11 giờ cùng ngày.",
+                "THƯ KÝ\t\t\tCHỦ TRÌ", "", "", "", "Nguyễn Văn A\t\t\tTrần Văn B");
+            Assert.True(Standardize(engine, minutes, RulePackType.ND30_2020).Success);
+            Table signers = minutes.Tables[minutes.Tables.Count];
+            Assert.Matches("^THƯ KÝ\r(\r)+Nguyễn Văn A$", Text(signers.Cell(1, 1).Range));
+            Assert.Matches("^CHỦ TRÌ\r(\r)+Trần Văn B$", Text(signers.Cell(1, 2).Range));
+
+            // A personal document's motto typed after a manual line break.
+            Document leave = WordDocs.New("CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM\vĐộc lập - Tự do - Hạnh phúc", "", "ĐƠN XIN NGHỈ PHÉP",
+                "Kính gửi: Ban Giám đốc Công ty X.", "Tôi tên là Nguyễn Văn A.");
+            Assert.True(Standardize(engine, leave, RulePackType.ND30_2020).Success);
+            Assert.Equal("Độc lập - Tự do - Hạnh phúc", Text(WordDocs.Find(leave, "Độc lập").Range));
+        }
+
+        [Fact]
         public void StandardizingWithOnlyPageSetupSetsTheMarginsAndLeavesTheFontsAlone()
         {
             Document doc = WordDocs.Decision();

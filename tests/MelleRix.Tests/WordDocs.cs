@@ -47,6 +47,15 @@ namespace MelleRix.Tests
             return New(lines);
         }
 
+        /// <summary>A table as typed at a document position, a row per array; "\r" parts a cell's lines.</summary>
+        public static Table Table(Document doc, int at, params string[][] rows)
+        {
+            Table table = doc.Tables.Add(doc.Range(at, at), rows.Length, rows[0].Length);
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++) table.Cell(r + 1, c + 1).Range.Text = rows[r][c];
+            return table;
+        }
+
         public static Paragraph Find(Document doc, string start)
         {
             foreach (Paragraph p in doc.Paragraphs)

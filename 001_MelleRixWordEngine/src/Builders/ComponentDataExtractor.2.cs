@@ -709,7 +709,7 @@ namespace MelleRix.WordEngine.Builders
                 if (RegexPatterns.SignAuthority.IsMatch(b) || unsignedB.StartsWith("TM.") || unsignedB.StartsWith("KT.") || 
                     unsignedB.StartsWith("TL.") || unsignedB.StartsWith("TUQ.") || unsignedB.StartsWith("T/M") || unsignedB.StartsWith("K/T"))
                 {
-                    if (string.IsNullOrEmpty(data.Authority)) data.Authority = b;
+                    data.Authority = string.IsNullOrEmpty(data.Authority) ? b : data.Authority + "\r" + b;
                 }
                 else if (RegexPatterns.MilitaryRank.IsMatch(b))
                 {

@@ -818,7 +818,15 @@ namespace MelleRix.WordEngine.Builders
                 string raw = (p.Range.Text ?? "").Trim();
                 string u = ConvertToUnsigned(raw).ToUpperInvariant();
 
-                if (u.Contains("CONG HOA XA HOI") && repubParaRaw == null) repubParaRaw = p;
+                if (u.Contains("CONG HOA XA HOI") && repubParaRaw == null)
+                {
+                    // Line breaks become paragraph marks first, as in FormatExistingHeaderTable,
+                    // so a motto typed after Shift+Enter is its own paragraph and is kept.
+                    string withBreaks = p.Range.Text ?? "";
+                    for (int k = withBreaks.Length - 1; k >= 0; k--)
+                        if (withBreaks[k] == 11) doc.Range(p.Range.Start + k, p.Range.Start + k + 1).Text = "\r";
+                    repubParaRaw = doc.Paragraphs[i];
+                }
                 else if (u.Contains("DOC LAP - TU DO") && mottoParaRaw == null) mottoParaRaw = p;
             }
 
@@ -1577,7 +1585,8 @@ namespace MelleRix.WordEngine.Builders
                     Document doc = tbl.Range.Document;
                     var data = ComponentDataExtractor.ExtractHeaderData(doc, tbl, rulePack);
 
-                    if (data != null && (data.HasExtractedAgency || !string.IsNullOrEmpty(data.DocNumber) || !string.IsNullOrEmpty(data.DateText)))
+                    // Without a found date, DateText holds the blank date form.
+                    if (data != null && (data.HasExtractedAgency || !string.IsNullOrEmpty(data.DocNumber) || data.DateText != NormalizeDocDate(null)))
                     {
                         RebuildHeaderCleanly(doc, data, rulePack, tbl, profile);
                         return;
@@ -2632,9 +2641,9 @@ namespace MelleRix.WordEngine.Builders
                 try
                 {
                     // After the old table is gone, the first eight paragraphs are checked for
-                    // loose copies of the number or date, stopping at the document title. Once any
-                    // date or number was extracted, every date-like or number-like line there
-                    // counts as a copy and is deleted.
+                    // loose copies of the number or date, stopping at the document title or the
+                    // start of the body. Once a date or number was extracted, every date-like or
+                    // number-like line there counts as a copy and is deleted.
                     for (int scan = System.Math.Min(doc.Paragraphs.Count, 8), pIdx = 1; pIdx <= scan; pIdx++)
                     {
                         if (pIdx > doc.Paragraphs.Count) break;
@@ -2644,10 +2653,10 @@ namespace MelleRix.WordEngine.Builders
                         string raw = (para.Range.Text ?? "").Replace("\r", "").Replace("\n", "").Replace("\a", "").Trim();
                         if (string.IsNullOrEmpty(raw)) continue;
                         
-                        if (IsDocumentTitle(raw)) break;
+                        if (IsDocumentTitle(raw) || IsHeaderBodyBoundary(raw)) break;
                         
                         string u = ConvertToUnsigned(raw).ToUpperInvariant();
-                        bool isDuplicateDate = !string.IsNullOrEmpty(data.DateText) && (raw == data.DateText.Trim() || IsHeaderDateText(u));
+                        bool isDuplicateDate = !string.IsNullOrEmpty(data.DateText) && data.DateText != NormalizeDocDate(null) && (raw == data.DateText.Trim() || IsHeaderDateText(u));
                         bool isDuplicateNum = !string.IsNullOrEmpty(data.DocNumber) && (raw == data.DocNumber.Trim() || IsDocNumberLine(raw));
                         
                         if (isDuplicateDate || isDuplicateNum)

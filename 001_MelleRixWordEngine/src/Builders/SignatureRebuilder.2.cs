@@ -625,11 +625,11 @@ namespace MelleRix.WordEngine.Builders
             for (int c = 0; c < cellCount; c++) columnLines[c] = new System.Collections.Generic.List<string>();
             // Every non-empty line from the role row to the end must split into exactly cellCount
             // columns. Because this check runs before any deletion, the document is left untouched
-            // on mismatch.
+            // on mismatch. A blank line stays in every column as signing space.
             for (int i = first; i <= last; i++)
             {
                 string[] cells = SplitSignerColumns(doc.Paragraphs[i].Range.Text);
-                if (cells.Length == 0) continue;
+                if (cells.Length == 0) { foreach (var lines in columnLines) lines.Add(""); continue; }
                 if (cells.Length != cellCount) return false;
                 for (int c = 0; c < cellCount; c++) columnLines[c].Add(cells[c]);
             }
