@@ -505,6 +505,11 @@ namespace MelleRix.WordEngine
 
                             int paragraphIndex = FindParagraphIndex(doc, para.Range.Start, i);
                             SemanticRole role = _ruleEngine.ClassifyParagraph(text, paragraphIndex, totalParagraphs, false);
+                            // A title guess that does not look like a document title is body text.
+                            if (role == SemanticRole.DocumentType && !IsLikelyDocumentTitle(text, paragraphIndex, false))
+                            {
+                                role = SemanticRole.BodyText;
+                            }
 
                             // Keep layout/administrative anchors stable even if the mouse selection
                             // straddles the end of a paragraph. This mirrors table protection.

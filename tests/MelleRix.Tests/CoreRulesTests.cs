@@ -33,6 +33,35 @@ namespace MelleRix.Tests
             Assert.NotEmpty(result.Warnings);
         }
 
+        [Theory]
+        [InlineData("Phần I", true)]
+        [InlineData("PHẦN II. TÌNH HÌNH THỰC HIỆN", true)]
+        [InlineData("Phần 2", true)]
+        [InlineData("Chương IV", true)]
+        [InlineData("Chương 1. Quy định chung", true)]
+        [InlineData("Phần lớn các trường đã hoàn thành kế hoạch.", false)]
+        [InlineData("Phần mềm quản lý được cài đặt.", false)]
+        [InlineData("Phần còn lại chuyển sang năm sau.", false)]
+        [InlineData("Phần vi phạm được xử lý kịp thời.", false)]
+        [InlineData("Chương mục được sắp xếp lại.", false)]
+        public void PartAndChapterHeadingsNeedACapitalRomanNumeralOrANumber(string text, bool heading)
+        {
+            Assert.Equal(heading, RegexPatterns.PartHeader.IsMatch(text) || RegexPatterns.ChapterHeader.IsMatch(text));
+        }
+
+        [Theory]
+        [InlineData("Số: 12/QĐ-UBND", true)]
+        [InlineData("Số 42-NQ/HU", true)]
+        [InlineData("Số:   /QĐ-UBND", true)]
+        [InlineData("Số     -NQ/TU", true)]
+        [InlineData("Số: .../STC-VP", true)]
+        [InlineData("Số lượng giáo viên được kiểm tra là 125 người.", false)]
+        [InlineData("Số liệu được tổng hợp đến ngày 30/4.", false)]
+        public void ANumberLineNeedsAColonADigitOrABlankMarkAfterItsFirstWord(string text, bool number)
+        {
+            Assert.Equal(number, RegexPatterns.DocumentNumberGeneral.IsMatch(text));
+        }
+
         [Fact]
         public void FontSizesAreClampedIntoTheLegalRangeOfEachPack()
         {

@@ -146,6 +146,41 @@ namespace MelleRix.Tests
         }
 
         [Fact]
+        public void BodySentencesThatStartLikeAPartANumberOrATitleAreStandardizedAsBodyText()
+        {
+            string[] sentences =
+            {
+                "Phần lớn các trường đã hoàn thành kế hoạch kiểm tra đúng thời hạn.",
+                "Số lượng giáo viên được kiểm tra là 125 người, đạt 98% kế hoạch.",
+                "Kế hoạch này áp dụng cho các trường trung học cơ sở trên địa bàn huyện.",
+            };
+            Func<Document> report = () => WordDocs.New(new[]
+            {
+                "UBND HUYỆN GIA BÌNH", "PHÒNG GIÁO DỤC VÀ ĐÀO TẠO", "CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM", "Độc lập - Tự do - Hạnh phúc",
+                "Số: 45/BC-PGDĐT", "Gia Bình, ngày 10 tháng 5 năm 2024", "BÁO CÁO", "Kết quả kiểm tra nội bộ năm học 2023-2024",
+                "Thực hiện Kế hoạch số 12/KH-PGDĐT, Phòng Giáo dục và Đào tạo báo cáo như sau:",
+            }.Concat(sentences).Concat(new[]
+            {
+                "Các trường báo cáo kết quả về Phòng trước ngày 30 tháng 5 năm 2024.",
+                "Nơi nhận:", "- UBND huyện;", "- Lưu: VT.", "TRƯỞNG PHÒNG", "Trần Văn Bình",
+            }).ToArray());
+            Document whole = report(), part = report();
+            Assert.True(Standardize(new WordFormatEngine(), whole, RulePackType.ND30_2020).Success);
+            Selection selection = part.Application.Selection;
+            selection.SetRange(WordDocs.Find(part, "Thực hiện").Range.Start, WordDocs.Find(part, "Các trường báo cáo").Range.End);
+            Assert.True(new WordFormatEngine().StandardizeSelection(selection, RulePackType.ND30_2020).Success);
+
+            Func<Range, string> format = r => string.Join(" ", r.Font.Name, r.Font.Size, r.Font.Bold, r.ParagraphFormat.Alignment,
+                r.ParagraphFormat.FirstLineIndent, r.ParagraphFormat.SpaceBefore, r.ParagraphFormat.SpaceAfter);
+            foreach (Document doc in new[] { whole, part })
+            {
+                string body = format(WordDocs.Find(doc, "Các trường báo cáo").Range);
+                Assert.StartsWith("Times New Roman 14 0 wdAlignParagraphJustify", body);
+                Assert.All(sentences, s => Assert.Equal(body, format(WordDocs.Find(doc, s).Range)));
+            }
+        }
+
+        [Fact]
         public void CleaningSpacingErrorsKeepsTheBlanksLeftForFillingIn()
         {
             Document doc = WordDocs.New("Số:     /QĐ-UBND  ngày   tháng   năm", "Trong  năm  qua ,  đơn vị đã ( hoàn thành ) nhiệm vụ .");

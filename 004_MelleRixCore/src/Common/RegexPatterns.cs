@@ -115,10 +115,10 @@ namespace MelleRix.Core.Common
         // ==========================================
 
         /// <summary>
-        /// Nhận diện bất kỳ dòng nào bắt đầu bằng từ "Số" (hoặc "So") theo sau là dấu hai chấm hoặc khoảng trắng (bất kể giá trị đi sau là gì).
+        /// Nhận diện dòng bắt đầu bằng từ "Số" (hoặc "So") theo sau là dấu hai chấm, hoặc khoảng trắng rồi chữ số hay dấu chừa trống (. … _ / -).
         /// </summary>
         public static readonly Regex DocumentNumberGeneral = new Regex(
-            @"^(?:Số|So)\s*[:\s]",
+            @"^(?:Số|So)(?:\s*:|\s+[\d.…_/-])",
             CommonOptions);
 
         /// <summary>
@@ -205,14 +205,14 @@ namespace MelleRix.Core.Common
         /// Tiêu đề Phần của văn bản dài (PHẦN I, PHẦN THỨ NHẤT...)
         /// </summary>
         public static readonly Regex PartHeader = new Regex(
-            @"^\s*PHẦN\s+(THỨ\s+)?[IVXLCDM\d]+",
+            @"^\s*PHẦN\s+(THỨ\s+)?(?-i:[IVXLCDM\d]+)\b",
             CommonOptions);
 
         /// <summary>
         /// Tiêu đề Chương của văn bản pháp lý (Chương I, Chương 1...)
         /// </summary>
         public static readonly Regex ChapterHeader = new Regex(
-            @"^\s*Chương\s+[IVXLCDM\d]+",
+            @"^\s*Chương\s+(?-i:[IVXLCDM\d]+)\b",
             CommonOptions);
 
         /// <summary>
