@@ -356,19 +356,23 @@ namespace MelleRix.Tests
         }
 
         [Fact]
-        public void SpellCheckFindsTheErrorsThenReplacesOneAndAllTheRest()
+        public void SpellCheckFindsTheErrorsThenReplacesSomeAndAllTheRestWithoutARescan()
         {
-            Document doc = WordDocs.New("Ủy ban nhân dân tỉnh đã ban hành quyêt định số 12.", "Các nghành chức năng và các các đơn vị thực hiện.");
+            Document doc = WordDocs.New("Ủy ban nhân dân tỉnh ko ban hành quyêt định ko.", "Các nghành chức năng và các các đơn vị thực hiện sml.");
             var controller = new WordSpellCheckController(doc.Application,
                 new SpellCheckService(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dictionaries")));
 
             var issues = controller.ScanDocument(doc, SpellCheckProfile.Administrative).ToList();
-            Assert.Equal(new[] { "quyêt", "nghành", "các các" }, issues.Select(i => i.Issue.Original));
+            Assert.Equal(new[] { "ko", "quyêt", "ko", "nghành", "các các", "sml" }, issues.Select(i => i.Issue.Original));
 
-            Assert.True(controller.ReplaceIssue(doc, issues[0], issues[0].Issue.FirstSuggestion));
+            // A longer word, then a later one in the same paragraph, then one in the next paragraph.
+            Assert.True(controller.ReplaceIssue(doc, issues[0], "không"));
+            Assert.True(controller.ReplaceIssue(doc, issues[2], "không"));
+            Assert.True(controller.ReplaceIssue(doc, issues[4], issues[4].Issue.FirstSuggestion));
             Assert.Equal(2, controller.ReplaceAllIssues(doc, controller.BuildReplacementPlan(out int skipped)));
-            Assert.Equal(0, skipped);
-            Assert.Equal("Ủy ban nhân dân tỉnh đã ban hành quyết định số 12.\rCác ngành chức năng và các đơn vị thực hiện.\r", doc.Content.Text);
+            Assert.Equal(1, skipped);
+            Assert.True(controller.ReplaceIssue(doc, issues[5], "ngay"));
+            Assert.Equal("Ủy ban nhân dân tỉnh không ban hành quyết định không.\rCác ngành chức năng và các đơn vị thực hiện ngay.\r", doc.Content.Text);
         }
 
         [Fact]

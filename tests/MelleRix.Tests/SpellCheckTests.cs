@@ -23,7 +23,7 @@ namespace MelleRix.Tests
         }
 
         [Fact]
-        public void FindsAMisspelledSyllableAndARepeatedWordAndPassesACorrectSentence()
+        public void FindsAMisspelledSyllableARepeatedWordAndAVariantAndPassesACorrectSentence()
         {
             var service = new SpellCheckService(_dataDir);
 
@@ -34,6 +34,11 @@ namespace MelleRix.Tests
 
             var repeated = service.CheckText("Đề nghị các các đơn vị thực hiện.");
             Assert.Contains(repeated, i => i.Type == SpellCheckIssueType.Repetition);
+            var date = service.CheckText("Họp vào ngày ngày 1/6 tại hội trường.");
+            Assert.Equal("ngày ngày", Assert.Single(date, i => i.RuleId == "REPEAT_WORD").Original);
+
+            var heading = service.CheckText("KẾ HOẠCH QUẢN LÝ DỰ ÁN", SpellCheckProfile.EducationOrthography);
+            Assert.Equal("LÍ", Assert.Single(heading).FirstSuggestion);
 
             Assert.Empty(service.CheckText("Đề nghị các đơn vị thực hiện nghiêm túc kế hoạch này."));
         }

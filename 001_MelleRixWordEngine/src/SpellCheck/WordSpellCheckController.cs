@@ -269,20 +269,7 @@ namespace MelleRix.WordEngine.SpellCheck
                         // Ghi đè chữ đúng chính tả
                         range.Text = replacementText;
 
-                        // Cập nhật lại tọa độ cực kỳ chính xác cho các lỗi khác cùng đoạn bên phải vị trí vừa sửa
-                        int paraIndex = issueCtx.ParagraphIndex;
-                        for (int i = 0; i < _activeIssues.Count; i++)
-                        {
-                            var other = _activeIssues[i];
-                            // Only later issues in the same paragraph are shifted. Issues in later
-                            // paragraphs keep their old ParaRangeStart/End, so their absolute
-                            // positions can be off by the shift until a rescan.
-                            if (other.ParagraphIndex == paraIndex && other.Issue.Start > issueCtx.Issue.Start)
-                            {
-                                other.Issue.Start += shift;
-                                other.Issue.End += shift;
-                            }
-                        }
+                        ShiftIssues(issueCtx, shift);
 
                         // Xóa khỏi danh sách
                         _activeIssues.Remove(issueCtx);
@@ -293,6 +280,32 @@ namespace MelleRix.WordEngine.SpellCheck
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Moves the issues left in the list after an edit of the given issue's word changed its
+        /// length by shift: later issues of its paragraph, the end of that paragraph, and the
+        /// bounds of the paragraphs after it.
+        /// </summary>
+        private void ShiftIssues(WordSpellIssueContext edited, int shift)
+        {
+            foreach (var other in _activeIssues)
+            {
+                if (other.ParagraphIndex == edited.ParagraphIndex)
+                {
+                    if (other.Issue.Start > edited.Issue.Start)
+                    {
+                        other.Issue.Start += shift;
+                        other.Issue.End += shift;
+                    }
+                    other.ParaRangeEnd += shift;
+                }
+                else if (other.ParagraphIndex > edited.ParagraphIndex)
+                {
+                    other.ParaRangeStart += shift;
+                    other.ParaRangeEnd += shift;
+                }
+            }
         }
 
         public int ReplaceAll(Document doc, string originalToken, string replacementText)
@@ -574,6 +587,7 @@ namespace MelleRix.WordEngine.SpellCheck
                         object endIdx = item.End;
                         r = doc.Range(ref startIdx, ref endIdx);
                         r.Text = item.Replacement;
+                        ShiftIssues(item.Context, item.Replacement.Length - (item.End - item.Start));
                         _activeIssues.Remove(item.Context);
                         count++;
                     }

@@ -113,10 +113,11 @@ namespace MelleRix.Core.SpellCheck.Rules
                     string two = lower + " " + lower;
                     int after = w[k0 + 1] + 1;
                     while (after < tokens.Count && tokens[after].Type == TokenType.Whitespace) after++;
-                    // A doubled date word directly followed by a number is treated as a typing
-                    // slip even when it appears in AllowedDoubles.
+                    // A doubled date word directly followed by a number, or by a protected slash
+                    // date such as "1/6", is treated as a typing slip even when it appears in
+                    // AllowedDoubles.
                     bool dateRepeat = after < tokens.Count
-                        && tokens[after].Type == TokenType.Number
+                        && (tokens[after].Type == TokenType.Number || tokens[after].Type == TokenType.Protected && char.IsDigit(tokens[after].Text[0]))
                         && DateWords.Contains(lower);
                     if (dateRepeat && lower == "năm" && k0 > 0)
                     {

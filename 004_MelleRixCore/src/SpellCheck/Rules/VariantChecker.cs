@@ -48,9 +48,10 @@ namespace MelleRix.Core.SpellCheck.Rules
                     // "kỹ" as part of a longer alphabetic token is not.
                     if (EducationPreferences.TryGetValue(lowerWord, out string preferred))
                     {
-                        // Only a capital first letter is carried over, so "KỸ" becomes "Kĩ" rather
-                        // than "KĨ".
-                        string suggestionText = char.IsUpper(token.Text[0])
+                        // The case of the word is carried over: "KỸ" becomes "KĨ", "Kỹ" becomes "Kĩ".
+                        string suggestionText = token.Text == token.Text.ToUpperInvariant()
+                            ? preferred.ToUpperInvariant()
+                            : char.IsUpper(token.Text[0])
                             ? char.ToUpperInvariant(preferred[0]) + (preferred.Length > 1 ? preferred.Substring(1) : string.Empty)
                             : preferred;
 
