@@ -163,6 +163,7 @@ namespace MelleRix.WordEngine
             string documentDate = null)
         {
             if (doc == null) return null;
+            ReloadPersonalization();
             var effectiveProfile = profile ?? _ruleEngine.ActiveProfile;
             var app = doc.Application;
             using (new ScreenFreezeScope(app))
@@ -205,6 +206,7 @@ namespace MelleRix.WordEngine
             ProfileModel profile = null)
         {
             if (doc == null) return null;
+            ReloadPersonalization();
             var effectiveProfile = profile ?? _ruleEngine.ActiveProfile;
             var app = doc.Application;
             using (new ScreenFreezeScope(app))

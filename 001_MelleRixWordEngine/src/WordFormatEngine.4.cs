@@ -103,6 +103,21 @@ namespace MelleRix.WordEngine
             return _ruleEngine.ActiveProfile;
         }
 
+        /// <summary>
+        /// Nạp cấu hình cá nhân hoá mới nhất đã lưu vào rule engine, trước khi kích hoạt profile;
+        /// lỗi đọc giữ nguyên giá trị hiện tại.
+        /// </summary>
+        private void ReloadPersonalization()
+        {
+            try
+            {
+                var repo = new MelleRix.Core.Serialization.JsonProfileRepository(null);
+                var persona = repo.LoadPersonalization();
+                if (persona != null) _ruleEngine.UpdatePersonalization(persona);
+            }
+            catch { }
+        }
+
         // ==========================================
         // QUẢN LÝ VÙNG FONT KÝ TỰ (SYMBOL/WINGDINGS)
         //
@@ -512,13 +527,7 @@ namespace MelleRix.WordEngine
                     var rulePack = forcedRulePack ?? _ruleEngine.ActiveProfile.RulePack;
 
                     // Nạp cấu hình cá nhân hoá mới nhất
-                    try
-                    {
-                        var repo = new MelleRix.Core.Serialization.JsonProfileRepository(null);
-                        var persona = repo.LoadPersonalization();
-                        if (persona != null) _ruleEngine.UpdatePersonalization(persona);
-                    }
-                    catch { }
+                    ReloadPersonalization();
 
                     _ruleEngine.SetActiveProfile(rulePack);
                     var profile = _ruleEngine.ActiveProfile;

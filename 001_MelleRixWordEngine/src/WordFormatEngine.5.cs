@@ -21,6 +21,7 @@ namespace MelleRix.WordEngine
         public void InsertTitleBlock(Word.Document doc, Word.Selection sel, RulePackType pack, string title, string subject)
         {
             if (doc == null) return;
+            ReloadPersonalization();
             _ruleEngine.SetActiveProfile(pack);
             var profile = _ruleEngine.ActiveProfile;
 
@@ -66,6 +67,7 @@ namespace MelleRix.WordEngine
         public void InsertDispatchSubjectBlock(Word.Document doc, Word.Selection sel, RulePackType pack)
         {
             if (doc == null) return;
+            ReloadPersonalization();
             _ruleEngine.SetActiveProfile(pack);
             var profile = _ruleEngine.ActiveProfile;
 

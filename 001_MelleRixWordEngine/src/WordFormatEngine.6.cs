@@ -452,19 +452,10 @@ namespace MelleRix.WordEngine
                     RulePackType rulePack = forcedRulePack.HasValue ? forcedRulePack.Value : _ruleEngine.ActiveProfile.RulePack;
 
                     // Đồng bộ lại personalization mới nhất (tên cơ quan/ngày tháng tự cập nhật) trước khi thực hiện lệnh chọn vùng
-                    try
-                    {
-                        // Personalization is reloaded before the profile is reactivated so that
-                        // agency name and date changes take effect; a load failure leaves the
-                        // current values in place.
-                        var repo = new JsonProfileRepository();
-                        var personalization = repo.LoadPersonalization();
-                        if (personalization != null)
-                        {
-                            _ruleEngine.UpdatePersonalization(personalization);
-                        }
-                    }
-                    catch { }
+                    // Personalization is reloaded before the profile is reactivated so that
+                    // agency name and date changes take effect; a load failure leaves the
+                    // current values in place.
+                    ReloadPersonalization();
 
                     _ruleEngine.SetActiveProfile(rulePack);
 

@@ -1455,6 +1455,7 @@ namespace MelleRix.WordEngine
             c11.Range.Font.Name = "Times New Roman";
             c11.Range.Font.Size = 12;
             c11.Range.Font.Bold = 1;
+            if (!string.IsNullOrEmpty(upperOrgan)) c11.Range.Paragraphs[1].Range.Font.Bold = 0;
             c11.Range.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphCenter;
             c11.Range.ParagraphFormat.LineSpacingRule = WdLineSpacing.wdLineSpaceSingle;
 

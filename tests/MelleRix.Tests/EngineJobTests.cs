@@ -6,6 +6,7 @@ using MelleRix.Core.Enums;
 using MelleRix.Core.Models;
 using MelleRix.Core.Personalization;
 using MelleRix.Core.Rules;
+using MelleRix.Core.Serialization;
 using MelleRix.Core.SpellCheck;
 using MelleRix.Core.SpellCheck.Models;
 using MelleRix.WordEngine;
@@ -296,6 +297,8 @@ namespace MelleRix.Tests
                 agency.Location + ", ngày ... tháng ... năm 20...", false, false);
             Table header = doc.Tables[1];
             Assert.Equal(new[] { agency.ParentAgency, agency.AgencyName }, header.Cell(1, 1).Range.Paragraphs.Cast<Paragraph>().Select(p => Text(p.Range)));
+            // The superior agency stays regular; only the issuing agency is bold.
+            Assert.Equal(new[] { 0, -1 }, header.Cell(1, 1).Range.Paragraphs.Cast<Paragraph>().Select(p => p.Range.Font.Bold));
             Assert.StartsWith("CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM", header.Cell(1, 2).Range.Text);
 
             // The selection sits in the header's first cell; the user clicks below the table.
@@ -318,6 +321,42 @@ namespace MelleRix.Tests
             Assert.Equal("HỎA TỐC", Text(mark.TextFrame.TextRange));
             Assert.Equal(255, mark.Line.ForeColor.RGB);
             Assert.Equal(header.Range.End, mark.Anchor.Start);
+        }
+
+        [Fact]
+        public void TitleAndHeaderInsertedAfterSavingPersonalizationTakeTheSavedSizes()
+        {
+            // The add-in makes its engine once, at start; the user then saves other sizes in
+            // Personalization, which saves through the repository on the default path.
+            var engine = new WordFormatEngine();
+            var repository = new JsonProfileRepository(null);
+            UserPersonalization saved = repository.LoadPersonalization();
+            TypographyProfile sizes = saved.GetActiveTypography(RulePackType.ND30_2020);
+            float title = sizes.SizeTenLoai, agencySize = sizes.SizeCoQuan;
+            try
+            {
+                Document doc = WordDocs.New("Nội dung văn bản.");
+
+                // InsertDocTitleHelper, past the licence check, after the title size is saved.
+                sizes.SizeTenLoai = 13;
+                repository.SavePersonalization(saved);
+                engine.InsertTitleBlock(doc, doc.Application.Selection, RulePackType.ND30_2020, "QUYẾT ĐỊNH", "Về việc ...");
+                Assert.Equal(13f, WordDocs.Find(doc, "QUYẾT ĐỊNH").Range.Font.Size);
+
+                // InsertAgencyHeaderHelper, after the agency size is saved too.
+                sizes.SizeCoQuan = 12;
+                repository.SavePersonalization(saved);
+                AgencyProfile agency = saved.GetSelectedAgency();
+                engine.RuleEngine.SetActiveProfile(RulePackType.ND30_2020);
+                engine.InsertAgencyHeader(doc, agency);
+                Assert.Equal(12f, WordDocs.Find(doc, agency.AgencyName).Range.Font.Size);
+            }
+            finally
+            {
+                sizes.SizeTenLoai = title;
+                sizes.SizeCoQuan = agencySize;
+                repository.SavePersonalization(saved);
+            }
         }
 
         [Fact]
