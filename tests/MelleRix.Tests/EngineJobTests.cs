@@ -68,6 +68,12 @@ namespace MelleRix.Tests
             Assert.StartsWith(RulePackTraits.UsesOrganizationHeader(pack) ? RulePackTraits.GetOrganizationHeaderText(pack) : "CỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM",
                 header.Cell(1, 2).Range.Text);
             Assert.Equal(number, Text(header.Cell(2, 1).Range));
+            // A header table gets no data-table padding or repeated heading row.
+            Assert.Equal(new[] { 0f, 0f }, new[] { header.TopPadding, header.LeftPadding });
+            Assert.Equal(0, header.Rows[1].HeadingFormat);
+            Range pageNumber = Assert.Single(doc.Sections[1].Headers[Primary].Range.Fields.Cast<Field>()).Result;
+            Assert.Equal(new object[] { "Times New Roman", profile.PageNumber.SizePt, profile.PageNumber.Bold ? -1 : 0 },
+                new object[] { pageNumber.Font.Name, pageNumber.Font.Size, pageNumber.Font.Bold });
             Table signature = doc.Tables[doc.Tables.Count];
             Assert.StartsWith("Nơi nhận:", signature.Cell(1, 1).Range.Text);
             Assert.EndsWith("Nguyễn Văn An", Text(signature.Cell(1, 2).Range));
@@ -117,6 +123,26 @@ namespace MelleRix.Tests
                 "Kính gửi: Ban Giám đốc Công ty X.", "Tôi tên là Nguyễn Văn A.");
             Assert.True(Standardize(engine, leave, RulePackType.ND30_2020).Success);
             Assert.Equal("Độc lập - Tự do - Hạnh phúc", Text(WordDocs.Find(leave, "Độc lập").Range));
+        }
+
+        [Fact]
+        public void OnlyTheDocumentsFirstPageGoesWithoutANumberAndTheUsersOwnFooterStaysOnIt()
+        {
+            var engine = new WordFormatEngine();
+            // A decision with an attached part from "Điều 2." on a new page.
+            Document decision = WordDocs.Decision();
+            Range attached = WordDocs.Find(decision, "Điều 2.").Range;
+            attached.Collapse(WdCollapseDirection.wdCollapseStart);
+            attached.InsertBreak(WdBreakType.wdSectionBreakNextPage);
+            Assert.True(Standardize(engine, decision, RulePackType.ND30_2020).Success);
+            Assert.Equal(new[] { -1, 0 }, decision.Sections.Cast<Section>().Select(s => s.PageSetup.DifferentFirstPageHeaderFooter));
+            Assert.Equal(WdFieldType.wdFieldPage, Assert.Single(decision.Sections[2].Headers[Primary].Range.Fields.Cast<Field>()).Type);
+
+            Document own = WordDocs.Decision();
+            own.Sections[1].Footers[Primary].Range.Text = "Tài liệu lưu hành nội bộ";
+            Assert.True(Standardize(engine, own, RulePackType.ND30_2020).Success);
+            Assert.Equal(0, own.Sections[1].PageSetup.DifferentFirstPageHeaderFooter);
+            Assert.Equal("Tài liệu lưu hành nội bộ", Text(own.Sections[1].Footers[Primary].Range));
         }
 
         [Fact]

@@ -48,6 +48,16 @@ namespace MelleRix.WordEngine.Formatters
             return !string.IsNullOrWhiteSpace(text);
         }
 
+        /// <summary>True when any header or footer of the section, first-page and even-page ones
+        /// included, holds the user's own content.</summary>
+        internal static bool HasUserContent(Word.Section section)
+        {
+            bool anyUser = false;
+            foreach (Word.HeaderFooter hf in section.Headers) anyUser |= HasUserContent(hf);
+            foreach (Word.HeaderFooter ff in section.Footers) anyUser |= HasUserContent(ff);
+            return anyUser;
+        }
+
         public static void ApplyPageNumbers(Word.Document doc, PageNumberPreset preset, bool preserveUserContent = false)
         {
             if (doc == null) return;
@@ -73,34 +83,18 @@ namespace MelleRix.WordEngine.Formatters
                         // Protect user content. If we're preserving it, the
                         // entire header/footer block in THIS section is skipped
                         // before any mutation.
-                        if (preserveUserContent)
-                        {
-                            var headersChk = section.Headers;
-                            var footersChk = section.Footers;
-                            bool anyUser = false;
-                            foreach (Word.HeaderFooter hf in headersChk)
-                            {
-                                // Every header and footer kind of the section is checked,
-                                // including first-page and even-page ones, and one hit skips the
-                                // whole section.
-                                anyUser |= HasUserContent(hf);
-                            }
-                            foreach (Word.HeaderFooter ff in footersChk)
-                            {
-                                anyUser |= HasUserContent(ff);
-                            }
-                            // Skipping happens before any page setup or header change, so a
-                            // preserved section keeps its first-page setting and header distance
-                            // too.
-                            if (anyUser) continue;
-                        }
+                        // One hit in any header or footer skips the whole section. Skipping
+                        // happens before any header change, and the page setup leaves such a
+                        // section's first-page setting alone, so it keeps that setting and its
+                        // header distance too.
+                        if (preserveUserContent && HasUserContent(section)) continue;
 
-                        if (preset.HideFirstPage)
+                        if (preset.HideFirstPage && i == 1)
                         {
-                            // Hide the number on the title sheet by giving it its own first-page
-                            // header and emptying it; the primary header below then starts
-                            // numbering from the second page. A failing clear is swallowed so the
-                            // section still gets its number.
+                            // Hide the number on the document's title sheet by giving it its own
+                            // first-page header and emptying it; the primary header below then
+                            // starts numbering from the second page. A failing clear is swallowed
+                            // so the section still gets its number.
                             section.PageSetup.DifferentFirstPageHeaderFooter = -1;
                             try
                             {
@@ -202,6 +196,7 @@ namespace MelleRix.WordEngine.Formatters
 
                             // Font is applied to the whole header range after the field is
                             // inserted so the field result is included.
+                            rng = headerFooter.Range;
                             rng.Font.Name = "Times New Roman";
                             rng.Font.Size = preset.SizePt;
                             rng.Font.Bold = preset.Bold ? -1 : 0;

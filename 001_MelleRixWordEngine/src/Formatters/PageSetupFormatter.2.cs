@@ -86,8 +86,11 @@ namespace MelleRix.WordEngine.Formatters
                         }
 
                         // This repeats the first-page setting the page-number formatter uses, so a
-                        // separate first-page header exists even if page numbers run later.
-                        ps.DifferentFirstPageHeaderFooter = (profile.PageNumber != null && profile.PageNumber.HideFirstPage) ? -1 : 0;
+                        // separate first-page header exists even if page numbers run later. Only
+                        // the document's first page goes without a number, and a section whose
+                        // header or footer holds the user's own content keeps its setting.
+                        if (!HeaderFooterFormatter.HasUserContent(section))
+                            ps.DifferentFirstPageHeaderFooter = (i == 1 && profile.PageNumber != null && profile.PageNumber.HideFirstPage) ? -1 : 0;
                     }
                     catch { }
                     finally

@@ -128,7 +128,7 @@ namespace MelleRix.WordEngine.Formatters
         }
 
         /// <summary>
-        /// True only when the table text is non-empty and matches at least one of the four patterns
+        /// True only when the table text is non-empty and matches at least one of the five patterns
         /// in Core.Common.RegexPatterns. Any exception while reading the text or matching gives
         /// false, so the table is then formatted normally.
         /// </summary>
@@ -141,7 +141,8 @@ namespace MelleRix.WordEngine.Formatters
                 if (Core.Common.RegexPatterns.NationalHeader.IsMatch(txt)
                     || Core.Common.RegexPatterns.Motto.IsMatch(txt)
                     || Core.Common.RegexPatterns.PartyHeader.IsMatch(txt)
-                    || Core.Common.RegexPatterns.RecipientHeader.IsMatch(txt))
+                    || Core.Common.RegexPatterns.RecipientHeader.IsMatch(txt)
+                    || Core.Common.RegexPatterns.YouthUnionHeader.IsMatch(txt))
                     return true;
             }
             catch { }
