@@ -10,7 +10,6 @@ namespace MelleRix.WordEngine
     using MelleRix.Core.Models;
     using MelleRix.Core.Personalization;
     using MelleRix.Core.Rules;
-    using MelleRix.Core.Serialization;
     using MelleRix.WordEngine.Formatters;
     using MelleRix.WordEngine.Interop;
 
