@@ -32,6 +32,22 @@ namespace MelleRix.WordEngine.Builders
             // hand. Example: "Kính gửi" becomes "Kinh gui".
             return clean;
         }
+
+        /// <summary>
+        /// The table's cells grouped by row, read through Range.Cells: Word refuses Rows[i] in a
+        /// table with vertically merged cells, and a merged cell stands once, in its first row.
+        /// </summary>
+        private static List<List<Word.Cell>> CellsByRow(Word.Table table)
+        {
+            var rows = new SortedDictionary<int, List<Word.Cell>>();
+            foreach (Word.Cell cell in table.Range.Cells)
+            {
+                if (!rows.ContainsKey(cell.RowIndex)) rows[cell.RowIndex] = new List<Word.Cell>();
+                rows[cell.RowIndex].Add(cell);
+            }
+            return new List<List<Word.Cell>>(rows.Values);
+        }
+
         public static HeaderData ExtractHeaderData(Word.Document doc, Word.Table existingTable, RulePackType rulePack)
         {
             HeaderData data = new HeaderData();
@@ -46,15 +62,13 @@ namespace MelleRix.WordEngine.Builders
             {
                 try
                 {
-                    int rowCount = existingTable.Rows.Count;
                     int colCount = existingTable.Columns.Count;
 
-                    for (int r = 1; r <= rowCount; r++)
+                    foreach (List<Word.Cell> rowCells in CellsByRow(existingTable))
                     {
-                        Word.Row row = existingTable.Rows[r];
-                        for (int c = 1; c <= row.Cells.Count; c++)
+                        foreach (Word.Cell cell in rowCells)
                         {
-                            Word.Cell cell = row.Cells[c];
+                            int c = cell.ColumnIndex;
                             // Word ends each cell's text with "\r\a". The \a (U+0007) is removed
                             // so the marker cannot reach the line tests.
                             string cellText = (cell.Range.Text ?? "").Replace("\u0007", "").Trim();
@@ -391,17 +405,15 @@ namespace MelleRix.WordEngine.Builders
             {
                 try
                 {
-                    int rowCount = existingTable.Rows.Count;
-                    for (int r = 1; r <= rowCount; r++)
+                    foreach (List<Word.Cell> rowCells in CellsByRow(existingTable))
                     {
-                        Word.Row row = existingTable.Rows[r];
-                        int cCount = row.Cells.Count;
+                        int cCount = rowCells.Count;
 
                         if (cCount >= 1)
                         {
                             // Left Cell: Recipients or Authority Signature
-                            string leftText = (row.Cells[1].Range.Text ?? "").Replace("\u0007", "").Trim();
-                            string[] lines = leftText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                            string leftText = (rowCells[0].Range.Text ?? "").Replace("\u0007", "").Trim();
+                            string[] lines = leftText.Split(new[] { '\r', '\n', '\u000B' }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string l in lines)
                             {
                                 string txt = l.Trim();
@@ -425,8 +437,8 @@ namespace MelleRix.WordEngine.Builders
                         if (cCount >= 2)
                         {
                             // Right Cell: Must be Signature Block or Preword block
-                            string rightText = (row.Cells[cCount].Range.Text ?? "").Replace("\u0007", "").Trim();
-                            string[] lines = rightText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                            string rightText = (rowCells[cCount - 1].Range.Text ?? "").Replace("\u0007", "").Trim();
+                            string[] lines = rightText.Split(new[] { '\r', '\n', '\u000B' }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string l in lines)
                             {
                                 string txt = l.Trim();
@@ -475,15 +487,14 @@ namespace MelleRix.WordEngine.Builders
                                 if (subTable.Range.Start != existingTable.Range.Start && subTable.Range.Start >= recTableEnd && 
                                     subTable.Range.Start <= recTableEnd + 150 && SignatureRebuilder.IsLikelySignatureTable(doc, subTable))
                                 {
-                                    for (int r = 1; r <= subTable.Rows.Count; r++)
+                                    foreach (List<Word.Cell> rowCells in CellsByRow(subTable))
                                     {
-                                        Word.Row row = subTable.Rows[r];
-                                        int cCount = row.Cells.Count;
+                                        int cCount = rowCells.Count;
                                         if (cCount >= 1)
                                         {
                                             // Only the last cell of each row is read, the same
                                             // right-column rule as above.
-                                            string t = (row.Cells[cCount].Range.Text ?? "").Replace("\u0007", "").Trim();
+                                            string t = (rowCells[cCount - 1].Range.Text ?? "").Replace("\u0007", "").Trim();
                                             if (t.Length > 0 && !bodyLines.Contains(t)) bodyLines.Add(t);
                                         }
                                     }
