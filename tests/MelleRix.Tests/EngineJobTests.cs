@@ -123,6 +123,19 @@ namespace MelleRix.Tests
                 "Kính gửi: Ban Giám đốc Công ty X.", "Tôi tên là Nguyễn Văn A.");
             Assert.True(Standardize(engine, leave, RulePackType.ND30_2020).Success);
             Assert.Equal("Độc lập - Tự do - Hạnh phúc", Text(WordDocs.Find(leave, "Độc lập").Range));
+
+            // A loose agency line over a form with no title: its tabbed lines are body text, not header lines.
+            Document form = WordDocs.New("SỞ TÀI CHÍNH", "Họ và tên:\tNguyễn Văn A", "Chức vụ:\tChuyên viên", "Tôi xin cam đoan những lời khai trên là đúng sự thật.");
+            Assert.True(Standardize(engine, form, RulePackType.ND30_2020).Success);
+            Assert.NotNull(WordDocs.Find(form, "Họ và tên:"));
+            Assert.NotNull(WordDocs.Find(form, "Chức vụ:"));
+
+            // A typed header whose issuing agency is a border post ("Đồn"), not an application ("Đơn").
+            Document post = WordDocs.New("BỘ CHỈ HUY BỘ ĐỘI BIÊN PHÒNG TỈNH\tCỘNG HÒA XÃ HỘI CHỦ NGHĨA VIỆT NAM",
+                "ĐỒN BIÊN PHÒNG CỬA KHẨU\tĐộc lập - Tự do - Hạnh phúc", "Số: 12/QĐ-ĐBP\tLạng Sơn, ngày 05 tháng 3 năm 2024",
+                "QUYẾT ĐỊNH", "Về việc tuần tra biên giới", "Điều 1. Quyết định này có hiệu lực kể từ ngày ký.");
+            Assert.True(Standardize(engine, post, RulePackType.TT68_2023_BQP).Success);
+            Assert.Contains("ĐỒN BIÊN PHÒNG CỬA KHẨU", Text(post.Tables[1].Cell(1, 1).Range));
         }
 
         [Fact]

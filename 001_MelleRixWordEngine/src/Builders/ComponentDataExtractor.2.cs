@@ -208,7 +208,7 @@ namespace MelleRix.WordEngine.Builders
                     string unsigned = ConvertToUnsigned(text).ToUpperInvariant();
 
                     // Stop if document title is reached
-                    if (HeaderRebuilder.IsDocumentTitle(unsigned) || HeaderRebuilder.IsHeaderBodyBoundary(text)) break;
+                    if (HeaderRebuilder.IsDocumentTitle(text) || HeaderRebuilder.IsHeaderBodyBoundary(text)) break;
 
                     // Decompose raw lines if multiple entities are on the same paragraph line
                     string[] segments;

@@ -76,7 +76,7 @@ namespace MelleRix.WordEngine.Builders
                 || u == "GIAY DI DUONG" || u.StartsWith("GIAY DI DUONG ")
                 || u == "GIAY XAC NHAN" || u.StartsWith("GIAY XAC NHAN ")
                 || u == "GIAY NGHIEP PHAP" || u.StartsWith("GIAY NGHI PHEP")
-                || u == "DON" || u.StartsWith("DON ") || u.StartsWith("DON:")
+                || ((u == "DON" || u.StartsWith("DON ") || u.StartsWith("DON:")) && !text.Normalize(NormalizationForm.FormC).Trim().ToLowerInvariant().StartsWith("đồn"))
                 || u == "BAN DANG KY" || u.StartsWith("BAN DANG KY ") || u.StartsWith("BAN DANG KY:")
                 || u == "BAN CAM KET" || u.StartsWith("BAN CAM KET ") || u.StartsWith("BAN CAM KET:")
                 || u == "BAN KIEM DIEM" || u.StartsWith("BAN KIEM DIEM ") || u.StartsWith("BAN KIEM DIEM:")
@@ -428,7 +428,7 @@ namespace MelleRix.WordEngine.Builders
             // cut at three and left with a stray space.
             if (u.StartsWith("SO: ") || u.StartsWith("SO. ") || u.StartsWith("SO : "))
                 t = t.Substring(4).Trim();
-            else if (u.StartsWith("SO:") || u.StartsWith("SO "))
+            else if (u.StartsWith("SO:") || u.StartsWith("SO ") || u.StartsWith("SO."))
                 t = t.Substring(3).Trim();
 
             // Runs of spaces shrink to single spaces before the slash rule below.
@@ -1164,7 +1164,7 @@ namespace MelleRix.WordEngine.Builders
                 // The header ends at a title, document type, subject, recipient, legal basis, body
                 // item or signature block. After a date has been seen, any line without a tab or
                 // wide gap also ends it.
-                if (IsHeaderBodyBoundary(raw) || IsDocumentTitle(u) || RegexPatterns.DocumentType.IsMatch(raw) ||
+                if (IsHeaderBodyBoundary(raw) || IsDocumentTitle(raw) || RegexPatterns.DocumentType.IsMatch(raw) ||
                     u.StartsWith("V/V") || u.StartsWith("VE VIEC") || u.StartsWith("VE ") || u.StartsWith("KINH GUI") ||
                     u.StartsWith("NOI NHAN") || u.StartsWith("CAN CU") || u.StartsWith("THEO ") ||
                     SignatureRebuilder.IsSignatureOrRecipientBlock(raw) ||
@@ -2689,7 +2689,7 @@ namespace MelleRix.WordEngine.Builders
                     string u = ConvertToUnsigned(raw).ToUpperInvariant();
                     
                     // The scan stops at the title or the start of the body.
-                    if (IsDocumentTitle(u) || IsHeaderBodyBoundary(raw)) break;
+                    if (IsDocumentTitle(raw) || IsHeaderBodyBoundary(raw)) break;
 
                     bool isHeaderHallmark = u.Contains("CONG HOA XA HOI") || ContainsOrganizationTitle(u) ||
                                             u.Contains("DOC LAP - TU DO") ||
@@ -2697,10 +2697,11 @@ namespace MelleRix.WordEngine.Builders
                                             IsHeaderDateText(u) ||
                                             IsAsteriskLine(raw);
 
-                    // Tabbed or agency-like lines count as header lines only while fewer than five
-                    // lines have been taken.
+                    // Two-column or agency-like lines count as header lines only while fewer than
+                    // five lines have been taken.
+                    string splitLeft, splitRight;
                     bool looksLikeAgencyText = consumedParaIndices.Count < 5 &&
-                                               (raw.Contains("\t") || raw.Contains("   ") ||
+                                               (TrySplitRawHeaderLine(raw, out splitLeft, out splitRight) ||
                                                 RegexPatterns.AdminAgency.IsMatch(raw) ||
                                                 RegexPatterns.PartyAgency.IsMatch(raw) ||
                                                 RegexPatterns.YouthUnionAgency.IsMatch(raw));

@@ -398,7 +398,7 @@ namespace MelleRix.WordEngine.Formatters
 
         private static bool IsHeaderEndLine(string raw, string u)
         {
-            return HeaderRebuilder.IsHeaderBodyBoundary(raw) || HeaderRebuilder.IsDocumentTitle(u) ||
+            return HeaderRebuilder.IsHeaderBodyBoundary(raw) || HeaderRebuilder.IsDocumentTitle(raw) ||
                    RegexPatterns.DocumentType.IsMatch(raw) ||
                    u.StartsWith("V/V") || u.StartsWith("VE VIEC") || u.StartsWith("VE ") || u.StartsWith("KINH GUI") ||
                    u.StartsWith("NOI NHAN") || u.StartsWith("CAN CU") || u.StartsWith("THEO ") ||
