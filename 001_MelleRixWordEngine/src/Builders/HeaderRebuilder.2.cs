@@ -2079,7 +2079,7 @@ namespace MelleRix.WordEngine.Builders
                 // Style the agency cell: issuing agency bold, superior agency regular, separator and number lines normalized
                 if (isNationalHeaderBuilder)
                 {
-                    for (int i = 1; i <= c1r1.Range.Paragraphs.Count; i++)
+                    for (int i = c1r1.Range.Paragraphs.Count; i >= 1; i--)
                     {
                         Paragraph p = c1r1.Range.Paragraphs[i];
                         string ptTextNew = (p.Range.Text ?? "").Replace("\r", "").Replace("\a", "").Trim();
@@ -2144,7 +2144,7 @@ namespace MelleRix.WordEngine.Builders
                     float baseSize = profile != null
                         ? profile.GetComponentStyle(SemanticRole.IssuingAgency).SizePt
                         : (rulePack == RulePackType.TT68_2023_BQP ? 13f : (hasLongUnit ? 12f : 13f));
-                    for (int i = 1; i <= c1r1.Range.Paragraphs.Count; i++)
+                    for (int i = c1r1.Range.Paragraphs.Count; i >= 1; i--)
                     {
                         Paragraph p = c1r1.Range.Paragraphs[i];
                         string ptTextNew = (p.Range.Text ?? "").Replace("\r", "").Replace("\a", "").Trim();

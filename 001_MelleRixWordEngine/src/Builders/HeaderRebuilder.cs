@@ -169,7 +169,7 @@ namespace MelleRix.WordEngine.Builders
                                    .Replace("=", "")
                                    .Replace("*", "")
                                    .Replace("—", "") // Em dash
-                                   .Replace("—", "")
+                                   .Replace("–", "") // En dash
                                    .Replace("―", "") // Horizontal bar
                                    .Replace("─", "") // Light horizontal
                                    .Replace("~", "") // Tilde
@@ -793,7 +793,7 @@ namespace MelleRix.WordEngine.Builders
 
                     // A left part starting with a number word becomes the number. Any other left
                     // part is added as another agency line, joined with \r\n.
-                    if (leftUnsigned.StartsWith("SO ") || leftUnsigned.StartsWith("SO:") || leftUnsigned.Contains("SO:"))
+                    if (IsDocNumberLine(leftLine))
                     {
                         rightNum = leftLine;
                     }
@@ -828,7 +828,7 @@ namespace MelleRix.WordEngine.Builders
                         rightDate = cleaned;
                         lastHeaderParaIdx = i;
                     }
-                    else if (unsigned.StartsWith("SO ") || unsigned.StartsWith("SO:") || unsigned.Contains("SO:"))
+                    else if (IsDocNumberLine(cleaned))
                     {
                         rightNum = cleaned;
                         lastHeaderParaIdx = i;
@@ -1424,7 +1424,7 @@ namespace MelleRix.WordEngine.Builders
                     }
                     
                     float agencyFontSize = hasSuperiorLine ? 12f : 13f;
-                    for (int p = 1; p <= c1.Range.Paragraphs.Count; p++)
+                    for (int p = c1.Range.Paragraphs.Count; p >= 1; p--)
                     {
                         Paragraph para = c1.Range.Paragraphs[p];
                         string pText = para.Range.Text ?? "";
@@ -1605,7 +1605,7 @@ namespace MelleRix.WordEngine.Builders
                             {
                                 if (pClean != "ĐẢNG CỘNG SẢN VIỆT NAM")
                                 {
-                                    para.Range.Text = "ĐẢNG CỘNG SẢN VIỆT NAM";
+                                    para.Range.Text = "ĐẢNG CỘNG SẢN VIỆT NAM\r";
                                 }
                                 para.Range.Font.Size = rightW < UnitConverter.MmToPt(78) ? 14 : 15;
                                 para.Range.Font.Bold = -1;
@@ -1624,7 +1624,7 @@ namespace MelleRix.WordEngine.Builders
                 {
                     // State layout: the bound pc2 was read before this loop. Blank and dash-only
                     // paragraphs other than the first two and the date are cleared.
-                    for (int p = 1; p <= pc2; p++)
+                    for (int p = pc2; p >= 1; p--)
                     {
                         Paragraph para = c2.Range.Paragraphs[p];
                         string pText = para.Range.Text ?? "";
