@@ -42,7 +42,10 @@ namespace MelleRix.WordEngine.Builders
 
                 if (table == null)
                 {
-                    headRange = doc.Range(0, 0);
+                    // A table at the very start first gets an empty paragraph above it, so the
+                    // header is not nested in its first cell.
+                    int headPos = HeaderRebuilder.EnsureNotAdjacentToTable(doc, 0);
+                    headRange = doc.Range(headPos, headPos);
                     table = doc.Tables.Add(headRange, 2, 2, Missing.Value, Missing.Value);
                 }
 

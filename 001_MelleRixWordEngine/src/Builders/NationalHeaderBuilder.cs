@@ -48,6 +48,11 @@ namespace MelleRix.WordEngine.Builders
                 if (table == null)
                 {
                     // Insert a new table at the start of the document
+                    if (doc.Tables.Count > 0 && doc.Tables[1].Range.Start == 0)
+                    {
+                        // Splitting before row 1 puts an empty paragraph above the first table.
+                        doc.Tables[1].Split(1);
+                    }
                     docRange = doc.Range(0, 0);
                     // A collapsed range at offset 0 puts the new table before any existing
                     // content.
