@@ -73,8 +73,9 @@ namespace MelleRix.WordEngine.Formatters
                         // other field types in this footer also stay.
                         if (footer != null && footer.Range != null && footer.Range.Fields.Count > 0)
                         {
-                            foreach (Field fld in footer.Range.Fields)
+                            for (int k = footer.Range.Fields.Count; k >= 1; k--)
                             {
+                                Field fld = footer.Range.Fields[k];
                                 if (fld.Type == WdFieldType.wdFieldPage || fld.Type == WdFieldType.wdFieldNumPages)
                                 {
                                     try { fld.Delete(); } catch { }
