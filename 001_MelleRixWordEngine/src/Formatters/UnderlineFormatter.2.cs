@@ -665,8 +665,8 @@ namespace MelleRix.WordEngine.Formatters
                 using (var bmp = new System.Drawing.Bitmap(1, 1))
                 using (var g = System.Drawing.Graphics.FromImage(bmp))
                 using (var wf = new System.Drawing.Font(face, sizePt, style, System.Drawing.GraphicsUnit.Point))
+                using (var sf = new System.Drawing.StringFormat(System.Drawing.StringFormat.GenericTypographic))
                 {
-                    var sf = new System.Drawing.StringFormat(System.Drawing.StringFormat.GenericTypographic);
                     var s = g.MeasureString(text, wf, System.Drawing.PointF.Empty, sf);
                     // GenericTypographic drops GDI+ padding; the width is converted to points by
                     // multiplying by 72 and dividing by the graphics DPI.
