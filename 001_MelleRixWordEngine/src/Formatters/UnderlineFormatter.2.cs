@@ -226,7 +226,7 @@ namespace MelleRix.WordEngine.Formatters
                 .Replace("=", "")
                 .Replace("*", "")
                 .Replace("—", "")
-                .Replace("—", "")
+                .Replace("–", "")
                 .Replace("―", "")
                 .Replace("─", "")
                 .Replace("~", "")

@@ -207,7 +207,7 @@ namespace MelleRix.WordEngine.Formatters
             // Separator: chỉ chứa ký tự gạch/dash/underscore/space → không có chữ cái gì
             string stripped = text
                 .Replace("-", "").Replace("_", "").Replace("=", "")
-                .Replace("*", "").Replace("—", "").Replace("—", "")
+                .Replace("*", "").Replace("—", "").Replace("–", "")
                 .Replace("―", "").Replace("─", "").Replace("~", "")
                 .Replace(" ", "");
             return stripped.Length == 0 && text.Length >= 2;
