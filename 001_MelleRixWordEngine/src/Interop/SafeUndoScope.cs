@@ -46,6 +46,10 @@ namespace MelleRix.WordEngine.Interop
                 catch
                 {
                     // Nếu ứng dụng Word từ chối UndoRecord, chạy bình thường
+                    if (_undoRecord != null)
+                    {
+                        ComReleaser.Release(ref _undoRecord);
+                    }
                 }
             }
         }
