@@ -166,33 +166,40 @@ namespace MelleRix.WordEngine
             ReloadPersonalization();
             var effectiveProfile = profile ?? _ruleEngine.ActiveProfile;
             var app = doc.Application;
-            using (new ScreenFreezeScope(app))
-            using (new SafeUndoScope(app, "V-Format Chèn Khối Tiêu Đề"))
+            try
             {
-                var table = NationalHeaderBuilder.InsertOrUpdateHeaderTable(
-                    doc, effectiveProfile, agency, documentNumber, documentDate);
-
-                // The header table is already in the document. Failures after this point only skip
-                // the refresh steps.
-                try
+                using (new ScreenFreezeScope(app))
+                using (new SafeUndoScope(app, "V-Format Chèn Khối Tiêu Đề"))
                 {
-                    FormatHeaderComponent(doc, effectiveProfile.RulePack, effectiveProfile, true, false);
+                    var table = NationalHeaderBuilder.InsertOrUpdateHeaderTable(
+                        doc, effectiveProfile, agency, documentNumber, documentDate);
 
-                    // Refresh the "Kính gửi" underline right after the
-                    // agency block is built.
-                    UnderlineFormatter.RefreshAgencyLine(doc);
+                    // The header table is already in the document. Failures after this point only skip
+                    // the refresh steps.
+                    try
+                    {
+                        FormatHeaderComponent(doc, effectiveProfile.RulePack, effectiveProfile, true, false);
 
-                    UnderlineFormatter.RepairHeaderLines(doc, effectiveProfile.RulePack);
-                    // Rebuild steps may replace the table object, so it is looked up again. If
-                    // none is found, the inserted one is kept.
-                    table = HeaderRebuilder.FindExistingHeaderTable(doc) ?? table;
+                        // Refresh the "Kính gửi" underline right after the
+                        // agency block is built.
+                        UnderlineFormatter.RefreshAgencyLine(doc);
+
+                        UnderlineFormatter.RepairHeaderLines(doc, effectiveProfile.RulePack);
+                        // Rebuild steps may replace the table object, so it is looked up again. If
+                        // none is found, the inserted one is kept.
+                        table = HeaderRebuilder.FindExistingHeaderTable(doc) ?? table;
+                    }
+                    catch
+                    {
+                        // Keep the inserted header even if optional composer refresh fails.
+                    }
+
+                    return table;
                 }
-                catch
-                {
-                    // Keep the inserted header even if optional composer refresh fails.
-                }
-
-                return table;
+            }
+            finally
+            {
+                ComReleaser.Release(ref app);
             }
         }
 
@@ -209,11 +216,18 @@ namespace MelleRix.WordEngine
             ReloadPersonalization();
             var effectiveProfile = profile ?? _ruleEngine.ActiveProfile;
             var app = doc.Application;
-            using (new ScreenFreezeScope(app))
-            using (new SafeUndoScope(app, "V-Format Chèn Khối Ký Tên"))
+            try
             {
-                return SignerBlockBuilder.InsertOrUpdateSignerTable(
-                    doc, effectiveProfile, signer, recipient);
+                using (new ScreenFreezeScope(app))
+                using (new SafeUndoScope(app, "V-Format Chèn Khối Ký Tên"))
+                {
+                    return SignerBlockBuilder.InsertOrUpdateSignerTable(
+                        doc, effectiveProfile, signer, recipient);
+                }
+            }
+            finally
+            {
+                ComReleaser.Release(ref app);
             }
         }
 
@@ -507,10 +521,11 @@ namespace MelleRix.WordEngine
             {
                 OperationProgress.Step(null);
                 Paragraph p = null;
+                Range r = null;
                 try
                 {
                     p = paras[i];
-                    Range r = p.Range;
+                    r = p.Range;
                     string s = r.Text ?? "";
                     // Paragraphs shorter than 3 characters cannot hold a collapsible run plus
                     // text. Any tab marks a table-of-contents style line with leaders, which must
@@ -586,6 +601,7 @@ namespace MelleRix.WordEngine
                 }
                 finally
                 {
+                    ComReleaser.Release(ref r);
                     ComReleaser.Release(ref p);
                 }
             }
@@ -678,9 +694,9 @@ namespace MelleRix.WordEngine
                     n++;
                 }
 
-                // If n reaches the text length, the whole paragraph is blank apart from its mark,
+                // If n reaches the end of the text before its mark, the whole paragraph is blank,
                 // and it is left for the blank-page logic instead.
-                if (n <= 0 || n >= txt.Length) return;
+                if (n <= 0 || n >= txt.TrimEnd('\r', '\n', '\u0007').Length) return;
                 var r = p.Range.Duplicate;
                 r.End = r.Start + n;
                 r.Delete();
