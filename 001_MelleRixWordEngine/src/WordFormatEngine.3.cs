@@ -406,7 +406,8 @@ namespace MelleRix.WordEngine
                             // Strip a user-inserted bullet so the line starts flush left.
                             Microsoft.Office.Interop.Word.Range delRng = para.Range.Duplicate;
                             // Exactly one or two characters are deleted, to match "-" or "- ".
-                            delRng.End = delRng.Start + (cleanText.StartsWith("- ") ? 2 : 1);
+                            int dashIdx = Math.Max(0, (para.Range.Text ?? "").IndexOf('-'));
+                            delRng.SetRange(delRng.Start + dashIdx, delRng.Start + dashIdx + (cleanText.StartsWith("- ") ? 2 : 1));
                             delRng.Delete();
                             ComReleaser.Release(ref delRng);
                         }
