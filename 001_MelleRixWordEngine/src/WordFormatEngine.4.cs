@@ -293,9 +293,9 @@ namespace MelleRix.WordEngine
                         r.InsertAfter("\r\n./.");
                     }
                 }
-                catch { }
-                // This also returns AppendixEnding when the mark insert fails, because the failure
-                // is swallowed above.
+                catch { return ComponentOutcome.KeptRawBlock; }
+                // A failed mark insert reports the block as kept, so AppendixEnding is returned
+                // only when the mark is in place.
                 return ComponentOutcome.AppendixEnding;
             }
 
