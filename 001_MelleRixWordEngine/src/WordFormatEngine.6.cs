@@ -22,6 +22,8 @@ namespace MelleRix.WordEngine
 
         private readonly IRuleEngine _ruleEngine;
 
+        private ProfileModel _profileOverride;
+
         /// <summary>
         /// Raised with the current step, the total and a status message.
         /// </summary>
@@ -139,7 +141,7 @@ namespace MelleRix.WordEngine
                     // takes its settings from this profile.
                     _ruleEngine.SetActiveProfile(rulePack);
 
-                    var profile = _ruleEngine.ActiveProfile;
+                    var profile = _profileOverride ?? _ruleEngine.ActiveProfile;
 
                     // This writes into the active profile object itself, so the mirror-margin
                     // choice stays on that profile after this call returns.
@@ -419,7 +421,15 @@ namespace MelleRix.WordEngine
             // Set active profile
             _ruleEngine.SetActiveProfile(profile.RulePack);
 
-            return StandardizeDocument(doc, profile.RulePack);
+            _profileOverride = profile;
+            try
+            {
+                return StandardizeDocument(doc, profile.RulePack);
+            }
+            finally
+            {
+                _profileOverride = null;
+            }
         }
 
         /// <summary>
