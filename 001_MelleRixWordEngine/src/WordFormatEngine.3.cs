@@ -865,11 +865,11 @@ namespace MelleRix.WordEngine
                     ComReleaser.Release(ref para);
                 }
 
-                if (i % 15 == 0 || i == paraCount)
+                if (onProgress == null && (i % 15 == 0 || i == paraCount))
                 {
-                    // Body formatting fills the 25–80% band of overall progress. For example,
-                    // paragraph 40 of 80 reports 25 + 0.5 × 55 = 52%, and the last paragraph
-                    // reports 80%.
+                    // Without an onProgress callback, body formatting fills the 25–80% band of
+                    // overall progress. For example, paragraph 40 of 80 reports 25 + 0.5 × 55 =
+                    // 52%, and the last paragraph reports 80%.
                     int currentPercent = 25 + (int)((float)i / paraCount * 55f);
                     ReportProgress(currentPercent, 100, $"Đang chuẩn hóa đoạn {i}/{paraCount}...");
                 }

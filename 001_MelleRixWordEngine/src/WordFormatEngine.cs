@@ -1376,9 +1376,9 @@ namespace MelleRix.WordEngine
                 }
 
                 // Its own progress report maps i of total into 25 to 80 percent. For example i 30
-                // of 60 gives 25 + 27 = 52. These reports go to ReportProgress alongside any
-                // onProgress calls.
-                if (i % 15 == 0 || i == total)
+                // of 60 gives 25 + 27 = 52. These reports go to ReportProgress only when no
+                // onProgress callback was passed.
+                if (onProgress == null && (i % 15 == 0 || i == total))
                 {
                     int pct = 25 + (int)((i / (float)total) * 55);
                     ReportProgress(pct, 100, $"Đang chuẩn hóa đoạn {i}/{total}...");
