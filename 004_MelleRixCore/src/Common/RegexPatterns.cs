@@ -179,7 +179,7 @@ namespace MelleRix.Core.Common
         /// Nhận diện dòng chỉ chứa độc loại tên gọi văn bản (VD: NGHỊ QUYẾT, QUYẾT ĐỊNH, BIÊN BẢN, CÔNG VĂN, BÁO CÁO...)
         /// </summary>
         public static readonly Regex DocumentType = new Regex(
-            @"^\s*(NGHỊ\s+QUYẾT|QUYẾT\s+ĐỊNH|CHỈ\s+THỊ|QUY\s+CHẾ|QUY\s+ĐỊNH|THÔNG\s+CÁO|THÔNG\s+BÁO|HƯỚNG\s+DẪN|CHƯƠNG\s+TRÌNH|KẾ\s+HOẠCH|PHƯƠNG\s+ÁN|ĐỀ\s+ÁN|DỰ\s+ÁN|BÁO\s+CÁO|BIÊN\s+BẢN|TỜ\s+TRÌNH|HỢP\s+ĐỒNG|CÔNG\s+VĂN|CÔNG\s+ĐIỆN|BẢN\s+ĐĂNG\s+KÝ|BẢN\s+CAM\s+KẾT|BẢN\s+TỰ\s+KIỂM\s+ĐIỂM|BẢN\s+KIỂM\s+ĐIỂM|BẢN\s+TỰ\s+NHẬN\s+XÉT|BẢN\s+GHI\s+NHỚ|BẢN\s+THỎA\s+THUẬN|BẢN\s+TƯỜNG\s+TRÌNH|BẢN\s+KHAI|GIẤY\s+ỦY\s+QUYỀN|GIẤY\s+MỜI|GIẤY\s+GIỚI\s+THIỆU|GIẤY\s+XÁC\s+NHẬN|GIẤY\s+ĐI\s+ĐƯỜNG|GIẤY\s+NGHỈ\s+PHÉP|PHIẾU\s+ĐÁNH\s+GIÁ|PHIẾU\s+TRÌNH|PHIẾU\s+XIN\s+Ý\s+KIẾN|PHIẾU\s+GỬI|PHIẾU\s+CHUYỂN|PHIẾU\s+BÁO|THƯ\s+CÔNG|THÔNG\s+TRI|ĐƠN)(?::|\s+.*)?$",
+            @"^\s*(?-i)(NGHỊ\s+QUYẾT|QUYẾT\s+ĐỊNH|CHỈ\s+THỊ|QUY\s+CHẾ|QUY\s+ĐỊNH|THÔNG\s+CÁO|THÔNG\s+BÁO|HƯỚNG\s+DẪN|CHƯƠNG\s+TRÌNH|KẾ\s+HOẠCH|PHƯƠNG\s+ÁN|ĐỀ\s+ÁN|DỰ\s+ÁN|BÁO\s+CÁO|BIÊN\s+BẢN|TỜ\s+TRÌNH|HỢP\s+ĐỒNG|CÔNG\s+VĂN|CÔNG\s+ĐIỆN|BẢN\s+ĐĂNG\s+KÝ|BẢN\s+CAM\s+KẾT|BẢN\s+TỰ\s+KIỂM\s+ĐIỂM|BẢN\s+KIỂM\s+ĐIỂM|BẢN\s+TỰ\s+NHẬN\s+XÉT|BẢN\s+GHI\s+NHỚ|BẢN\s+THỎA\s+THUẬN|BẢN\s+TƯỜNG\s+TRÌNH|BẢN\s+KHAI|GIẤY\s+ỦY\s+QUYỀN|GIẤY\s+MỜI|GIẤY\s+GIỚI\s+THIỆU|GIẤY\s+XÁC\s+NHẬN|GIẤY\s+ĐI\s+ĐƯỜNG|GIẤY\s+NGHỈ\s+PHÉP|PHIẾU\s+ĐÁNH\s+GIÁ|PHIẾU\s+TRÌNH|PHIẾU\s+XIN\s+Ý\s+KIẾN|PHIẾU\s+GỬI|PHIẾU\s+CHUYỂN|PHIẾU\s+BÁO|THƯ\s+CÔNG|THÔNG\s+TRI|ĐƠN)(?::|\s+.*)?$",
             CommonOptions);
 
         /// <summary>
