@@ -699,11 +699,11 @@ namespace MelleRix.Core.Rules
             {
                 result.RulePack = RulePackType.HD29_TWDTN;
             }
-            else if (scoreDangHD05 >= maxScore && scoreDangHD05 > scoreND30 && scoreDangHD05 > scoreMilitaryTT68)
+            else if (scoreDangHD05 >= maxScore && scoreDangHD05 > scoreND30 && scoreDangHD05 > scoreMilitaryTT68 && scoreDangHD05 > scoreYouthHD29)
             {
                 result.RulePack = RulePackType.HD05_VPTW;
             }
-            else if (scoreMilitaryTT68 >= maxScore && scoreMilitaryTT68 > scoreND30 && scoreMilitaryTT68 > scoreDangHD05)
+            else if (scoreMilitaryTT68 >= maxScore && scoreMilitaryTT68 > scoreND30 && scoreMilitaryTT68 > scoreDangHD05 && scoreMilitaryTT68 > scoreYouthHD29)
             {
                 result.RulePack = RulePackType.TT68_2023_BQP;
             }
