@@ -60,7 +60,7 @@ namespace MelleRix.Core.SpellCheck.Processing
             _patternRegexes.Add(BoundedRegex(@"\b\d{1,5}/[A-ZĐa-zđ0-9.-]+\b", RegexOptions.Compiled));
             _patternRegexes.Add(BoundedRegex(@"\b\d{1,5}-[A-ZĐa-zđ0-9.-]+/[A-ZĐa-zđ0-9.-]+\b", RegexOptions.Compiled));
             // Document numbers whose digits are left blank: "Số: ……/QĐ-UBND".
-            _patternRegexes.Add(BoundedRegex(@"(?:Số\s*:\s*)?[0-9.…—_]*/[A-ZĐa-zđ0-9.-]+\b", RegexOptions.Compiled));
+            _patternRegexes.Add(BoundedRegex(@"(?:Số\s*:\s*[0-9.…—_]*|[0-9.…—_]+)/[A-ZĐa-zđ0-9.-]+\b", RegexOptions.Compiled));
 
             // 2. Hyphenated abbreviations and legal codes: QĐ-UBND
             _patternRegexes.Add(BoundedRegex(@"\b[A-ZĐ]{2,}(?:-[A-ZĐ]{2,})+\b", RegexOptions.Compiled));
@@ -185,21 +185,24 @@ namespace MelleRix.Core.SpellCheck.Processing
         }
 
         /// <summary>
-        /// Keeps spans disjoint: only the first overlapping span is compared, so a wide candidate
-        /// can replace it yet still overlap a later existing span.
+        /// Keeps spans disjoint: every overlapping span is compared, and a wide candidate replaces
+        /// all of them together.
         /// </summary>
         private static void AddNonOverlappingSpan(List<ProtectedSpan> spans, ProtectedSpan candidate)
         {
-            // An overlapping candidate replaces the first overlapping span only when it is wider.
+            // An overlapping candidate replaces the spans it overlaps only when it is wider than each.
+            var overlapping = new List<int>();
             for (int i = 0; i < spans.Count; i++)
             {
                 var existing = spans[i];
                 // End is exclusive, so touching spans such as 0-5 and 5-9 do not overlap.
                 if (candidate.Start >= existing.End || candidate.End <= existing.Start) continue;
-                if (candidate.End - candidate.Start > existing.End - existing.Start)
-                    spans[i] = candidate;
-                return;
+                if (candidate.End - candidate.Start <= existing.End - existing.Start)
+                    return;
+                overlapping.Add(i);
             }
+            for (int k = overlapping.Count - 1; k >= 0; k--)
+                spans.RemoveAt(overlapping[k]);
             spans.Add(candidate);
         }
     }
