@@ -146,10 +146,11 @@ namespace MelleRix.Core.SpellCheck.Processing
                 // 3. Vietnamese Words
                 if (IsVietnameseLetter(current))
                 {
-                    // A word token is not cut at a protected span's start, so it may run into a
-                    // span, and the tokenizer then drops the rest of that span.
+                    // A word token is cut at the next protected span's start, so it never runs
+                    // into a span.
                     int start = i;
-                    while (i < len)
+                    int limit = spanIndex < protectedSpans.Count ? protectedSpans[spanIndex].Start : len;
+                    while (i < limit)
                     {
                         char ch = text[i];
                         // Keep token boundaries at spaces, punctuation, numbers or dashes, 
@@ -162,7 +163,7 @@ namespace MelleRix.Core.SpellCheck.Processing
                         else if (ch == '\'' || ch == '’' || ch == '‘' || ch == '-' || ch == '/')
                         {
                             // Check if next char is still a Vietnamese letter
-                            if (i + 1 < len && IsVietnameseLetter(text[i + 1]))
+                            if (i + 1 < limit && IsVietnameseLetter(text[i + 1]))
                             {
                                 // Consumes the joiner and the letter after it together, since that
                                 // letter has already been checked.
