@@ -46,7 +46,7 @@ namespace MelleRix.Core.SpellCheck.Processing
             if (_normToOrigEnd == null || _normToOrigEnd.Length == 0) return normIndex;
             if (normIndex <= 0) return 0;
             if (normIndex >= _normToOrigEnd.Length) return OriginalText.Length;
-            return _normToOrigEnd[normIndex];
+            return _normToOrigEnd[normIndex - 1];
         }
     }
 
@@ -91,14 +91,14 @@ namespace MelleRix.Core.SpellCheck.Processing
             // Fast-path: no transformation needed
             if (text.IsNormalized(NormalizationForm.FormC))
             {
-                // Already-NFC text gets identity maps of length len+1, e.g. "abc" gives 0,1,2,3.
+                // Already-NFC text gets maps of length len+1, e.g. "abc" gives starts 0,1,2,3 and ends 1,2,3,3.
                 int len = text.Length;
                 int[] identity = new int[len + 1];
                 int[] revIdentity = new int[len + 1];
                 for (int i = 0; i <= len; i++)
                 {
                     identity[i] = i;
-                    revIdentity[i] = i;
+                    revIdentity[i] = Math.Min(i + 1, len);
                 }
                 return new NormalizedMapping(text, text, identity, revIdentity);
             }
