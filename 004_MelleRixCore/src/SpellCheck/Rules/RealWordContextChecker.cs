@@ -622,9 +622,9 @@ namespace MelleRix.Core.SpellCheck.Rules
                 var entries = new List<string>();
                 // The multi-word entries are copied first so the loop below does not enumerate a
                 // collection that may change. If it changes while being copied, the copy is
-                // abandoned and the build goes on with what was taken, or nothing.
+                // abandoned and the build is left undone, to be tried again on the next check.
                 try { entries.AddRange(_dictManager.MultiWordEntries); }
-                catch (InvalidOperationException) { }
+                catch (InvalidOperationException) { return; }
 
                 foreach (var entry in entries)
                 {
