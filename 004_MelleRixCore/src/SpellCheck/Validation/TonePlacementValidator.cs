@@ -165,8 +165,9 @@ namespace MelleRix.Core.SpellCheck.Validation
             }
             else if (vowels.Count == 3)
             {
-                // Three vowels put the mark on the middle one, as in "người" with u,ơ,i → ơ.
-                correctPos = vowels[1];
+                // Three open vowels put the mark on the middle one, as in "người" with u,ơ,i → ơ;
+                // with a final consonant it goes on the last, as in "uyên" → ê.
+                correctPos = hasFinalConsonant ? vowels[2] : vowels[1];
             }
 
             if (tonePos != correctPos)
