@@ -12,7 +12,7 @@ namespace MelleRix.Core.Templates
 {
     /// <summary>
     /// Catalogue of built-in templates from the metadata JSON plus the user's own templates, cached
-    /// after the first load until Reload is called.
+    /// after the first successful load until Reload is called.
     /// </summary>
     public class TemplateLibraryService
     {
@@ -99,6 +99,7 @@ namespace MelleRix.Core.Templates
 
                 var list = new List<TemplateItem>();
                 string metaPath = MetadataFilePath;
+                bool metadataLoadFailed = false;
 
                 // 1. Load built-in templates from the metadata file
                 if (File.Exists(metaPath))
@@ -115,7 +116,11 @@ namespace MelleRix.Core.Templates
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        metadataLoadFailed = true;
+                        System.Diagnostics.Debug.WriteLine("Failed to load template metadata from " + metaPath + ": " + ex);
+                    }
                 }
 
                 // 2. Load User Templates
@@ -150,8 +155,10 @@ namespace MelleRix.Core.Templates
                 }
                 catch { }
 
-                _allTemplates = list;
-                return _allTemplates;
+                // A failed metadata read is not cached, so the next call tries the file again.
+                if (!metadataLoadFailed)
+                    _allTemplates = list;
+                return list;
             }
         }
 
