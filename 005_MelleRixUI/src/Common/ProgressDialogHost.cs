@@ -205,7 +205,7 @@ namespace MelleRix.UI.Common
 
             // Waits at most 3 s; the thread is a background thread, so a stuck dialog cannot block
             // process exit.
-            try { if (_thread != null) _thread.Join(3000); } catch { }
+            try { if (_thread == null || _thread.Join(3000)) _ready.Dispose(); } catch { }
         }
 
         /// <summary>
