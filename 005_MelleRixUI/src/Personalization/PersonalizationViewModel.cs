@@ -369,6 +369,9 @@ namespace MelleRix.UI.Personalization
                 // Label texts depend on the typography standard, which was also set directly, so
                 // they are refreshed here too.
                 NotifyTypographyLabels();
+                NotifyHeaderSizeSet();
+                OnPropertyChanged("SelectedStandardAll");
+                OnPropertyChanged("IsAllND30"); OnPropertyChanged("IsAllHD05"); OnPropertyChanged("IsAllTT68"); OnPropertyChanged("IsAllCustom"); OnPropertyChanged("IsAllHD29");
             }
             catch (Exception ex)
             {
@@ -804,6 +807,7 @@ namespace MelleRix.UI.Personalization
                     break;
             }
             LoadCurrentTypographyStandard();
+            NotifyHeaderSizeSet();
         }
 
         /// <summary>
