@@ -194,10 +194,11 @@ namespace MelleRix.UI.SpellCheck
         private void FailScan(string message)
         {
             // Cancelling before clearing stops a pending tick from refilling the list after the
-            // failure. The counters and filter labels are not refreshed here, so they keep the
-            // last values until the next scan.
+            // failure. The counters, filter labels and list are refreshed to match the cleared
+            // results before the failure status is written.
             CancelScan(false);
             _allViewModels.Clear();
+            UpdateCountersAndList();
             // _nextParagraph still holds the paragraph that was being scanned when the failure was
             // reported.
             lblFooterStatus.Text = $"Không thể quét đoạn {_nextParagraph}: {message}. Kết quả chưa đầy đủ; hãy thử quét lại.";
