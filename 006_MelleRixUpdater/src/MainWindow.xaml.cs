@@ -615,6 +615,11 @@ namespace MelleRix.Updater
                                     }
                                     btnAction.IsEnabled = true;
                                 });
+                                if (_autoClose)
+                                {
+                                    Thread.Sleep(800);
+                                    this.Dispatcher.Invoke(() => Close());
+                                }
                                 return;
                             }
                         }
@@ -726,7 +731,7 @@ namespace MelleRix.Updater
                         {
                             UpdateUI("Đang khởi động lại Microsoft Word...", 98, "Hoàn tất!");
                             Thread.Sleep(800);
-                            UpdateService.RestartWord();
+                            try { UpdateService.RestartWord(); } catch { }
                         }
 
                         this.Dispatcher.Invoke(() =>
@@ -805,6 +810,11 @@ namespace MelleRix.Updater
                         this.Dispatcher.Invoke(() =>
                         {
                             _isUpdating = false;
+                            if (_silent)
+                            {
+                                this.Visibility = Visibility.Visible;
+                                this.ShowInTaskbar = true;
+                            }
                             txtStatus.Text = "Quá trình cập nhật thất bại!";
                             txtError.Text = "Lỗi: " + ex.Message;
                             txtDetail.Text = recoveryDetail;
