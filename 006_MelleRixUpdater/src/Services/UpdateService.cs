@@ -119,6 +119,17 @@ namespace MelleRix.Updater.Services
             }, IntPtr.Zero);
             return found;
         }
+        private static bool IsLoadedByThisProcess(string path)
+        {
+            string full = Path.GetFullPath(path);
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (assembly.IsDynamic || string.IsNullOrEmpty(assembly.Location)) continue;
+                if (string.Equals(Path.GetFullPath(assembly.Location), full, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
+        }
         internal static bool IsInstallPayloadReleased(string targetDir)
         {
             string[] requiredFiles =
@@ -133,7 +144,8 @@ namespace MelleRix.Updater.Services
             foreach (string name in requiredFiles)
             {
                 string inUseRisk = Path.Combine(targetDir, name);
-                if (File.Exists(inUseRisk))
+                // Files mapped by this updater process itself are not held by Word.
+                if (File.Exists(inUseRisk) && !IsLoadedByThisProcess(inUseRisk))
                 {
                     try
                     {
