@@ -55,8 +55,8 @@ namespace MelleRix.WordEngine
             bool isDecisionFrame = false;
             // The rule-pack flags are read once, before the loop. Every per-paragraph branch below
             // tests these cached values.
-            bool isConstitutionFrame = profile.RulePack == RulePackType.HD05_VPTW;
-            bool isRegulationFrame = profile.RulePack == RulePackType.TT68_2023_BQP;
+            bool isPartyFrame = profile.RulePack == RulePackType.HD05_VPTW;
+            bool isMilitaryFrame = profile.RulePack == RulePackType.TT68_2023_BQP;
             bool isYouthUnionFrame = RulePackTraits.IsYouthUnion(profile.RulePack);
             bool hasSeenArticle = false;
 
@@ -69,7 +69,7 @@ namespace MelleRix.WordEngine
             string frameDocType = DetectPrimaryDocumentType(doc);
 
             // Number of continuation lines attached to the document title
-            int synergyContinuationCount = 0;
+            int titleContinuationCount = 0;
 
             // State-machine buffer for detecting Preamble end
             bool isBodyStarted = false;
@@ -234,7 +234,7 @@ namespace MelleRix.WordEngine
                         para.Range.Font.Name = InsertFont;
                         // The party (HD05) and youth-union schemes use a 14 pt separator. All
                         // other schemes use 10 pt.
-                        para.Range.Font.Size = (isConstitutionFrame || isYouthUnionFrame) ? 14 : 10;
+                        para.Range.Font.Size = (isPartyFrame || isYouthUnionFrame) ? 14 : 10;
                         para.Range.Font.Bold = isYouthUnionFrame ? 0 : -1;
                         para.Range.Font.Italic = 0;
                         para.Range.Font.Underline = WdUnderline.wdUnderlineNone;
@@ -269,7 +269,7 @@ namespace MelleRix.WordEngine
                         else if (IsRomanNumeralHeading(cleanText) || IsClauseHeading(cleanText) || IsLetterHeading(cleanText)) isFrameEnded = true;
                         else if (cleanText.EndsWith(":") || cleanUpper.EndsWith("NHU SAU:") || cleanUpper.EndsWith("NHU SAU :")) isFrameEnded = true;
                         else if (IsAbstractBodyBoundary(para, cleanText)) isFrameEnded = true;
-                        else if (synergyContinuationCount >= 4) isFrameEnded = true;
+                        else if (titleContinuationCount >= 4) isFrameEnded = true;
 
                         if (isFrameEnded)
                         {
@@ -278,7 +278,7 @@ namespace MelleRix.WordEngine
                         else
                         {
                             currentRole = SemanticRole.SubjectExcerpt;
-                            synergyContinuationCount++;
+                            titleContinuationCount++;
                         }
                     }
 
@@ -288,7 +288,7 @@ namespace MelleRix.WordEngine
                     if (!isDecisionFrame && IsLikelyDocumentTitle(cleanText, i, isBodyStarted))
                     {
                         isDecisionFrame = true;
-                        synergyContinuationCount = 0;
+                        titleContinuationCount = 0;
                         currentRole = SemanticRole.DocumentType;
                         string normalizedUpper = ConvertToUnsigned(cleanText).ToUpperInvariant();
                         if (normalizedUpper.Contains("QUYET DINH") || normalizedUpper.Contains("NGHI QUYET") ||
@@ -391,7 +391,7 @@ namespace MelleRix.WordEngine
 
                         // The party (HD05) scheme requires a leading "- " on every legal ground.
                         // Other schemes strip any such bullet.
-                        if (isConstitutionFrame)
+                        if (isPartyFrame)
                         {
                             if (!cleanText.StartsWith("-"))
                             {
@@ -464,7 +464,7 @@ namespace MelleRix.WordEngine
                     }
 
                     // Bare Part label: write "PHẦN" in its lowercase form.
-                    if (currentRole == SemanticRole.PartHeader && !isConstitutionFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
+                    if (currentRole == SemanticRole.PartHeader && !isPartyFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
                     {
                         try
                         {
@@ -488,7 +488,7 @@ namespace MelleRix.WordEngine
                     }
 
                     // Bare Chapter label: "CHƯƠNG" becomes "Chương".
-                    if (currentRole == SemanticRole.ChapterHeader && !isConstitutionFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
+                    if (currentRole == SemanticRole.ChapterHeader && !isPartyFrame && !isYouthUnionFrame && IsBareHeadingLabel(cleanText))
                     {
                         try
                         {
@@ -744,7 +744,7 @@ namespace MelleRix.WordEngine
                         }
 
                         // Bold the clause number itself.
-                        if (isYouthUnionFrame || (isRegulationFrame && !hasSeenArticle))
+                        if (isYouthUnionFrame || (isMilitaryFrame && !hasSeenArticle))
                         {
                             if (para.Range.Fields.Count == 0)
                             {

@@ -668,10 +668,10 @@ namespace MelleRix.WordEngine
 
         private static void AddTitleSeparator(ProfileModel profile, Word.Paragraph p)
         {
-            bool ktsDots = profile.RulePack == RulePackType.HD05_VPTW;
+            bool isParty = profile.RulePack == RulePackType.HD05_VPTW;
             bool youthDots = RulePackTraits.IsYouthUnion(profile.RulePack);
             StyleInsertedParagraph(p, Word.WdParagraphAlignment.wdAlignParagraphCenter,
-                ktsDots || youthDots ? 14f : 10f, !youthDots, false, before: 2f, after: 6f);
+                isParty || youthDots ? 14f : 10f, !youthDots, false, before: 2f, after: 6f);
         }
 
         private static string TitleSeparatorText(ProfileModel profile)

@@ -224,7 +224,7 @@ namespace MelleRix.WordEngine
                     StyleSize(profile, SemanticRole.DocumentDate, 14), bold: false, italic: true, before: 4, after: 0);
 
                 // Khối ký và nơi nhận mẫu cho bản sao
-                var mockSigner = new SignerProfile()
+                var copySigner = new SignerProfile()
                 {
                     Id = "copy_signer",
                     AuthorityTitle = "TL. GIÁM ĐỐC\nCHÁNH VĂN PHÒNG",
@@ -234,7 +234,7 @@ namespace MelleRix.WordEngine
                 };
                 // The signer and recipient placeholders go through the shared builder, so the copy
                 // block gets the same signer table layout as a normal document.
-                SignerBlockBuilder.InsertOrUpdateSignerTable(doc, profile, mockSigner,
+                SignerBlockBuilder.InsertOrUpdateSignerTable(doc, profile, copySigner,
                     new RecipientProfile("copy_rec", "Nơi nhận", "- ...;\n- Lưu: VT.", pack));
             }
         }

@@ -257,22 +257,22 @@ namespace MelleRix.Updater
             // Rebuilds the command line for the elevated copy from this process's own arguments,
             // so package, hash and version flags carry over unchanged.
             StringBuilder args = new StringBuilder();
-            string[] gốc = Environment.GetCommandLineArgs();
+            string[] commandLineArgs = Environment.GetCommandLineArgs();
             bool hasTarget = false;
-            for (int i = 1; i < gốc.Length; i++)
+            for (int i = 1; i < commandLineArgs.Length; i++)
             {
                 // --restart-word is dropped from the elevated copy. --user-scope-done is removed
                 // here and appended again below only in repair mode, so it is never passed twice.
-                if (gốc[i].Equals("--restart-word", StringComparison.OrdinalIgnoreCase)
-                    || gốc[i].Equals("--user-scope-done", StringComparison.OrdinalIgnoreCase))
+                if (commandLineArgs[i].Equals("--restart-word", StringComparison.OrdinalIgnoreCase)
+                    || commandLineArgs[i].Equals("--user-scope-done", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
-                if (gốc[i].Equals("--target", StringComparison.OrdinalIgnoreCase))
+                if (commandLineArgs[i].Equals("--target", StringComparison.OrdinalIgnoreCase))
                 {
                     hasTarget = true;
                 }
-                args.Append(QuoteArgument(gốc[i])).Append(' ');
+                args.Append(QuoteArgument(commandLineArgs[i])).Append(' ');
             }
             // Passes the directory resolved in this process explicitly, so the elevated copy works
             // on the same directory.
@@ -282,7 +282,7 @@ namespace MelleRix.Updater
             }
             if (_isRepairMode)
             {
-                if (!HasArgument(gốc, "--repair"))
+                if (!HasArgument(commandLineArgs, "--repair"))
                 {
                     args.Append("--repair ");
                 }
@@ -750,11 +750,11 @@ namespace MelleRix.Updater
                                     string verFile = Path.Combine(_targetDir, "version.json");
                                     if (File.Exists(verFile))
                                     {
-                                        string vj = File.ReadAllText(verFile);
+                                        string versionJson = File.ReadAllText(verFile);
                                         // Reads only the first "version" string value in
                                         // version.json. A missing file or no match leaves the
                                         // suffix empty.
-                                        var mm = System.Text.RegularExpressions.Regex.Match(vj,
+                                        var mm = System.Text.RegularExpressions.Regex.Match(versionJson,
                                             "\"version\"\\s*:\\s*\"([^\"]+)\"");
                                         if (mm.Success) _targetVersion = mm.Groups[1].Value.Trim();
                                     }

@@ -565,16 +565,16 @@ namespace MelleRix.WordEngine.Builders
                 return (loc + ", ngày " + ngay).Trim();
             }
             
-            string angayPart = s.Substring(ngayIdx + 4, thangIdx - (ngayIdx + 4)).Trim();
+            string dayPart = s.Substring(ngayIdx + 4, thangIdx - (ngayIdx + 4)).Trim();
             string normNgay;
             // Dotted placeholders for the day, such as "..." or "…", are kept as typed.
-            if (angayPart.Contains(".") || angayPart.Contains("…"))
+            if (dayPart.Contains(".") || dayPart.Contains("…"))
             {
-                normNgay = " " + angayPart + " ";
+                normNgay = " " + dayPart + " ";
             }
             else
             {
-                var m = Regex.Match(angayPart, @"\d+");
+                var m = Regex.Match(dayPart, @"\d+");
                 int dayVal;
                 // A day from 1 to 31 is padded to two digits, so "ngày 5" becomes "ngày 05". Other
                 // values become a five-space blank.
@@ -596,15 +596,15 @@ namespace MelleRix.WordEngine.Builders
                 return (loc + ", ngày" + normNgay + "tháng " + thangPart).Trim();
             }
             
-            string athangPart = s.Substring(thangIdx + 5, namIdx - (thangIdx + 5)).Trim();
+            string monthPart = s.Substring(thangIdx + 5, namIdx - (thangIdx + 5)).Trim();
             string normThang;
-            if (athangPart.Contains(".") || athangPart.Contains("…"))
+            if (monthPart.Contains(".") || monthPart.Contains("…"))
             {
-                normThang = " " + athangPart + " ";
+                normThang = " " + monthPart + " ";
             }
             else
             {
-                var m = Regex.Match(athangPart, @"\d+");
+                var m = Regex.Match(monthPart, @"\d+");
                 int monthVal;
                 if (m.Success && int.TryParse(m.Value, out monthVal) && monthVal >= 1 && monthVal <= 12)
                 {
@@ -1647,7 +1647,7 @@ namespace MelleRix.WordEngine.Builders
                 }
 
                 // Printable width, falling back to 165 mm when the page setup is out of range
-                bool isNationalHeaderBuilder = RulePackTraits.UsesOrganizationHeader(rulePack);
+                bool usesOrganizationHeader = RulePackTraits.UsesOrganizationHeader(rulePack);
                 float printW = 0f;
                 try { printW = (float)(tbl.Range.Document.PageSetup.PageWidth - tbl.Range.Document.PageSetup.LeftMargin - tbl.Range.Document.PageSetup.RightMargin); } catch { }
                 // A printable width outside 140–200 mm falls back to 165 mm. This guards against
@@ -1738,7 +1738,7 @@ namespace MelleRix.WordEngine.Builders
                             // Append the number/date row below row 1
                             Row newRow = tbl.Rows.Add(Type.Missing);
 
-                            if (isNationalHeaderBuilder)
+                            if (usesOrganizationHeader)
                             {
                                 // Organization headers always close the agency block with the agency separator.
                                 if (!pRowOneHasMedia && pRowOneSegments.Count > 0) pRowOneHasMedia = true;
@@ -1813,7 +1813,7 @@ namespace MelleRix.WordEngine.Builders
 
                         if (agencyLines.Count > 0)
                         {
-                            if (isNationalHeaderBuilder)
+                            if (usesOrganizationHeader)
                             {
                                 string agencySeparator = RulePackTraits.GetAgencySeparator(rulePack);
                                 // Organization packs get the pack separator only when it is
@@ -1834,7 +1834,7 @@ namespace MelleRix.WordEngine.Builders
 
                     try
                     {
-                        if (isNationalHeaderBuilder)
+                        if (usesOrganizationHeader)
                         {
                             tbl.Cell(1, 2).Range.Text = RulePackTraits.GetOrganizationHeaderText(rulePack);
                         }
@@ -1896,7 +1896,7 @@ namespace MelleRix.WordEngine.Builders
                 // Organization packs give the right column 80 mm, or 78 mm when the printable
                 // width is under 160 mm. The left column is kept at 84 mm or more.
                 float dynNumberSpacerPt;
-                if (isNationalHeaderBuilder)
+                if (usesOrganizationHeader)
                 {
                     dynNumberSpacerPt = UnitConverter.MmToPt(80f);
                     if (printW < UnitConverter.MmToPt(160f)) dynNumberSpacerPt = UnitConverter.MmToPt(78f);
@@ -2018,7 +2018,7 @@ namespace MelleRix.WordEngine.Builders
                 }
 
                 // Non-organization packs: restore a missing solid separator under the agency lines.
-                if (!isNationalHeaderBuilder && sepParaIdx <= 0 && pRowOneRawTexts.Count > 0)
+                if (!usesOrganizationHeader && sepParaIdx <= 0 && pRowOneRawTexts.Count > 0)
                 {
                     // Rewriting the cell renumbers its paragraphs. The new order is agency lines
                     // 1..n, then the separator at n+1, then the number at n+2 if present. The
@@ -2046,7 +2046,7 @@ namespace MelleRix.WordEngine.Builders
                 }
 
                 // Organization packs: restore a missing agency separator under the agency lines.
-                if (isNationalHeaderBuilder && starParaIdx <= 0 && pRowOneRawTexts.Count > 0)
+                if (usesOrganizationHeader && starParaIdx <= 0 && pRowOneRawTexts.Count > 0)
                 {
                     // Same renumbering as the solid-separator case, but with the pack separator at
                     // n+1.
@@ -2077,7 +2077,7 @@ namespace MelleRix.WordEngine.Builders
                 HashSet<int> issuingAgencyIndices = IdentifyIssuingAgencyParaIndices(c1r1, pRowOneIndices);
 
                 // Style the agency cell: issuing agency bold, superior agency regular, separator and number lines normalized
-                if (isNationalHeaderBuilder)
+                if (usesOrganizationHeader)
                 {
                     for (int i = c1r1.Range.Paragraphs.Count; i >= 1; i--)
                     {
@@ -2251,7 +2251,7 @@ namespace MelleRix.WordEngine.Builders
                     }
                 }
 
-                if (isNationalHeaderBuilder)
+                if (usesOrganizationHeader)
                 {
                     if (tbl.Rows.Count >= 2)
                     {
@@ -2505,7 +2505,7 @@ namespace MelleRix.WordEngine.Builders
                             pP1.Range.Font.Name = "Times New Roman";
                             // Without a profile, the number is 14 pt in organization headers and
                             // 13 pt otherwise, not bold and not italic.
-                            pP1.Range.Font.Size = secondaryStyle != null ? secondaryStyle.SizePt : (isNationalHeaderBuilder ? 14f : 13f);
+                            pP1.Range.Font.Size = secondaryStyle != null ? secondaryStyle.SizePt : (usesOrganizationHeader ? 14f : 13f);
                             pP1.Range.Font.Bold = secondaryStyle != null ? (secondaryStyle.Bold ? -1 : 0) : 0;
                             pP1.Range.Font.Italic = secondaryStyle != null ? (secondaryStyle.Italic ? -1 : 0) : 0;
                             pP1.Range.Font.Underline = WdUnderline.wdUnderlineNone;
@@ -2523,7 +2523,7 @@ namespace MelleRix.WordEngine.Builders
                                 pP.Range.Font.Size = subjectStyle != null ? subjectStyle.SizePt : 12f;
                                 pP.Range.Font.Bold = subjectStyle != null ? (subjectStyle.Bold ? -1 : 0) : 0;
                                 // Without a profile style the subject is italic in organization headers.
-                                pP.Range.Font.Italic = subjectStyle != null ? (subjectStyle.Italic ? -1 : 0) : (isNationalHeaderBuilder ? -1 : 0);
+                                pP.Range.Font.Italic = subjectStyle != null ? (subjectStyle.Italic ? -1 : 0) : (usesOrganizationHeader ? -1 : 0);
                                 pP.Range.Font.Underline = WdUnderline.wdUnderlineNone;
                                 pP.Format.Alignment = WdParagraphAlignment.wdAlignParagraphCenter;
                                 pP.Format.LineSpacingRule = WdLineSpacing.wdLineSpaceSingle;
@@ -2538,7 +2538,7 @@ namespace MelleRix.WordEngine.Builders
                         ComponentStyle secondaryStyle = profile != null ? profile.GetComponentStyle(SemanticRole.DocumentNumber) : null;
                         c2r1.Range.Text = finalDocText;
                         c2r1.Range.Font.Name = "Times New Roman";
-                        c2r1.Range.Font.Size = secondaryStyle != null ? secondaryStyle.SizePt : (isNationalHeaderBuilder ? 14f : 13f);
+                        c2r1.Range.Font.Size = secondaryStyle != null ? secondaryStyle.SizePt : (usesOrganizationHeader ? 14f : 13f);
                         c2r1.Range.Font.Bold = secondaryStyle != null ? (secondaryStyle.Bold ? -1 : 0) : 0;
                         c2r1.Range.Font.Italic = secondaryStyle != null ? (secondaryStyle.Italic ? -1 : 0) : 0;
                         c2r1.Range.Font.Underline = WdUnderline.wdUnderlineNone;
@@ -2793,12 +2793,12 @@ namespace MelleRix.WordEngine.Builders
             // so that Word never joins it with a following table.
             try
             {
-                Range postTroi = newTbl.Range;
-                postTroi.Collapse(WdCollapseDirection.wdCollapseEnd);
+                Range afterTable = newTbl.Range;
+                afterTable.Collapse(WdCollapseDirection.wdCollapseEnd);
                 // When the table ends the document, or comes within two characters of its end, an
                 // empty paragraph follows it.
-                if (doc.Paragraphs.Count == 0 || postTroi.End >= doc.Content.End - 2)
-                    postTroi.InsertParagraphAfter();
+                if (doc.Paragraphs.Count == 0 || afterTable.End >= doc.Content.End - 2)
+                    afterTable.InsertParagraphAfter();
             }
             catch { }
 

@@ -194,7 +194,7 @@ namespace MelleRix.WordEngine.Formatters
         {
             int start = area.Start;
             int end = area.End;
-            var doomed = new List<Shape>();
+            var linesToDelete = new List<Shape>();
             foreach (Shape sh in doc.Shapes)
             {
                 try
@@ -203,11 +203,11 @@ namespace MelleRix.WordEngine.Formatters
                     if (!shapeName.StartsWith(EngineShapePrefix, StringComparison.Ordinal)) continue;
                     if (name != null && !string.Equals(shapeName, name, StringComparison.Ordinal)) continue;
                     int anchor = sh.Anchor.Start;
-                    if (anchor >= start && anchor < end) doomed.Add(sh);
+                    if (anchor >= start && anchor < end) linesToDelete.Add(sh);
                 }
                 catch { }
             }
-            foreach (var sh in doomed)
+            foreach (var sh in linesToDelete)
             {
                 try { sh.Delete(); } catch { }
             }

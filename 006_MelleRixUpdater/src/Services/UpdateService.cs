@@ -143,9 +143,9 @@ namespace MelleRix.Updater.Services
             };
             foreach (string name in requiredFiles)
             {
-                string inUseRisk = Path.Combine(targetDir, name);
+                string filePath = Path.Combine(targetDir, name);
                 // Files mapped by this updater process itself are not held by Word.
-                if (File.Exists(inUseRisk) && !IsLoadedByThisProcess(inUseRisk))
+                if (File.Exists(filePath) && !IsLoadedByThisProcess(filePath))
                 {
                     try
                     {
@@ -153,7 +153,7 @@ namespace MelleRix.Updater.Services
                         // file, so success shows nothing else holds it. Missing files count as
                         // released.
                         using (new FileStream(
-                            inUseRisk,
+                            filePath,
                             FileMode.Open,
                             FileAccess.ReadWrite,
                             FileShare.None))

@@ -283,8 +283,8 @@ namespace MelleRix.Core.SpellCheck.Rules
                             || _dictManager.GetWordFrequency(typedSecond) >= RareSyllableFrequency))
                         continue;
 
-                    var logic = BuildWindow(norms, backNeighbours, pieceA, pieceB, fwdNeighbours);
-                    double gain = ScoreSegmentation(logic) - typedScore;
+                    var candidateWindow = BuildWindow(norms, backNeighbours, pieceA, pieceB, fwdNeighbours);
+                    double gain = ScoreSegmentation(candidateWindow) - typedScore;
 
                     double bar = MinGain;
                     if (changeA && changeB) bar = Math.Max(bar, StrongGain);
