@@ -187,7 +187,7 @@ namespace MelleRix.WordEngine
 
             using (var undo = new SafeUndoScope(doc.Application, "V-Format Chèn Khung Bản Sao"))
             {
-                // §1. Đường kẻ phân cách cuối văn bản.
+                // Đường kẻ phân cách cuối văn bản.
                 doc.Content.InsertParagraphAfter();
                 var pDash = doc.Paragraphs[doc.Paragraphs.Count];
                 StyleInsertedParagraph(pDash, Word.WdParagraphAlignment.wdAlignParagraphLeft, 6, false, false, 6, 6);
@@ -195,7 +195,7 @@ namespace MelleRix.WordEngine
                 dashBorder.LineStyle = Word.WdLineStyle.wdLineStyleSingle;
                 dashBorder.LineWidth = Word.WdLineWidth.wdLineWidth075pt;
 
-                // §2. Bảng bố cục không viền
+                // Bảng bố cục không viền
                 doc.Content.InsertParagraphAfter();
                 var pTable = doc.Paragraphs[doc.Paragraphs.Count];
                 // The new paragraph inherits the bottom border of the dash line. Borders are

@@ -335,7 +335,6 @@ namespace MelleRix.WordEngine
 
         /// <summary>
         /// Lấy mẫu văn bản đại diện từ tài liệu để nhận diện Rule Pack (Lấy tối đa 2500 ký tự đầu).
-        /// Taken over unchanged from the older engine (WordFormatEngine.cs, left out of the build).
         /// </summary>
         private string GetDocumentSampleText(Word.Document doc)
         {

@@ -1755,7 +1755,7 @@ namespace MelleRix.WordEngine.Builders
 
             table.Borders.Enable = 0;
 
-            // §5.2 — "Nơi nhận:" heading + item backbone (bắt đầu bằng "- ")
+            // "Nơi nhận:" heading + item backbone (bắt đầu bằng "- ")
             System.Collections.Generic.List<string> recipientLines = new System.Collections.Generic.List<string>();
             recipientLines.Add("Nơi nhận:");
             if (data.Recipients != null && data.Recipients.Count > 0)
@@ -1771,7 +1771,7 @@ namespace MelleRix.WordEngine.Builders
             // each item becomes its own paragraph in the cell.
             table.Cell(1, 1).Range.Text = string.Join("\r\n", recipientLines.ToArray());
 
-            // §5.1 — Signer block: Authority + Title + 4 dòng trắng + tên người ký.
+            // Signer block: Authority + Title + 4 dòng trắng + tên người ký.
             System.Collections.Generic.List<string> sigLines = new System.Collections.Generic.List<string>();
             if (!string.IsNullOrEmpty(data.Authority)) sigLines.Add(data.Authority);
             if (!string.IsNullOrEmpty(data.Title)) sigLines.Add(data.Title);

@@ -148,7 +148,7 @@ namespace MelleRix.Core.SpellCheck
             var tokens = _tokenizer.Tokenize(normalized);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 3. Bước 7: Thu thập lỗi Real-word / Context Confusion
+            // 3. Thu thập lỗi Real-word / Context Confusion
             HashSet<int> contextConsumedIndices;
             // Runs first because the token indices it consumes are skipped by the lexical loop and
             // passed to the real-word and repetition checkers, so a word is not flagged twice.
@@ -273,7 +273,7 @@ namespace MelleRix.Core.SpellCheck
                 issues.Add(issue);
             }
 
-            // 6. Bước 7: Kiểm tra lỗi viết hoa thuật ngữ, tên đơn vị, cơ quan
+            // 6. Kiểm tra lỗi viết hoa thuật ngữ, tên đơn vị, cơ quan
             cancellationToken.ThrowIfCancellationRequested();
             var capIssues = _capitalizationChecker.Check(tokens, normalized, profile);
             for (int i = 0; i < capIssues.Count; i++)
@@ -286,7 +286,7 @@ namespace MelleRix.Core.SpellCheck
                 issues.Add(issue);
             }
 
-            // 7. Bước 6: Kiểm tra tiền lệ viết tắt
+            // 7. Kiểm tra tiền lệ viết tắt
             cancellationToken.ThrowIfCancellationRequested();
             var abbrIssues = _abbreviationChecker.Check(tokens, normalized, profile);
             for (int i = 0; i < abbrIssues.Count; i++)
@@ -299,7 +299,7 @@ namespace MelleRix.Core.SpellCheck
                 issues.Add(issue);
             }
 
-            // 8. Bước 8: Kiểm tra biến thể du nhập và phương ngữ
+            // 8. Kiểm tra biến thể du nhập và phương ngữ
             cancellationToken.ThrowIfCancellationRequested();
             var variantIssues = _variantChecker.Check(tokens, profile);
             for (int i = 0; i < variantIssues.Count; i++)
@@ -312,7 +312,7 @@ namespace MelleRix.Core.SpellCheck
                 issues.Add(issue);
             }
 
-            // 9. Bước 9: Kiểm tra lặp từ
+            // 9. Kiểm tra lặp từ
             cancellationToken.ThrowIfCancellationRequested();
             var repIssues = _repetitionChecker.Check(tokens, normalized, contextConsumedIndices);
             for (int i = 0; i < repIssues.Count; i++)
