@@ -578,7 +578,7 @@ namespace MelleRix.WordEngine
                         if (!mark[end]) { end--; continue; }
                         int runStart = end;
                         while (runStart - 1 >= 0 && mark[runStart - 1]) runStart--;
-                        Range dr = doc.Range((object)(baseStart + runStart), (object)(baseStart + end + 1));
+                        Range dr = doc.Range(baseStart + runStart, baseStart + end + 1);
                         string seg = dr.Text ?? "";
                         // Deletes only when the live range still holds exactly the expected number
                         // of characters and they are all spaces or non-breaking spaces. If the
@@ -646,7 +646,7 @@ namespace MelleRix.WordEngine
                 // This removes the previous blank paragraph and keeps the last paragraph mark. The
                 // loop then repeats on the new last pair, so a run of N blank paragraphs shrinks
                 // to one.
-                doc.Range((object)prev.Start, (object)last.Start).Delete();
+                doc.Range(prev.Start, last.Start).Delete();
                 removed++;
             }
             // trailing delete sometimes leaves a break as the last parsed paragraph text
@@ -666,7 +666,7 @@ namespace MelleRix.WordEngine
                     for (int k = lt.Length - 1; k >= 0; k--)
                     {
                         if (lt[k] != '\u000C') continue;              // break chars only; plain CR = last section mark
-                        doc.Range((object)(lastP.Start + k), (object)(lastP.Start + k + 1)).Delete();
+                        doc.Range(lastP.Start + k, lastP.Start + k + 1).Delete();
                         removed++;
                     }
                 }

@@ -296,8 +296,8 @@ namespace MelleRix.WordEngine
 
                 foreach (Word.Shape sh in doc.Shapes)
                 {
-                    // 9 is Office's line type (msoLine), the value HeaderRebuilder tests.
-                    if ((int)sh.Type != 9) continue;
+                    // Office's line type (msoLine), the value HeaderRebuilder tests.
+                    if (sh.Type != HeaderRebuilder.MsoShapeTypeLine) continue;
                     int anchor = sh.Anchor.Start;
                     foreach (Word.Range r in ranges)
                     {

@@ -21,7 +21,7 @@ namespace MelleRix.WordEngine.Builders
     public static partial class HeaderRebuilder
     {
         // Office shape type of a line (msoLine).
-        private const int MsoShapeTypeLine = 9;
+        internal const int MsoShapeTypeLine = 9;
 
         /// <summary>
         /// Returns the text with Vietnamese tone and vowel marks removed, so keyword checks can

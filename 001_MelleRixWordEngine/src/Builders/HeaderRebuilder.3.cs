@@ -28,7 +28,7 @@ namespace MelleRix.WordEngine.Builders
                     try
                     {
                         // Compared with the Office line type value, as in HasVisualContent.
-                        if ((int)sh.Type != MsoShapeTypeLine) continue;
+                        if (sh.Type != MsoShapeTypeLine) continue;
                         if ((sh.Name ?? "").StartsWith("MelleRix_", StringComparison.Ordinal)) continue;
                         int anchor = sh.Anchor.Start;
                         if (anchor >= start && anchor < end) handDrawn.Add(sh);

@@ -1723,14 +1723,12 @@ namespace MelleRix.WordEngine.Builders
                 // Clamps the position to one before Content.End, because the content shrank after
                 // the deletion and a range at or past the end would be invalid.
                 int safeInsertPos = Math.Min(insertPos, Math.Max(0, doc.Content.End - 1));
-                var docIns = doc;
-                r = docIns.Range(safeInsertPos, safeInsertPos);
+                r = doc.Range(safeInsertPos, safeInsertPos);
             }
             else if (targetInsertPos.HasValue)
             {
                 int safeTarget = Math.Min(targetInsertPos.Value, Math.Max(0, doc.Content.End - 1));
-                var docIns2 = doc;
-                r = docIns2.Range(safeTarget, safeTarget);
+                r = doc.Range(safeTarget, safeTarget);
             }
             else
             {

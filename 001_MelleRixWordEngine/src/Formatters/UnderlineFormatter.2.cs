@@ -438,7 +438,7 @@ namespace MelleRix.WordEngine.Formatters
                     line.Line.ForeColor.RGB = 0;
                     // The "MelleRix_" prefix is what HeaderHasSimplePositionLine looks for when
                     // deciding whether a header needs repair.
-                    line.Name = "MelleRix_Agency_Line";
+                    line.Name = AgencyLineName;
                     DisableShapeEffects(line);
 
                     // The separator characters stay in the text but are coloured white, so only
