@@ -13,7 +13,7 @@
  * Exit code 2 for a wrong command line, 1 when the file can't be opened, 3 when a callback isn't
  * on the ribbon or failed.
  * The objects are plain C# classes implementing the Word interfaces declared in
- * 001_MelleRixWordEngine/src/Microsoft/Office/Interop/Word; the engine runs on them unchanged.
+ * MelleRix.WordEngine/src/Microsoft/Office/Interop/Word; the engine runs on them unchanged.
  */
 using System;
 using System.IO;

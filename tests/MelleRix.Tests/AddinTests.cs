@@ -18,7 +18,7 @@ using Xunit;
 namespace MelleRix.Tests
 {
     /// <summary>
-    /// The add-in (003) started by the stand-in Word on a document, as Word loads it: connection,
+    /// The add-in (MelleRix.Addin) started by the stand-in Word on a document, as Word loads it: connection,
     /// task-pane factory, ribbon XML, ribbon load, then ribbon callbacks (stubs/WordHost,
     /// OfficeHost). The licence client points at the refusing stand-in server, so nothing is ever
     /// licensed. These tests share the process-wide server variable and registry with

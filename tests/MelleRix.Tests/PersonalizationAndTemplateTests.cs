@@ -87,7 +87,7 @@ namespace MelleRix.Tests
         [Fact]
         public void EveryTemplateTheRibbonOpensIsDescribedAndShipsAsAReadableDocx()
         {
-            string addin = File.ReadAllText(Path.Combine(RepositoryRoot(), "003_Microsoft", "src", "MelleRix", "Addin", "Addin.cs"));
+            string addin = File.ReadAllText(Path.Combine(RepositoryRoot(), "MelleRix.Addin", "src", "MelleRix", "Addin", "Addin.cs"));
             var names = Regex.Matches(addin, @"OpenTemplateHelper\(""([^""]+)""\)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             var service = new TemplateLibraryService();
             var items = service.GetAllTemplates().Where(t => !t.IsUserTemplate).ToList();

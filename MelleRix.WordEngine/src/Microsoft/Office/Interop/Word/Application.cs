@@ -6,7 +6,7 @@ namespace Microsoft.Office.Interop.Word
 {
     /// <summary>
     /// Word's application object, as the add-in receives it in OnConnection. Only the members
-    /// that 001, 003 and 005 call are declared.
+    /// that MelleRix.WordEngine, MelleRix.Addin and MelleRix.UI call are declared.
     /// </summary>
     [ComImport]
     [Guid("00020970-0000-0000-C000-000000000046")]
