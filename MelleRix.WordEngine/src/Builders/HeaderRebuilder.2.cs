@@ -11,7 +11,6 @@ using MelleRix.Core.Models;
 using MelleRix.Core.Rules;
 using MelleRix.WordEngine.Formatters;
 using MelleRix.WordEngine.Interop;
-using VRange = Microsoft.Office.Interop.Word.Range;
 
 namespace MelleRix.WordEngine.Builders
 {
@@ -862,7 +861,7 @@ namespace MelleRix.WordEngine.Builders
             }
         }
 
-        internal static bool HasVisualContent(Document doc, VRange range)
+        internal static bool HasVisualContent(Document doc, Range range)
         {
             try
             {
@@ -886,7 +885,7 @@ namespace MelleRix.WordEngine.Builders
                 }
                 foreach (string symbolFont in WordFormatEngine.SymbolFontNames)
                 {
-                    VRange probe = range.Duplicate;
+                    Range probe = range.Duplicate;
                     Find f = probe.Find;
                     try
                     {
@@ -951,7 +950,7 @@ namespace MelleRix.WordEngine.Builders
                     // A paragraph number past the end is skipped. Paragraphs inside a table are
                     // never deleted here.
                     if (consumed[i] > doc.Paragraphs.Count) continue;
-                    VRange paraRange = doc.Paragraphs[consumed[i]].Range;
+                    Range paraRange = doc.Paragraphs[consumed[i]].Range;
                     if (paraRange.Tables.Count > 0) continue;
                     paraRange.Delete();
                 }
@@ -1283,7 +1282,7 @@ namespace MelleRix.WordEngine.Builders
 
             positionAfter = EnsureNotAdjacentToTable(doc, positionAfter);
 
-            VRange tableRange = doc.Range(positionAfter, positionAfter);
+            Range tableRange = doc.Range(positionAfter, positionAfter);
             Table tbl = doc.Tables.Add(tableRange, 2, 2);
 
             // The new table is borderless from the start. Later formatting also clears borders at
@@ -1562,7 +1561,7 @@ namespace MelleRix.WordEngine.Builders
 
             try
             {
-                VRange tableRange = tbl.Cell(1, 1).Range;
+                Range tableRange = tbl.Cell(1, 1).Range;
                 string tableTextToFix = tableRange.Text ?? "";
                 // Manual line breaks (character 11) in the agency cell become paragraph marks. The
                 // cell is then read paragraph by paragraph, and a break would keep two agency
@@ -1572,7 +1571,7 @@ namespace MelleRix.WordEngine.Builders
                 {
                     if (tableTextToFix[i] == 11)
                     {
-                        VRange fixRange = tbl.Range.Document.Range(tableRange.Start + i, tableRange.Start + i + 1);
+                        Range fixRange = tbl.Range.Document.Range(tableRange.Start + i, tableRange.Start + i + 1);
                         fixRange.Text = "\r";
                     }
                 }
@@ -1649,7 +1648,7 @@ namespace MelleRix.WordEngine.Builders
                 // Printable width, falling back to 165 mm when the page setup is out of range
                 bool usesOrganizationHeader = RulePackTraits.UsesOrganizationHeader(rulePack);
                 float printW = 0f;
-                try { printW = (float)(tbl.Range.Document.PageSetup.PageWidth - tbl.Range.Document.PageSetup.LeftMargin - tbl.Range.Document.PageSetup.RightMargin); } catch { }
+                try { printW = tbl.Range.Document.PageSetup.PageWidth - tbl.Range.Document.PageSetup.LeftMargin - tbl.Range.Document.PageSetup.RightMargin; } catch { }
                 // A printable width outside 140–200 mm falls back to 165 mm. This guards against
                 // odd page setups or unreadable values.
                 if (printW < UnitConverter.MmToPt(140f) || printW > UnitConverter.MmToPt(200f)) printW = UnitConverter.MmToPt(165f);
@@ -2442,7 +2441,7 @@ namespace MelleRix.WordEngine.Builders
                     c2r1.Range.Font.Name = "Times New Roman";
 
                     string cleanedDocRaw = "";
-                    string mergedKngSubject = "";
+                    string mergedSubject = "";
                     for (int k = 1; k <= c2r1.Range.Paragraphs.Count; k++)
                     {
                         string text = (c2r1.Range.Paragraphs[k].Range.Text ?? "").Replace("\r", "").Replace("\a", "").Trim();
@@ -2458,12 +2457,12 @@ namespace MelleRix.WordEngine.Builders
                         {
                             cleanedDocRaw = text;
                         }
-                        else if (RegexPatterns.DispatchSubject.IsMatch(text) || u.StartsWith("V/V ") || u.StartsWith("V/V:") || u.StartsWith("V/V.") || !string.IsNullOrEmpty(mergedKngSubject))
+                        else if (RegexPatterns.DispatchSubject.IsMatch(text) || u.StartsWith("V/V ") || u.StartsWith("V/V:") || u.StartsWith("V/V.") || !string.IsNullOrEmpty(mergedSubject))
                         {
-                            if (string.IsNullOrEmpty(mergedKngSubject))
-                                mergedKngSubject = text;
+                            if (string.IsNullOrEmpty(mergedSubject))
+                                mergedSubject = text;
                             else
-                                mergedKngSubject = mergedKngSubject + " " + text;
+                                mergedSubject = mergedSubject + " " + text;
                         }
                         else
                         {
@@ -2479,24 +2478,24 @@ namespace MelleRix.WordEngine.Builders
                             {
                                 if (string.IsNullOrEmpty(cleanedDocRaw))
                                     cleanedDocRaw = text;
-                                else if (string.IsNullOrEmpty(mergedKngSubject))
-                                    mergedKngSubject = text;
+                                else if (string.IsNullOrEmpty(mergedSubject))
+                                    mergedSubject = text;
                             }
                         }
                     }
 
                     // A subject lifted from the agency cell is used only when row 2 has no subject
                     // of its own.
-                    if (!string.IsNullOrEmpty(agencySubject) && string.IsNullOrEmpty(mergedKngSubject))
-                        mergedKngSubject = agencySubject;
+                    if (!string.IsNullOrEmpty(agencySubject) && string.IsNullOrEmpty(mergedSubject))
+                        mergedSubject = agencySubject;
 
                     // With no number, the pack placeholder is used, so the number line is never
                     // blank.
                     string finalDocText = !string.IsNullOrEmpty(cleanedDocRaw) ? NormalizeDocNumber(cleanedDocRaw, rulePack) : EmptyNumberPlaceholder(rulePack);
 
-                    if (!string.IsNullOrEmpty(mergedKngSubject))
+                    if (!string.IsNullOrEmpty(mergedSubject))
                     {
-                        c2r1.Range.Text = finalDocText + "\r" + mergedKngSubject;
+                        c2r1.Range.Text = finalDocText + "\r" + mergedSubject;
                         if (c2r1.Range.Paragraphs.Count >= 2)
                         {
                             ComponentStyle secondaryStyle = profile != null ? profile.GetComponentStyle(SemanticRole.DocumentNumber) : null;

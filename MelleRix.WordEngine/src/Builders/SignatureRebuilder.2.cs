@@ -1285,7 +1285,7 @@ namespace MelleRix.WordEngine.Builders
                 float totalW = 0;
                 try
                 {
-                    totalW = (float)tbl.Range.Document.PageSetup.PageWidth
+                    totalW = tbl.Range.Document.PageSetup.PageWidth
                            - tbl.Range.Document.PageSetup.LeftMargin
                            - tbl.Range.Document.PageSetup.RightMargin;
                 }
