@@ -388,7 +388,7 @@ namespace MelleRix.WordEngine.Builders
             {
                 string yu = (rawNum ?? "").Trim();
                 // Only a number of up to four digits plus a single department code of one to six
-                // letters is handled here. Anything richer falls through to the military rule
+                // letters is handled here. Anything richer falls through to the Party (HD05) rule
                 // below.
                 var yum = Regex.Match(yu, @"^(?:S[ốoÔôỐ]\s*[:.]?\s*)?(\d{0,4})\s*/\s*([A-ZĐ]{1,6})\s*$", RegexOptions.IgnoreCase);
                 if (yum.Success)
@@ -402,7 +402,7 @@ namespace MelleRix.WordEngine.Builders
                     string yuDisplayNum = yuNumPart.Length == 0 ? "     " : yuNumPart;
                     return "Số: " + yuDisplayNum + "/" + yuDeptPart;
                 }
-                // Falls back to the military formatting, then turns its "Số " into "Số: ".
+                // Falls back to the Party (HD05) formatting, then turns its "Số " into "Số: ".
                 // Example: "Số 2-KH/TĐTN" becomes "Số 02-KH/TĐTN", and then "Số: 02-KH/TĐTN".
                 string yf = NormalizeDocNumber(rawNum, RulePackType.HD05_VPTW);
                 if (string.IsNullOrEmpty(yf)) return yf;
