@@ -2698,9 +2698,8 @@ namespace MelleRix.WordEngine.Builders
 
                     // Two-column or agency-like lines count as header lines only while fewer than
                     // five lines have been taken.
-                    string splitLeft, splitRight;
                     bool looksLikeAgencyText = consumedParaIndices.Count < 5 &&
-                                               (TrySplitRawHeaderLine(raw, out splitLeft, out splitRight) ||
+                                               (TrySplitRawHeaderLine(raw, out _, out _) ||
                                                 RegexPatterns.AdminAgency.IsMatch(raw) ||
                                                 RegexPatterns.PartyAgency.IsMatch(raw) ||
                                                 RegexPatterns.YouthUnionAgency.IsMatch(raw));
