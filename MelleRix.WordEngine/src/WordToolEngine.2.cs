@@ -771,10 +771,9 @@ namespace MelleRix.WordEngine
                 find.Text = findText;
                 find.Replacement.Text = replaceText;
                 find.Forward = true;
-                // wdFindContinue lets a replace-all that starts inside the range also cover text
-                // before the start point. When the range is a selection, Word may ask whether to
-                // go on through the rest of the document.
-                find.Wrap = WdFindWrap.wdFindContinue;
+                // wdFindStop keeps the replace-all inside the range, so cleaning a selection
+                // leaves the rest of the document as it is.
+                find.Wrap = WdFindWrap.wdFindStop;
                 find.Format = false;
                 find.MatchCase = matchCase;
                 find.MatchWholeWord = matchWholeWord;

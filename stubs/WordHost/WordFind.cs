@@ -4,7 +4,7 @@
  * Wrap, Replace none/one/all, Word's codes (^p ^t ^l ^m ^- ^s ^~ ^? ^# ^$ ^^ ^& and ^nnn), and the
  * Font filter with Format = true, where an empty Text finds each run of text in that font.
  * A non-collapsed range is searched (and replaced in) on its own; with Wrap = Continue a find
- * goes on past it through the rest of the story. A collapsed range searches from its point to
+ * goes on past it through the rest of the story, and a replace-all covers the whole story. A collapsed range searches from its point to
  * the story's end (with Continue, then from the start). A find that succeeds moves the range
  * onto the match.
  */
@@ -76,8 +76,8 @@ namespace MelleRix.WordHost
 
             if (replace == WdReplace.wdReplaceAll)
             {
-                int from = collapsed ? (wrap ? 0 : s) : s;
-                int to = collapsed ? story.Length : e;
+                int from = wrap ? 0 : s;
+                int to = collapsed || wrap ? story.Length : e;
                 int count = 0;
                 while (from <= to && Search(story, pattern, byFont, from, to, true, out int a, out int b))
                 {

@@ -226,6 +226,13 @@ namespace MelleRix.Tests
             Document doc = WordDocs.New("Số:     /QĐ-UBND  ngày   tháng   năm", "Trong  năm  qua ,  đơn vị đã ( hoàn thành ) nhiệm vụ .");
             WordToolEngine.CleanSpacingErrors(doc);
             Assert.Equal("Số:     /QĐ-UBND ngày   tháng   năm\rTrong năm qua, đơn vị đã (hoàn thành) nhiệm vụ.\r", doc.Content.Text);
+
+            // A selected passage is cleaned alone; the paragraph before it keeps its spaces.
+            Document part = WordDocs.New("Trong  năm  qua .", "Đơn vị  đã ( hoàn thành ) .");
+            Selection selection = part.Application.Selection;
+            selection.SetRange(WordDocs.Find(part, "Đơn vị").Range.Start, part.Content.End);
+            WordToolEngine.CleanSpacingErrors(part, selection);
+            Assert.Equal("Trong  năm  qua .\rĐơn vị đã (hoàn thành).\r", part.Content.Text);
         }
 
         [Fact]
