@@ -792,7 +792,7 @@ namespace MelleRix.WordEngine
                 find.Text = findText;
                 find.Replacement.Text = replaceText;
                 find.Forward = true;
-                find.Wrap = Word.WdFindWrap.wdFindContinue;
+                find.Wrap = Word.WdFindWrap.wdFindStop;
                 find.Format = false;
                 find.MatchCase = matchCase;
                 find.MatchWholeWord = matchWholeWord;
@@ -888,9 +888,8 @@ namespace MelleRix.WordEngine
         /// <summary>
         /// Replaces each legacy phrase with its Unicode counterpart across the main text, using
         /// ReplaceText's defaults: matching ignores case and does not require whole words. Pairs
-        /// run in table order over the whole range, so when a phrase is contained in a phrase
-        /// listed after it, the shorter one is rewritten first and the longer pair then sees partly
-        /// rewritten text.
+        /// run in table order over the whole range, so a phrase that holds a shorter listed phrase
+        /// ("Phã Gi¸m ®èc") comes before it and is rewritten whole.
         /// </summary>
         private static void ConvertTcvn3InDocument(Word.Document doc)
         {
@@ -915,12 +914,12 @@ namespace MelleRix.WordEngine
                 { "KÝnh göi", "Kính gửi" },
                 { "N¬i nhËn", "Nơi nhận" },
                 { "Thñ trëng", "Thủ trưởng" },
-                { "Gi¸m ®èc", "Giám đốc" },
                 { "Phã Gi¸m ®èc", "Phó Giám đốc" },
-                { "Chñ tÞch", "Chủ tịch" },
+                { "Gi¸m ®èc", "Giám đốc" },
                 { "Phã Chñ tÞch", "Phó Chủ tịch" },
-                { "BÝ th", "Bí thư" },
+                { "Chñ tÞch", "Chủ tịch" },
                 { "Phã BÝ th", "Phó Bí thư" },
+                { "BÝ th", "Bí thư" },
                 { "Tæng côm", "Tổng cục" },
                 { "Uû ban", "Ủy ban" },
                 { "Héi ®ång", "Hội đồng" },
