@@ -156,6 +156,13 @@ namespace MelleRix.Tests
             Assert.True(Standardize(engine, own, RulePackType.ND30_2020).Success);
             Assert.Equal(0, own.Sections[1].PageSetup.DifferentFirstPageHeaderFooter);
             Assert.Equal("Tài liệu lưu hành nội bộ", Text(own.Sections[1].Footers[Primary].Range));
+
+            // Moved to the bottom, the number leaves the header for the footer.
+            Document bottom = WordDocs.Decision();
+            Assert.True(engine.ApplyPageNumbersOnly(bottom).Success);
+            Assert.True(engine.ApplyPageNumbersOnly(bottom, new PageNumberPreset { Position = PageNumberPosition.BottomRight }).Success);
+            Assert.Empty(bottom.Sections[1].Headers[Primary].Range.Fields);
+            Assert.Equal(WdFieldType.wdFieldPage, Assert.Single(bottom.Sections[1].Footers[Primary].Range.Fields.Cast<Field>()).Type);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MelleRix.Core.Enums;
 using MelleRix.Core.Models;
 using MelleRix.WordEngine.Interop;
@@ -8,7 +9,8 @@ namespace MelleRix.WordEngine.Formatters
 {
     /// <summary>
     /// Page-number formatter:
-    ///   - PAGE field in the primary header of each section, aligned per preset,
+    ///   - PAGE field in the primary header of each section (the footer for a bottom position),
+    ///     aligned per preset,
     ///   - Times New Roman at the preset size, bold/italic per preset,
     ///   - first page optionally hidden (the title sheet carries no number).
     /// </summary>
@@ -72,13 +74,14 @@ namespace MelleRix.WordEngine.Formatters
                 {
                     OperationProgress.Step();
                     Word.Section section = null;
-                    Word.HeadersFooters headers = null;
+                    Word.HeadersFooters numberSide = null;
                     Word.HeaderFooter headerFooter = null;
-                    Word.HeadersFooters footers = null;
+                    Word.HeadersFooters otherSide = null;
                     Word.HeaderFooter primary = null;
                     try
                     {
                         section = sections[i];
+                        bool atBottom = preset.Position == PageNumberPosition.BottomCenter || preset.Position == PageNumberPosition.BottomRight;
 
                         // Protect user content. If we're preserving it, the
                         // entire header/footer block in THIS section is skipped
@@ -92,13 +95,13 @@ namespace MelleRix.WordEngine.Formatters
                         if (preset.HideFirstPage && i == 1)
                         {
                             // Hide the number on the document's title sheet by giving it its own
-                            // first-page header and emptying it; the primary header below then
-                            // starts numbering from the second page. A failing clear is swallowed
-                            // so the section still gets its number.
+                            // first-page header (footer, at the bottom) and emptying it; the
+                            // primary one below then starts numbering from the second page. A
+                            // failing clear is swallowed so the section still gets its number.
                             section.PageSetup.DifferentFirstPageHeaderFooter = -1;
                             try
                             {
-                                section.Headers[Word.WdHeaderFooterIndex.wdHeaderFooterFirstPage]
+                                (atBottom ? section.Footers : section.Headers)[Word.WdHeaderFooterIndex.wdHeaderFooterFirstPage]
                                     .Range.Text = "";
                             }
                             catch { }
@@ -122,13 +125,15 @@ namespace MelleRix.WordEngine.Formatters
                             catch { }
                         }
 
-                        footers = section.Footers;
-                        primary = footers[Word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
+                        otherSide = atBottom ? section.Headers : section.Footers;
+                        primary = otherSide[Word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
                         if (primary != null && primary.Range != null && primary.Range.Fields.Count > 0)
                         {
-                            // Page-number fields in the primary footer are deleted so the number
-                            // does not appear twice once it is written into the header.
-                            foreach (Word.Field f in primary.Range.Fields)
+                            // Page-number fields in the other side's primary story are deleted so
+                            // the number does not appear twice once it is written into this side.
+                            // The fields are listed first, as deleting from the live collection
+                            // while going through it would skip the field after each deleted one.
+                            foreach (Word.Field f in primary.Range.Fields.Cast<Word.Field>().ToList())
                             {
                                 if (f.Type == Word.WdFieldType.wdFieldPage || f.Type == Word.WdFieldType.wdFieldNumPages)
                                 {
@@ -137,8 +142,8 @@ namespace MelleRix.WordEngine.Formatters
                             }
                         }
 
-                        headers = section.Headers;
-                        headerFooter = headers[Word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
+                        numberSide = atBottom ? section.Footers : section.Headers;
+                        headerFooter = numberSide[Word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
 
                         if (headerFooter != null && headerFooter.Range != null)
                         {
@@ -158,7 +163,7 @@ namespace MelleRix.WordEngine.Formatters
                             }
                             catch { }
 
-                            // The primary header is cleared and rewritten as a
+                            // The primary header (or footer) is cleared and rewritten as a
                             // single page-number paragraph.
                             var rng = headerFooter.Range;
                             // Clearing leaves one empty paragraph, so Paragraphs[1] below is
@@ -253,9 +258,9 @@ namespace MelleRix.WordEngine.Formatters
                         ComReleaser.Release(ref primary);
                         // Released in reverse order of acquisition; each call is reached even when
                         // the section body throws, because it sits in finally.
-                        ComReleaser.Release(ref footers);
+                        ComReleaser.Release(ref otherSide);
                         ComReleaser.Release(ref headerFooter);
-                        ComReleaser.Release(ref headers);
+                        ComReleaser.Release(ref numberSide);
                         ComReleaser.Release(ref section);
                     }
                 }
