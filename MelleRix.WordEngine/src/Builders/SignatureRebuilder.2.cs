@@ -1818,8 +1818,11 @@ namespace MelleRix.WordEngine.Builders
                 Word.Range end = doc.Content;
                 end.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
                 // Appends the mark at the very end instead of before a signature. In attached
-                // documents the signature belongs to the main decision, not to this one.
-                end.InsertAfter("\r\n./.");
+                // documents the signature belongs to the main decision, not to this one. A
+                // document that already ends with "./." or "/." keeps its one mark.
+                string lastParaText = (end.Paragraphs.Last.Range.Text ?? "").Trim();
+                if (!lastParaText.EndsWith("/."))
+                    end.InsertAfter("\r\n./.");
                 return;
             }
 

@@ -900,12 +900,14 @@ namespace MelleRix.WordEngine.Builders
             if (IsDocumentAttachedToDecision(doc))
             {
                 // Both variables refer to the same Range, so collapsing one collapses the other,
-                // and the marker is added at the end of the document on a new line.
+                // and the marker is added at the end of the document on a new line, unless the
+                // document already ends with "./." or "/.".
                 Word.Range end = doc.Content;
                 Word.Range docEnd = end;
                 object collapseEnd = Word.WdCollapseDirection.wdCollapseEnd;
                 docEnd.Collapse(ref collapseEnd);
-                end.InsertAfter("\r\n./.");
+                if (!(end.Paragraphs.Last.Range.Text ?? "").Trim().EndsWith("/."))
+                    end.InsertAfter("\r\n./.");
                 return;
             }
 
