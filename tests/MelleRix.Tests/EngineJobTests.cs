@@ -136,6 +136,14 @@ namespace MelleRix.Tests
                 "QUYẾT ĐỊNH", "Về việc tuần tra biên giới", "Điều 1. Quyết định này có hiệu lực kể từ ngày ký.");
             Assert.True(Standardize(engine, post, RulePackType.TT68_2023_BQP).Success);
             Assert.Contains("ĐỒN BIÊN PHÒNG CỬA KHẨU", Text(post.Tables[1].Cell(1, 1).Range));
+
+            // A signer whose family name is Lưu is a name under the title, not a filing line of the recipients.
+            Document luu = WordDocs.Decision();
+            WordDocs.Find(luu, "Nguyễn Văn An").Range.Text = "Lưu Văn An\r";
+            Assert.True(Standardize(engine, luu, RulePackType.ND30_2020).Success);
+            Table signature = luu.Tables[luu.Tables.Count];
+            Assert.Equal("Nơi nhận:\r- Như Điều 2;\r- Lưu: VT.", Text(signature.Cell(1, 1).Range));
+            Assert.EndsWith("\rLưu Văn An", Text(signature.Cell(1, 2).Range));
         }
 
         [Fact]

@@ -423,7 +423,7 @@ namespace MelleRix.WordEngine.Builders
 
                                 // Signature block on left? (Only for single-cell / legacy tables)
                                 if (cCount == 1 && (unsigned.StartsWith("TM.") || unsigned.StartsWith("KT.") || unsigned.StartsWith("CHU TICH") ||
-                                    unsigned.Contains("CHU TICH") || unsigned.Contains("GIAM DOC") || (!txt.StartsWith("-") && !txt.StartsWith("+") && !unsigned.Contains("LUU") && !unsigned.Contains("NOI NHAN"))))
+                                    unsigned.Contains("CHU TICH") || unsigned.Contains("GIAM DOC") || (!txt.StartsWith("-") && !txt.StartsWith("+") && !SignatureRebuilder.IsFilingLine(txt) && !unsigned.Contains("NOI NHAN"))))
                                 {
                                     bodyLines.Add(txt);
                                 }
@@ -447,7 +447,7 @@ namespace MelleRix.WordEngine.Builders
 
                                 // Recipient and archive lines that spill into the right cell go to
                                 // the recipients list, not the signature.
-                                if (txt.StartsWith("-") || txt.StartsWith("+") || unsigned.StartsWith("NOI NHAN") || unsigned.StartsWith("LUU") ||
+                                if (txt.StartsWith("-") || txt.StartsWith("+") || unsigned.StartsWith("NOI NHAN") || SignatureRebuilder.IsFilingLine(txt) ||
                                     unsigned.Contains("LUU:") || unsigned.Contains("NHU TREN") || unsigned.Contains("NHU THANH PHAN"))
                                 {
                                     // It is actually a recipient or archive line
@@ -608,7 +608,7 @@ namespace MelleRix.WordEngine.Builders
                             string single = cells[0];
                             string unsignedSingle = ConvertToUnsigned(single).ToUpperInvariant();
                             if (unsignedSingle.Contains("NOI NHAN") || single.StartsWith("-") || single.StartsWith("+") ||
-                                unsignedSingle.Contains("LUU") || unsignedSingle.Contains("NHU TREN") || unsignedSingle.Contains("NHU THANH PHAN"))
+                                SignatureRebuilder.IsFilingLine(single) || unsignedSingle.Contains("NHU TREN") || unsignedSingle.Contains("NHU THANH PHAN"))
                             {
                                 leftVal = single;
                             }
@@ -639,8 +639,8 @@ namespace MelleRix.WordEngine.Builders
                             string unsignedRight = ConvertToUnsigned(rightVal).ToUpperInvariant();
                             // A right value that is really a recipient or archive line is moved to
                             // the left side, appended after any existing left text.
-                            if (unsignedRight.StartsWith("LUU") || unsignedRight.Contains("LUU:") || unsignedRight.Contains("LUU ") ||
-                                unsignedRight.Contains("LUU.") || unsignedRight.Contains("NHU TREN") || unsignedRight.Contains("NHU THANH PHAN") ||
+                            if (SignatureRebuilder.IsFilingLine(rightVal) || unsignedRight.Contains("LUU:") ||
+                                unsignedRight.Contains("NHU TREN") || unsignedRight.Contains("NHU THANH PHAN") ||
                                 unsignedRight.Contains("NOI NHAN") || rightVal.StartsWith("-") || rightVal.StartsWith("+"))
                             {
                                 if (string.IsNullOrEmpty(leftVal)) leftVal = rightVal;

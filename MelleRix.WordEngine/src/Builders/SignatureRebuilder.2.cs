@@ -251,6 +251,20 @@ namespace MelleRix.WordEngine.Builders
             return false;
         }
 
+        /// <summary>
+        /// A filing line of the recipients ("Lưu: VT.", "- Lưu VP.", "Lưu hồ sơ"): it opens with
+        /// "Lưu", and what follows is not a name of capitalised words as in the signer's name
+        /// "Lưu Văn An".
+        /// </summary>
+        internal static bool IsFilingLine(string text)
+        {
+            return FilingLine.IsMatch((text ?? "").Trim());
+        }
+
+        private static readonly Regex FilingLine = new Regex(
+            @"^[-+–]?\s*(?i:lưu)(?![\p{L}\p{N}])(?!(\s+\p{Lu}\p{Ll}*)+$)",
+            RegexOptions.Compiled);
+
         private static readonly Regex StrongSignatureLine = new Regex(
             @"^(NOI NHAN|TM\.|KT\.|TL\.|TUQ\.|Q\.|T/M |K/T |T/L |TM |KT |TL )",
             RegexOptions.Compiled);
@@ -991,7 +1005,7 @@ namespace MelleRix.WordEngine.Builders
                     {
                         string f = fields[0];
                         string fUnsigned = ConvertToUnsigned(f).ToUpperInvariant();
-                        if (fUnsigned.Contains("NOI NHAN") || f.StartsWith("-") || f.StartsWith("+") || fUnsigned.Contains("LUU") || fUnsigned.Contains("NHU TREN") || fUnsigned.Contains("NHU THANH PHAN"))
+                        if (fUnsigned.Contains("NOI NHAN") || f.StartsWith("-") || f.StartsWith("+") || IsFilingLine(f) || fUnsigned.Contains("NHU TREN") || fUnsigned.Contains("NHU THANH PHAN"))
                         {
                             rCol = f;
                         }
@@ -1020,8 +1034,7 @@ namespace MelleRix.WordEngine.Builders
                     if (!string.IsNullOrEmpty(sCol))
                     {
                         string sUnsigned = ConvertToUnsigned(sCol).ToUpperInvariant();
-                        if (sUnsigned.StartsWith("LUU") || sUnsigned.Contains("LUU:") ||
-                            sUnsigned.Contains("LUU ") || sUnsigned.Contains("LUU.") ||
+                        if (IsFilingLine(sCol) || sUnsigned.Contains("LUU:") ||
                             sUnsigned.Contains("NHU TREN") || sUnsigned.Contains("NHU THANH PHAN") ||
                             sUnsigned.Contains("NOI NHAN") || sCol.StartsWith("-") || sCol.StartsWith("+"))
                         {

@@ -566,7 +566,7 @@ namespace MelleRix.WordEngine.Formatters
             if (raw.StartsWith("-", StringComparison.Ordinal) || raw.StartsWith("+", StringComparison.Ordinal) ||
                 raw.StartsWith("–", StringComparison.Ordinal)) return true;
             // "Lưu: VT" is often typed without its dash.
-            return SignatureRebuilder.ConvertToUnsigned(raw).ToUpperInvariant().StartsWith("LUU");
+            return SignatureRebuilder.IsFilingLine(raw);
         }
 
         /// <summary>
