@@ -70,6 +70,7 @@ namespace MelleRix.WordEngine.Formatters
             {
                 sections = doc.Sections;
                 int count = sections.Count;
+                bool atBottom = preset.Position == PageNumberPosition.BottomCenter || preset.Position == PageNumberPosition.BottomRight;
                 for (int i = 1; i <= count; i++)
                 {
                     OperationProgress.Step();
@@ -81,7 +82,6 @@ namespace MelleRix.WordEngine.Formatters
                     try
                     {
                         section = sections[i];
-                        bool atBottom = preset.Position == PageNumberPosition.BottomCenter || preset.Position == PageNumberPosition.BottomRight;
 
                         // Protect user content. If we're preserving it, the
                         // entire header/footer block in THIS section is skipped
